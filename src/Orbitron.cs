@@ -240,13 +240,13 @@ namespace GameProject1
                     // If characters have powerup only, flash powerup color.
                     if (mParent.HasPowerUp(PowerUpType.Invincibility))
                     {
-                        drawColor = Color.Lerp(mCurrentColor, new Color(192, 192, 192, mCurrentColor.A), 0.65f);
+                        drawColor = Color.Lerp(mCurrentColor, new Color(192, 192, 192, (int)mCurrentColor.A), 0.65f);
                     }
                     else
                     {
                         // Invincible so flash (sin wave).
                         float dist = (float)(Math.Abs(Math.Sin(2 * Math.PI * mParent.Age))) * (0.65f);
-                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, drawColor.A), dist);
+                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, (int)drawColor.A), dist);
                     }
                 }
 

@@ -3997,19 +3997,19 @@ namespace GameProject1
                         visibility = Math.Min(visibility, 3.0f);
                         direction *= sunScale;
 
-                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 0.89f * direction, new Color(128, 255, 128, (byte)(8 * visibility)), sunColor, 0.8f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + -0.55f * direction, new Color(192, 192, 255, (byte)(24 * visibility)), sunColor, 0.3f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 1.45f * direction, new Color(World.MaximumOrbitrons, World.MaximumOrbitrons, 255, (byte)(24 * visibility)), sunColor, 0.8f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + 0.82f * direction, new Color(255, 255, 128, (byte)(16 * visibility)), sunColor, 0.4f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + -0.38f * direction, new Color(255, World.MaximumOrbitrons, 255, (byte)(32 * visibility)), sunColor, 0.5f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.17f * direction, new Color(255, World.MaximumOrbitrons, 255, (byte)(8 * visibility)), sunColor, 0.67f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.8f * direction, new Color(255, 32, 192, (byte)(16 * visibility)), sunColor, 1.4f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.58f * direction, new Color(255, 192, 96, (byte)(16 * visibility)), sunColor, 0.6f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.4f * direction, new Color(255, 32, 0, (byte)(32 * visibility)), sunColor, 0.35f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + -0.65f * direction, new Color(255, 192, 255, (byte)(16 * visibility)), sunColor, 0.7f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 1.3f * direction, new Color(128, 255, 255, (byte)(16 * visibility)), sunColor, 0.6f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 0.32f * direction, new Color(128, 255, 96, (byte)(32 * visibility)), sunColor, 0.5f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + -0.45f * direction, new Color(96, World.MaximumOrbitrons, 255, (byte)(16 * visibility)), sunColor, 0.2f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 0.89f * direction, new Color(128, 255, 128, (int)(byte)(8 * visibility)), sunColor, 0.8f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + -0.55f * direction, new Color(192, 192, 255, (int)(byte)(24 * visibility)), sunColor, 0.3f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 1.45f * direction, new Color(World.MaximumOrbitrons, World.MaximumOrbitrons, 255, (int)(byte)(24 * visibility)), sunColor, 0.8f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + 0.82f * direction, new Color(255, 255, 128, (int)(byte)(16 * visibility)), sunColor, 0.4f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + -0.38f * direction, new Color(255, World.MaximumOrbitrons, 255, (int)(byte)(32 * visibility)), sunColor, 0.5f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.17f * direction, new Color(255, World.MaximumOrbitrons, 255, (int)(byte)(8 * visibility)), sunColor, 0.67f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.8f * direction, new Color(255, 32, 192, (int)(byte)(16 * visibility)), sunColor, 1.4f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.58f * direction, new Color(255, 192, 96, (int)(byte)(16 * visibility)), sunColor, 0.6f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.4f * direction, new Color(255, 32, 0, (int)(byte)(32 * visibility)), sunColor, 0.35f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + -0.65f * direction, new Color(255, 192, 255, (int)(byte)(16 * visibility)), sunColor, 0.7f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 1.3f * direction, new Color(128, 255, 255, (int)(byte)(16 * visibility)), sunColor, 0.6f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 0.32f * direction, new Color(128, 255, 96, (int)(byte)(32 * visibility)), sunColor, 0.5f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + -0.45f * direction, new Color(96, World.MaximumOrbitrons, 255, (int)(byte)(16 * visibility)), sunColor, 0.2f * sunScale);
                     }
                 }
             }
@@ -4108,7 +4108,7 @@ namespace GameProject1
         public void DrawOverview(GameTime gameTime, ViewportRenderer renderer, bool drawBackground)
         {
             renderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
-            renderer.FillBackBuffer(new Color(0, 0, 0, (byte)(255.0f * renderer.mParams.mAlpha)));
+            renderer.FillBackBuffer(new Color(0, 0, 0, (int)(byte)(255.0f * renderer.mParams.mAlpha)));
             DrawOverview(gameTime, renderer, SpriteBlendMode.AlphaBlend, drawBackground);
             renderer.EndDraw(gameTime, false, false);
 
@@ -4121,7 +4121,7 @@ namespace GameProject1
         public void DrawRadar(GameTime gameTime, ViewportRenderer renderer, bool drawBackground)
         {
             renderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
-            renderer.FillBackBuffer(new Color(0, 0, 0, (byte)(255.0f * renderer.mParams.mAlpha)));
+            renderer.FillBackBuffer(new Color(0, 0, 0, (int)(byte)(255.0f * renderer.mParams.mAlpha)));
             DrawOverview(gameTime, renderer, SpriteBlendMode.AlphaBlend, drawBackground);
             renderer.EndDraw(gameTime, false, false);
 
@@ -4245,7 +4245,7 @@ namespace GameProject1
 
         public void HandleActorEvents(object sender, GameProject1.Events.ActorEventArgs e)
         {
-            if (e.eventType == GameProject1.Events.EventType.ActorFork)
+            if (e.eventType == GameProject1.Events.EventType.FireProjectile)
             {
                 GameProject1.Events.FireEventArgs fireArgs = (GameProject1.Events.FireEventArgs)e;
 

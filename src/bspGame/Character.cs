@@ -303,12 +303,12 @@ namespace GameProject1
             {
                 if (HasPowerUp(PowerUpType.Invincibility))
                 {
-                    cColor = Color.Lerp(cColor, new Color(192, 192, 192, cColor.A), 0.65f);
+                    cColor = Color.Lerp(cColor, new Color(192, 192, 192, (int)cColor.A), 0.65f);
                 }
                 else
                 {
                     float timeFactor = (float)Math.Abs(Math.Sin(Math.PI * 2.0f * mAge)) * 0.65f;
-                    cColor = Color.Lerp(cColor, new Color(192, 192, 192, cColor.A), timeFactor);
+                    cColor = Color.Lerp(cColor, new Color(192, 192, 192, (int)cColor.A), timeFactor);
                 }
             }
 
@@ -623,7 +623,7 @@ namespace GameProject1
                 Color color = orbitron.GetColor();
                 color.A = 255;
                 orbitron.SetColor(color, true);
-                orbitron.SetColor(new Color(128, 128, 128, color.A), false);
+                orbitron.SetColor(new Color(128, 128, 128, (int)color.A), false);
 
                 ResortOrbitrons();
             }

@@ -7,6 +7,8 @@ namespace GameProject1
         MaxPlayers,
         AIEnabled,
         AILevel,
+        SessionType = AIEnabled,
+        Difficulty = AILevel,
 
         // Mode Specific
         Limit,
@@ -21,6 +23,7 @@ namespace GameProject1
         Active,
         TransitionOff,
         Hidden,
+        Inactive = Hidden,
     }
 
     /// <summary>
@@ -78,6 +81,7 @@ namespace GameProject1
         TeamA,
         TeamB,
         TeamNone,
+        Blue = TeamA, Red = TeamB, TeamRuby = TeamB, Neutral = TeamNone,
     }
 
     /*
@@ -91,7 +95,7 @@ namespace GameProject1
         Shoot, ShootBig, Explosion, ExplosionInvincible, Collision, // gameplay
         PowerUpSpawn, PowerUpCollect, CharacterSpawn, CharacterDeath,    // Postional Ambience
         BlackHoleIn, WhiteHoleOut, SunIdle, BlackHoleIdle, WhiteHoleIdle, //ambience loops
-        NumSoundEffectID
+        NumSoundEffectID, Max = NumSoundEffectID
     }
 
     public enum ParticleEffectType
@@ -116,5 +120,133 @@ namespace GameProject1
         Speed,
         Damage,
         NumPowerUpTypes
+    }
+
+    /// <summary>
+    /// SearchResultsScreen's names for the SessionProperty slots, used as property indices
+    /// </summary>
+    internal static class NetworkSessionProp
+    {
+        public const int Level = (int)SessionProperty.Level;
+        public const int GameMode = (int)SessionProperty.GameMode;
+        public const int MaxPlayers = (int)SessionProperty.AIEnabled; // human count, + 32 when AI is on
+        public const int AIDifficulty = (int)SessionProperty.AILevel;
+        public const int ScoreLimit = (int)SessionProperty.Limit;
+        public const int TimeLimit = (int)SessionProperty.TimeLimit;
+        public const int AllowsCampaignMode = (int)SessionProperty.FriendlyFire; // friendly fire in bit 0, + 2 for Cycle Map
+    }
+
+    public enum AILevel
+    {
+        Novice,
+        Easy,
+        Normal,
+        Hard,
+        Ultra,
+    }
+
+    public enum GameModeEnum
+    {
+        DeathMatch,
+        TeamDeathMatch,
+        Survivor,
+        TeamSurvivor,
+        ClusterMaster,
+        TeamClusterMaster,
+        ClusterMuster,
+        TeamClusterMuster,
+    }
+
+    /// <summary>
+    /// Character types in CharacterDB order; the first MaxCharacterTypes are the ones a player can pick
+    /// </summary>
+    public enum CharacterType
+    {
+        Fuzz = 0,
+        Plasma = 1,
+        Elec = 2,
+        Muster = 3,
+
+        Fire = Fuzz,
+        Human = Fuzz,
+        Mech = Elec,
+        MaxCharacterTypes = 3,
+    }
+
+    public enum AnimationID
+    {
+        Sun,
+        Explosion,
+        CharacterFuzz,
+        CharacterPlasma,
+        CharacterElec,
+        OrbitronFuzz,
+        OrbitronPlasma,
+        OrbitronElec,
+        OrbitronMuster,
+        ProjectileFuzz,
+        ProjectilePlasma,
+        ProjectileElec,
+        Asteroid1, Asteroid2, Asteroid3, Asteroid4, Asteroid5, Asteroid6, Asteroid7, Asteroid8, Asteroid9, Asteroid10,
+        Planet1, Planet2, Planet3, Planet4, Planet5, Planet6, Planet7, Planet8, Planet9, Planet10, Planet11, Planet12, Planet13,
+        BlackHole,
+        WhiteHole,
+        PowerUp,
+        NumAnimationID
+    }
+
+    public enum GamerState
+    {
+        Menu,
+        Back,
+        Previous = Back,
+        LevelSelect,
+        Search,
+        Options,
+        Help,
+        Lobby,
+        Playing,
+        Results,
+    }
+
+    /// <summary>
+    /// The AnimatedTexture type number in AnimationDB.xml
+    /// </summary>
+    public enum AnimationTypes
+    {
+        ANIMATE,
+        COLORSCALE,
+        FRAME,
+        STATICFRAME,
+    }
+
+    /// <summary>
+    /// Menu entry ids of the level select screen
+    /// </summary>
+    public enum LevelSelectEntries
+    {
+        Map = 1,
+        GameMode,
+        Limit,
+        MaxPlayers,
+        AIEnabled,
+        Difficulty,
+        TimeLimit,
+        FriendlyFire,
+        CycleMap,
+        PrivateMatch,
+    }
+
+    public enum MenuEntryName
+    {
+        Continue,
+    }
+
+    /// <summary>
+    /// Packet type bytes; Data is World.PacketTypes.PlayerSet
+    /// </summary>
+    public enum ClusterState
+    {
+        Data = 1,
     }
 }

@@ -139,7 +139,7 @@ namespace GameProject1
         {
             CreatePlayerViewports();
             
-			GameProject1.World.CreateLevel(ref mWorld, Game1.sInstance, 0, GameProject1.World.WorldCreationType.Full);
+			GameProject1.World.CreateLevel(ref mWorld, Game1.sInstance, 0, GameProject1.World.WorldCreationType.Full, true);
 
 			Game1.sInstance.mScreenManager.Clear();
 			Game1.sInstance.mScreenManager.AddScreen(new BackgroundScreen());
@@ -766,7 +766,7 @@ namespace GameProject1
 
                     if (Game1.sInstance.mScreenManager.ScreenAdded(mLobbyScreen))
                     {
-                        mLobbyScreen.ExitScreens();
+                        mLobbyScreen.ExitScreen();
                         mLobbyScreen.TransitionType = TransitionType.TransitionFromLeft;
                     }
 

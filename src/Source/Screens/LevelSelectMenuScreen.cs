@@ -9,6 +9,7 @@ using Microsoft.Xna.Framework.Storage;
 using System;
 using System.Collections.Generic;
 using System.Resources;
+using NetworkSessionTypeEnum = GameProject1.SessionProperty;
 
 namespace GameProject1
 {
@@ -126,7 +127,7 @@ namespace GameProject1
             worldViewport.Y = WORLD_RECT.Y;
 
             mWorldRenderParams = new ViewportRendererParams(worldViewport, 1.0f, Vector2.Zero, worldViewport.Width / (mGameState.World.GetExtentsSize().X - 50), 1);
-            mWorldRenderer = new ViewportRenderer(mGameState.World, Game1.sInstance, mWorldRenderParams);           
+            mWorldRenderer = new ViewportRenderer(mGameState.World, Game1.sInstance, mWorldRenderParams, null);           
 
             mLockedMapTexture = AnimationDB.AddTexture("Textures/lockedMap");
         }

@@ -35,7 +35,7 @@ namespace GameProject1
         {
             mVelocity = Vector2.Lerp(mVelocity, mFacing, Math.Min(mAccel * dt, 1.0f));
 
-            Position += (mVelocity * dt);
+            Position = mPosition + (mVelocity * dt);
         }
     }
 }

@@ -5,6 +5,7 @@ namespace GameProject1
 {
     public class LocalPlayer : Player
     {
+        public const int LocalPlayerLimit = 4;
         public ViewportRendererParams mRenderParams;
         public ViewportRenderer mRenderer;
         public ViewportRenderer mRadarRenderer;

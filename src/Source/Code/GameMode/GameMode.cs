@@ -25,6 +25,7 @@ namespace GameProject1
             LocalDraw,
             Win,
             Draw,
+            Defeat = Win,
         }
 
         public GameModeResult mResult = GameModeResult.None;

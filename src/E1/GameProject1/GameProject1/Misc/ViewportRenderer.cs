@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using GameProject1.GUI;
 
 namespace GameProject1
 {
@@ -156,7 +155,7 @@ namespace GameProject1
 
 
         // Helper drawing methods
-        public void BeginDraw(BlendState blendMode, SpriteSortMode sortMode, bool clearPerformance)
+        public void BeginDraw(BlendState blendMode, SpriteSortMode sortMode = SpriteSortMode.Deferred, bool clearPerformance = false)
         {
             sortMode = SpriteSortMode.Deferred;
             if (mWorld != null)
@@ -177,7 +176,7 @@ namespace GameProject1
         }
 
 
-        public void EndDraw(GameTime gameTime, bool showPerformance, bool clear)
+        public void EndDraw(GameTime gameTime, bool showPerformance = false, bool clear = false)
         {
             mSpriteBatch.End();
         }
@@ -262,7 +261,7 @@ namespace GameProject1
         public void DrawFixed(Texture2D texture,
                Vector2 position,
                Color color,
-               float scale)
+               float scale = 1.0f)
         {
             color *= mParams.mAlpha;
             mSpriteBatch.Draw(texture, position, null, color, 0, new Vector2(0, 0), scale, SpriteEffects.None, 1);
@@ -407,7 +406,7 @@ namespace GameProject1
         {
             mSpriteBatch.Draw(mBlankTexture,
                               new Rectangle(0, 0, mParams.mViewport.Width, mParams.mViewport.Height),
-                              new Color(0, 0, 0, (byte)alpha));
+                              new Color(0, 0, 0, (int)(byte)alpha));
         }
 
         public void FillBackBuffer(Color color)
@@ -457,7 +456,7 @@ namespace GameProject1
         public void DrawShadowString(SpriteFont font, string text, Vector2 pos, Color color, float scale, Vector2 origin)
         {
             color *= mParams.mAlpha;
-            Color darkColor = new Color(0,0,0,(byte)(mParams.mAlpha*255));
+            Color darkColor = new Color(0,0,0,(int)(byte)(mParams.mAlpha*255));
             float sm1 = 2;
             mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
@@ -467,7 +466,7 @@ namespace GameProject1
         public void DrawShadowString(SpriteFont font, StringBuilder text, Vector2 pos, Color color, float scale, Vector2 origin)
         {
             color *= mParams.mAlpha;
-            Color darkColor = new Color(0, 0, 0, (byte)(mParams.mAlpha * 255));
+            Color darkColor = new Color(0, 0, 0, (int)(byte)(mParams.mAlpha * 255));
             int sm1 = 2;
             mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
@@ -518,7 +517,7 @@ namespace GameProject1
         {
             NormalisePosition(ref pos);
             color *= mParams.mAlpha;
-            Color darkColor = new Color(0, 0, 0, (byte)(mParams.mAlpha * 128));
+            Color darkColor = new Color(0, 0, 0, (int)(byte)(mParams.mAlpha * 128));
             int sm1 = 2;
             mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
