@@ -542,7 +542,7 @@ namespace GameProject1
             mShowStorageMessage = true;
         }
 
-        void CloseMessageBox(Object sender, EventArgs e)
+        void CloseMessageBox(object sender, EventArgs e)
         {
             Game1.sInstance.GameState.GetMessageBoxScreen().EventHandler -= CloseMessageBox;
             Game1.sInstance.GameState.GetMessageBoxScreen().Cancelled -= CloseMessageBox;

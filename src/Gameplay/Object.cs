@@ -1,0 +1,38 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+
+namespace GameProject1
+{
+    /*
+     * Base of the gravity bodies (Sun, BlackHole, WhiteHole): the World pulls everything towards them.
+     * Each plays an idle sound loop, started mPlayIdleStartTime seconds after it comes to life.
+     */
+    public class Object : Actor
+    {
+        protected SoundEffectInstance mSoundInstance;
+        protected float mPlayIdleStartTime;
+
+        public override bool Alive
+        {
+            set
+            {
+                if (value == true)
+                {
+                    mPlayIdleStartTime = RandomMath.RandomBetween(0.0f, 1.0f);
+                }
+                else if (mSoundInstance != null)
+                {
+                    mSoundInstance.Stop();
+                    mSoundInstance = null;
+                }
+                base.Alive = value;
+            }
+        }
+
+        public Object(World world, Player owner)
+            : base(world, owner)
+        {
+        }
+    }
+}
