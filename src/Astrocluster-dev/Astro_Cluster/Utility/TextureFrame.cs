@@ -16,6 +16,7 @@ namespace GameProject1
     {
         public float mTime;
         public Vector2 mPosition = new Vector2(0, 0);
+        [System.Xml.Serialization.XmlIgnore]
         public Texture2D mTexture;
         public Rectangle? mSourceRectangle = null;
         public Color mColor = Color.White;
