@@ -200,6 +200,7 @@ namespace GameProject1
             mGameState.NetworkSession.GamerJoined += this.networkSession_GamerJoined;
             mGameState.NetworkSession.GameStarted += this.networkSession_GameStarted;
             mGameState.NetworkSession.SessionEnded += this.networkSession_SessionEnded;
+            mGameState.NetworkSession.Update();
 
             mGameState.InitProperties();
             mCountdownTimer = 99.9f;
