@@ -37,6 +37,8 @@ namespace GameProject1.Tests
         {
             Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "offscreen");
             Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
+            // The storage stand-in keeps Save.sav under the user's data folder: the tests keep theirs apart.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AstroClusterTests" + Environment.ProcessId));
             ManualResetEventSlim created = new ManualResetEventSlim();
             Thread thread = new Thread(() =>
             {
@@ -119,6 +121,19 @@ namespace GameProject1.Tests
             WaitFor(() => mGame.mScreenManager.ScreenAdded(State.GetMessageBoxScreen()) && State.GetMessageBoxScreen().ScreenState == ScreenState.Active, 10);
             Press(PlayerIndex.One, ButtonA);
             WaitFor(() => mGame.ProfileManager.mProfileLoaded && State.mMainMenuScreen.ScreenState == ScreenState.Active, 10);
+        }
+
+        // Back to the main menu as the game goes there from anywhere (Game1's invite path): the other screens leave,
+        // the session and the world end.
+        public void ToMainMenu()
+        {
+            SignIn();
+            Run(() =>
+            {
+                mGame.mScreenManager.ExitScreens(State.mMainMenuScreen);
+                State.SetState(GamerState.Menu);
+            });
+            WaitFor(() => State.mMainMenuScreen.ScreenState == ScreenState.Active, 10);
         }
 
         public void Frames(int count)

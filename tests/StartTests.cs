@@ -12,7 +12,7 @@ namespace GameProject1.Tests
         public void PressStartLoadsTheProfileAndShowsTheMainMenu()
         {
             GameHost host = GameHost.Instance;
-            host.SignIn();
+            host.ToMainMenu();
 
             MenuEntries entries = host.Get(() => host.State.mMainMenuScreen.MenuEntryList[host.State.mMainMenuScreen.mPrimaryPlayerIndex]);
             Assert.Equal(new[] { "Campaign", "Offline Match", "Purchase Game", "XBox LIVE Match", "System Link Match", "Options", "Help", "Exit" },
