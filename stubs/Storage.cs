@@ -21,7 +21,7 @@ namespace Microsoft.Xna.Framework.Storage
         {
             return CompletedAsyncResult.Run(delegate
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AstroCluster");
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "AstroCluster");
                 Directory.CreateDirectory(path);
                 return new StorageDevice(path);
             }, callback, state);
