@@ -1,6 +1,7 @@
 // Stands in for XNA 4.0's Microsoft.Xna.Framework.Net: Xbox LIVE and System Link networking, which these machines
-// lack. Sessions live in this process (there are no other consoles): every gamer in a session is a local gamer,
-// packets go from queue to queue, and the session's events are raised from NetworkSession.Update, as in XNA.
+// lack. Sessions live in this process: each NetworkSession is one console's view of a session (the one that created
+// it, or one that joined it), whose own gamers are local and the other consoles' gamers remote. Packets go from queue
+// to queue, and each view's events are raised from its NetworkSession.Update, as in XNA.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,16 +13,16 @@ namespace Microsoft.Xna.Framework.Net
 {
     public class NetworkSession : IDisposable
     {
-        // The open sessions hosted in this process, the only ones Find can see.
+        // The open sessions hosted in this process (their host's view), the only ones Find can see.
         private static List<NetworkSession> sSessions = new List<NetworkSession>();
 
-        // No invites, no gamer ever leaves a session but by its end, and the host stays the host.
+        // No invites, and the host stays the host.
 #pragma warning disable 0067
         public static event EventHandler<InviteAcceptedEventArgs> InviteAccepted;
-        public event EventHandler<GamerLeftEventArgs> GamerLeft;
         public event EventHandler<HostChangedEventArgs> HostChanged;
 #pragma warning restore 0067
         public event EventHandler<GamerJoinedEventArgs> GamerJoined;
+        public event EventHandler<GamerLeftEventArgs> GamerLeft;
         public event EventHandler<GameStartedEventArgs> GameStarted;
         public event EventHandler<GameEndedEventArgs> GameEnded;
         public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
@@ -30,7 +31,11 @@ namespace Microsoft.Xna.Framework.Net
         private List<LocalNetworkGamer> mLocalGamers = new List<LocalNetworkGamer>();
         private GamerCollection<NetworkGamer> mAllGamerCollection;
         private GamerCollection<LocalNetworkGamer> mLocalGamerCollection;
-        private GamerCollection<NetworkGamer> mRemoteGamerCollection = new GamerCollection<NetworkGamer>(new List<NetworkGamer>());
+        private List<NetworkGamer> mRemoteGamers = new List<NetworkGamer>();
+        private GamerCollection<NetworkGamer> mRemoteGamerCollection;
+        // The host's view holds what the views share: the views themselves, the state and the properties.
+        private NetworkSession mHostView;
+        private List<NetworkSession> mViews = new List<NetworkSession>();
         private NetworkGamer mHost;
         private byte mNextGamerId;
         private int mMaxGamers;
@@ -41,14 +46,14 @@ namespace Microsoft.Xna.Framework.Net
         private bool mIsDisposed;
         private Queue<Action> mEvents = new Queue<Action>();
 
-        private NetworkSession(NetworkSessionType sessionType, int maxGamers, int privateGamerSlots, NetworkSessionProperties sessionProperties)
+        private NetworkSession(NetworkSession hostView, NetworkSessionType sessionType)
         {
             mAllGamerCollection = new GamerCollection<NetworkGamer>(mAllGamers);
             mLocalGamerCollection = new GamerCollection<LocalNetworkGamer>(mLocalGamers);
+            mRemoteGamerCollection = new GamerCollection<NetworkGamer>(mRemoteGamers);
+            mHostView = hostView ?? this;
             mSessionType = sessionType;
-            mMaxGamers = maxGamers;
-            mPrivateGamerSlots = privateGamerSlots;
-            mSessionProperties.CopyFrom(sessionProperties);
+            mHostView.mViews.Add(this);
         }
 
         public static IAsyncResult BeginCreate(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers, int maxGamers,
@@ -56,7 +61,10 @@ namespace Microsoft.Xna.Framework.Net
         {
             return CompletedAsyncResult.Run(delegate
             {
-                NetworkSession session = new NetworkSession(sessionType, maxGamers, privateGamerSlots, sessionProperties);
+                NetworkSession session = new NetworkSession(null, sessionType);
+                session.mMaxGamers = maxGamers;
+                session.mPrivateGamerSlots = privateGamerSlots;
+                session.mSessionProperties.CopyFrom(sessionProperties);
                 session.AddLocalGamers(localGamers);
                 sSessions.Add(session);
                 return session;
@@ -93,14 +101,20 @@ namespace Microsoft.Xna.Framework.Net
             return (AvailableNetworkSessionCollection)CompletedAsyncResult.End(result);
         }
 
+        // The joining console gets its own view, where the gamers already in the session are remote.
         public static IAsyncResult BeginJoin(AvailableNetworkSession availableSession, AsyncCallback callback, object asyncState)
         {
             return CompletedAsyncResult.Run(delegate
             {
-                NetworkSession session = availableSession.Session;
-                if (session.mIsDisposed)
+                NetworkSession hostView = availableSession.Session;
+                if (hostView.mIsDisposed)
                 {
                     throw new NetworkException("The session has ended");
+                }
+                NetworkSession session = new NetworkSession(hostView, hostView.mSessionType);
+                foreach (NetworkGamer gamer in hostView.mAllGamers)
+                {
+                    session.AddGamer(new NetworkGamer(session, gamer.Owner));
                 }
                 session.AddLocalGamers(availableSession.LocalGamers);
                 return session;
@@ -126,30 +140,51 @@ namespace Microsoft.Xna.Framework.Net
             return (NetworkSession)CompletedAsyncResult.End(result);
         }
 
+        // This console's gamers join every view: as local gamers here, as remote gamers in the others.
         private void AddLocalGamers(IEnumerable<SignedInGamer> signedInGamers)
         {
             foreach (SignedInGamer signedInGamer in signedInGamers)
             {
-                LocalNetworkGamer gamer = new LocalNetworkGamer(this, signedInGamer, mNextGamerId++);
-                mAllGamers.Add(gamer);
-                mLocalGamers.Add(gamer);
-                if (mHost == null)
+                LocalNetworkGamer gamer = new LocalNetworkGamer(this, signedInGamer, mHostView.mNextGamerId++);
+                if (mHostView.mHost == null)
                 {
-                    mHost = gamer;
+                    mHostView.mHost = gamer;
                 }
-                mEvents.Enqueue(delegate
+                foreach (NetworkSession view in mHostView.mViews)
                 {
-                    if (GamerJoined != null)
-                    {
-                        GamerJoined(this, new GamerJoinedEventArgs(gamer));
-                    }
-                });
+                    view.AddGamer(view == this ? gamer : new NetworkGamer(view, gamer));
+                }
             }
+        }
+
+        private void AddGamer(NetworkGamer gamer)
+        {
+            mAllGamers.Add(gamer);
+            if (gamer.IsLocal)
+            {
+                mLocalGamers.Add((LocalNetworkGamer)gamer);
+            }
+            else
+            {
+                mRemoteGamers.Add(gamer);
+            }
+            mEvents.Enqueue(delegate
+            {
+                if (GamerJoined != null)
+                {
+                    GamerJoined(this, new GamerJoinedEventArgs(gamer));
+                }
+            });
         }
 
         internal NetworkGamer Host
         {
-            get { return mHost; }
+            get { return mHostView.mHost; }
+        }
+
+        internal List<NetworkSession> Views
+        {
+            get { return mHostView.mViews; }
         }
 
         internal int OpenPublicGamerSlots
@@ -167,7 +202,6 @@ namespace Microsoft.Xna.Framework.Net
             get { return mLocalGamerCollection; }
         }
 
-        // Every gamer is in this process, so none is remote.
         public GamerCollection<NetworkGamer> RemoteGamers
         {
             get { return mRemoteGamerCollection; }
@@ -179,7 +213,7 @@ namespace Microsoft.Xna.Framework.Net
 
         public bool IsHost
         {
-            get { return mHost.IsLocal; }
+            get { return mHostView == this; }
         }
 
         public bool IsEveryoneReady
@@ -204,12 +238,12 @@ namespace Microsoft.Xna.Framework.Net
 
         public NetworkSessionProperties SessionProperties
         {
-            get { return mSessionProperties; }
+            get { return mHostView.mSessionProperties; }
         }
 
         public NetworkSessionState SessionState
         {
-            get { return mSessionState; }
+            get { return mHostView.mSessionState; }
         }
 
         public NetworkSessionType SessionType
@@ -240,28 +274,35 @@ namespace Microsoft.Xna.Framework.Net
 
         public void StartGame()
         {
-            mSessionState = NetworkSessionState.Playing;
-            mEvents.Enqueue(delegate
+            mHostView.mSessionState = NetworkSessionState.Playing;
+            foreach (NetworkSession view in Views)
             {
-                if (GameStarted != null)
+                view.mEvents.Enqueue(delegate
                 {
-                    GameStarted(this, new GameStartedEventArgs());
-                }
-            });
+                    if (view.GameStarted != null)
+                    {
+                        view.GameStarted(view, new GameStartedEventArgs());
+                    }
+                });
+            }
         }
 
         public void EndGame()
         {
-            mSessionState = NetworkSessionState.Lobby;
-            mEvents.Enqueue(delegate
+            mHostView.mSessionState = NetworkSessionState.Lobby;
+            foreach (NetworkSession view in Views)
             {
-                if (GameEnded != null)
+                view.mEvents.Enqueue(delegate
                 {
-                    GameEnded(this, new GameEndedEventArgs());
-                }
-            });
+                    if (view.GameEnded != null)
+                    {
+                        view.GameEnded(view, new GameEndedEventArgs());
+                    }
+                });
+            }
         }
 
+        // The host leaving ends the session on the other consoles; another console leaving takes its gamers out.
         public void Dispose()
         {
             if (mIsDisposed)
@@ -269,23 +310,56 @@ namespace Microsoft.Xna.Framework.Net
                 return;
             }
             mIsDisposed = true;
-            sSessions.Remove(this);
-            mEvents.Enqueue(delegate
+            Views.Remove(this);
+            if (IsHost)
             {
-                if (SessionEnded != null)
+                sSessions.Remove(this);
+                foreach (NetworkSession view in mViews)
                 {
-                    SessionEnded(this, new NetworkSessionEndedEventArgs(NetworkSessionEndReason.HostEndedSession));
+                    view.mEvents.Enqueue(delegate
+                    {
+                        if (view.SessionEnded != null)
+                        {
+                            view.SessionEnded(view, new NetworkSessionEndedEventArgs(NetworkSessionEndReason.HostEndedSession));
+                        }
+                    });
                 }
-            });
+                return;
+            }
+            foreach (NetworkSession view in Views)
+            {
+                foreach (LocalNetworkGamer gamer in mLocalGamers)
+                {
+                    NetworkGamer left = view.FindGamerById(gamer.Id);
+                    view.mAllGamers.Remove(left);
+                    view.mRemoteGamers.Remove(left);
+                    view.mEvents.Enqueue(delegate
+                    {
+                        if (view.GamerLeft != null)
+                        {
+                            view.GamerLeft(view, new GamerLeftEventArgs(left));
+                        }
+                    });
+                }
+            }
         }
     }
 
+    // A gamer as one console's view sees it; the Owner is the gamer in the view of its own console.
     public class NetworkGamer : Gamer
     {
         private NetworkSession mSession;
+        private LocalNetworkGamer mOwner;
         private byte mId;
+        private bool mIsReady;
 
-        internal NetworkGamer(NetworkSession session, string gamertag, byte id)
+        internal NetworkGamer(NetworkSession session, LocalNetworkGamer owner)
+            : this(session, owner.Gamertag, owner.Id)
+        {
+            mOwner = owner;
+        }
+
+        protected NetworkGamer(NetworkSession session, string gamertag, byte id)
             : base(gamertag)
         {
             mSession = session;
@@ -299,7 +373,7 @@ namespace Microsoft.Xna.Framework.Net
 
         public bool IsHost
         {
-            get { return mSession.Host == this; }
+            get { return mSession.Host.Id == mId; }
         }
 
         public bool IsLocal
@@ -307,7 +381,11 @@ namespace Microsoft.Xna.Framework.Net
             get { return this is LocalNetworkGamer; }
         }
 
-        public bool IsReady { get; set; }
+        public bool IsReady
+        {
+            get { return Owner.mIsReady; }
+            set { Owner.mIsReady = value; }
+        }
 
         // There is no voice device.
         public bool IsTalking
@@ -329,6 +407,11 @@ namespace Microsoft.Xna.Framework.Net
         {
             get { return mSession; }
         }
+
+        internal LocalNetworkGamer Owner
+        {
+            get { return mOwner ?? (LocalNetworkGamer)this; }
+        }
     }
 
     public class LocalNetworkGamer : NetworkGamer
@@ -341,7 +424,6 @@ namespace Microsoft.Xna.Framework.Net
 
         private SignedInGamer mSignedInGamer;
         private Queue<Packet> mPackets = new Queue<Packet>();
-        private Dictionary<NetworkGamer, bool> mSendVoice = new Dictionary<NetworkGamer, bool>();
 
         internal LocalNetworkGamer(NetworkSession session, SignedInGamer signedInGamer, byte id)
             : base(session, signedInGamer.Gamertag, id)
@@ -359,20 +441,24 @@ namespace Microsoft.Xna.Framework.Net
             get { return mPackets.Count > 0; }
         }
 
-        // Sends to every gamer in the session, the sender included; the writer is emptied.
+        // Sends to every gamer in the session, the sender included; the writer is emptied. Each receiver sees the
+        // sender as its own console's view has it.
         public void SendData(PacketWriter data, SendDataOptions options)
         {
-            Packet packet = new Packet { mData = data.TakePacket(), mSender = this };
-            foreach (LocalNetworkGamer gamer in Session.LocalGamers)
+            byte[] packet = data.TakePacket();
+            foreach (NetworkSession view in Session.Views)
             {
-                gamer.mPackets.Enqueue(packet);
+                foreach (LocalNetworkGamer gamer in view.LocalGamers)
+                {
+                    gamer.mPackets.Enqueue(new Packet { mData = packet, mSender = view.FindGamerById(Id) });
+                }
             }
         }
 
         public void SendData(PacketWriter data, SendDataOptions options, NetworkGamer recipient)
         {
-            Packet packet = new Packet { mData = data.TakePacket(), mSender = this };
-            ((LocalNetworkGamer)recipient).mPackets.Enqueue(packet);
+            LocalNetworkGamer receiver = recipient.Owner;
+            receiver.mPackets.Enqueue(new Packet { mData = data.TakePacket(), mSender = receiver.Session.FindGamerById(Id) });
         }
 
         // Puts the oldest packet in the reader, from its start, and returns its length.
@@ -384,9 +470,9 @@ namespace Microsoft.Xna.Framework.Net
             return packet.mData.Length;
         }
 
+        // There is no voice device.
         public void EnableSendVoice(NetworkGamer remoteGamer, bool enable)
         {
-            mSendVoice[remoteGamer] = enable;
         }
     }
 
