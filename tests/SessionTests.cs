@@ -49,13 +49,18 @@ namespace GameProject1.Tests
         }
 
         // Signs the profile out to the title and in again with trial mode on or off: with the full game the profile
-        // picks its storage device and loads Save.sav.
+        // picks its storage device and loads Save.sav. Back in the trial, the profile manager's memory of the trial
+        // it started in is put back too (a bought game never goes back to the trial).
         void SignInAgain(bool trial)
         {
             host.Run(() =>
             {
                 Guide.IsTrialMode = trial;
                 host.Game.ProfileManager.mClearProfile = true;
+                if (trial)
+                {
+                    typeof(ProfileManager).GetField("mIsTrialMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host.Game.ProfileManager, true);
+                }
             });
             host.WaitFor(() => !host.Game.ProfileManager.mProfileLoaded, 10);
             host.SignIn();
