@@ -36,18 +36,7 @@ namespace GameProject1
 
         public override void Update(float dt)
         {
-            if (mSoundInstance == null)
-            {
-                if (mPlayIdleStartTime <= 0.0f)
-                {
-                    mSoundInstance = mWorld.PlaySoundEffect(SoundEffectID.BlackHoleIdle, this, mRadius, 0.0f);
-                }
-                else
-                {
-                    mPlayIdleStartTime -= dt;
-                }
-            }
-
+            UpdateIdleSound(dt, SoundEffectID.BlackHoleIdle);
             base.Update(dt);
         }
 

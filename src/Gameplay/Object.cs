@@ -34,5 +34,21 @@ namespace GameProject1
             : base(world, owner)
         {
         }
+
+        // Starts the idle loop once its delay has run out, as Sun does.
+        protected void UpdateIdleSound(float dt, SoundEffectID idleSound)
+        {
+            if (mSoundInstance == null)
+            {
+                if (mPlayIdleStartTime <= 0.0f)
+                {
+                    mSoundInstance = mWorld.PlaySoundEffect(idleSound, this, mRadius, 0.0f);
+                }
+                else
+                {
+                    mPlayIdleStartTime -= dt;
+                }
+            }
+        }
     }
 }

@@ -28,18 +28,7 @@ namespace GameProject1
 
         public override void Update(float dt)
         {
-            if (mSoundInstance == null)
-            {
-                if (mPlayIdleStartTime <= 0.0f)
-                {
-                    mSoundInstance = mWorld.PlaySoundEffect(SoundEffectID.WhiteHoleIdle, this, mRadius, 0.0f);
-                }
-                else
-                {
-                    mPlayIdleStartTime -= dt;
-                }
-            }
-
+            UpdateIdleSound(dt, SoundEffectID.WhiteHoleIdle);
             base.Update(dt);
         }
 
