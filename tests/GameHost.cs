@@ -18,6 +18,12 @@ namespace GameProject1.Tests
         class HostedGame : Game1
         {
             public ConcurrentQueue<Action> mActions = new ConcurrentQueue<Action>();
+            // With SDL_VIDEODRIVER=offscreen no frame is ever presented, and Mesa keeps the work of every drawn frame
+            // (some 20 MB a second in busy screens) until the machine stalls the game: finishing the GL work once per
+            // update keeps the memory flat.
+            delegate void GlFinish();
+            [DllImport("libSDL2-2.0.so.0")] static extern IntPtr SDL_GL_GetProcAddress(string name);
+            GlFinish mFinish;
 
             protected override void Update(GameTime gameTime)
             {
@@ -27,6 +33,11 @@ namespace GameProject1.Tests
                     action();
                 }
                 base.Update(gameTime);
+                if (mFinish == null)
+                {
+                    mFinish = Marshal.GetDelegateForFunctionPointer<GlFinish>(SDL_GL_GetProcAddress("glFinish"));
+                }
+                mFinish();
             }
         }
 

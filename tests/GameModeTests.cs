@@ -12,11 +12,6 @@ namespace GameProject1.Tests
     {
         GameHost host = GameHost.Instance;
 
-        public GameModeTests()
-        {
-            PlayTests.FinishFrames.AddTo(host);
-        }
-
         internal static GameTime Seconds(float seconds)
         {
             return new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds));

@@ -13,43 +13,6 @@ namespace GameProject1.Tests
     {
         GameHost host = GameHost.Instance;
 
-        public PlayTests()
-        {
-            FinishFrames.AddTo(host);
-        }
-
-        // With SDL_VIDEODRIVER=offscreen no frame is ever presented, and Mesa keeps the work of every drawn frame (some
-        // 20 MB a second in busy screens) until the machine stalls the game for many seconds: finishing the GL work once
-        // per update keeps the memory flat. (GameHost is where this belongs; it lives here as GameHost is not ours.)
-        internal class FinishFrames : GameComponent
-        {
-            delegate void GlFinish();
-            [DllImport("libSDL2-2.0.so.0")] static extern IntPtr SDL_GL_GetProcAddress(string name);
-            static bool sAdded;
-            GlFinish mFinish = Marshal.GetDelegateForFunctionPointer<GlFinish>(SDL_GL_GetProcAddress("glFinish"));
-
-            FinishFrames(Game game) : base(game)
-            {
-            }
-
-            public override void Update(GameTime gameTime)
-            {
-                mFinish();
-            }
-
-            internal static void AddTo(GameHost host)
-            {
-                host.Run(() =>
-                {
-                    if (!sAdded)
-                    {
-                        host.Game.Components.Add(new FinishFrames(host.Game));
-                        sAdded = true;
-                    }
-                });
-            }
-        }
-
         [DllImport("libSDL2-2.0.so.0")] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 
         // Holds a button of pad One down until the game has answered it, then lets it go. (MonoGame reads the pad
