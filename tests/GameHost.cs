@@ -192,10 +192,13 @@ namespace GameProject1.Tests
         // Holds the button for a few updates, then lets it go, as a press.
         public void Press(PlayerIndex index, int button)
         {
+            // Held over several ticks: a tick that catches up runs many updates on one read of the pad.
             Run(() => SDL_JoystickSetVirtualButton(mPads[(int)index], button, 1));
             Frames(3);
+            Thread.Sleep(150);
             Run(() => SDL_JoystickSetVirtualButton(mPads[(int)index], button, 0));
             Frames(3);
+            Thread.Sleep(150);
         }
     }
 
