@@ -96,7 +96,7 @@ namespace GameProject1
                 resultState.mCollisionSphere = sphere;
             }
             resultState.mScale *= parentState.mScale;
-            resultState.mPosition = parentState.mPosition;
+            resultState.mPosition = parentState.mPosition + Vector2.Transform(resultState.mPosition * resultState.mScale, posRotation);
             resultState.mColor = Microsoft.Xna.Framework.Color.Lerp(resultState.mColor, color, this.mColorLerpVal);
             resultState.mTime = mFrames[mFrames.Count - 1].mTime - animTime;
         }
@@ -116,7 +116,7 @@ namespace GameProject1
                 }
             }
             {
-                float lerpVal = (animTime - state1.mTime) / (state2.mTime - state1.mTime);
+                float lerpVal = state2.mTime > state1.mTime ? (animTime - state1.mTime) / (state2.mTime - state1.mTime) : 1.0f;
                 lerpVal = Math.Min(lerpVal, 1.0f);
                 resultState.Lerp(state1, state2, lerpVal);
                 resultState.mCollisionSphere = mFrames[0].mCollisionSphere;

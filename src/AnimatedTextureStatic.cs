@@ -27,6 +27,8 @@ namespace GameProject1
             resultState.mTexture = mFrames[0].mTexture;
             resultState.mSourceRectangle = mFrames[0].mSourceRectangle;
             resultState.mOrigin = mFrames[0].mOrigin;
+            resultState.mScale = mFrames[0].mScale * parentState.mScale;
+            resultState.mPosition= parentState.mPosition + Vector2.Transform(mFrames[0].mPosition * resultState.mScale, posRotation);
             resultState.mCollisionSphere = mFrames[0].mCollisionSphere;
             if (resultState.mCollisionSphere.HasValue)
             {
@@ -35,9 +37,7 @@ namespace GameProject1
                 sphere.Radius = sphere.Radius * mFrames[0].mScale;
                 resultState.mCollisionSphere = sphere;
             }
-            resultState.mScale = mFrames[0].mScale * parentState.mScale;
             resultState.mRotation = mFrames[0].mRotation + parentState.mRotation;
-            resultState.mPosition= parentState.mPosition + Vector2.Transform(mFrames[0].mPosition * resultState.mScale, posRotation);
             resultState.mColor = Microsoft.Xna.Framework.Color.Lerp(mFrames[0].mColor, color, this.mColorLerpVal);
             resultState.mColor.A = (byte)((255.0f * resultState.mColor.A / 255.0f) * color.A / 255.0f);
             resultState.mTime = 1.0f;

@@ -153,6 +153,10 @@ namespace GameProject1
                         mCurrentAnimState = mPendingAnimState;
                         mPendingAnimState.mId = AnimationID.NumAnimationID;
                         mAnimatedTextures = AnimationDB.GetAnimatedTextures(mCurrentAnimState.mId);
+                        for (int i = mAnimatedTextureStates.Count; i < mAnimatedTextures.Count; ++i)
+                        {
+                            mAnimatedTextureStates.Add(new TextureFrame());
+                        }
                         mLoop = mCurrentAnimState.mLoop;
                         mAnimTime = 0.0f;
                     }
@@ -238,7 +242,7 @@ namespace GameProject1
                 return true;
             }
 
-            if (this.mPendingAnimState.mId == id)
+            if (includePending && this.mPendingAnimState.mId == id)
             {
                 return true;
             }

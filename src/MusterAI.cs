@@ -170,7 +170,7 @@ namespace GameProject1
 
                 mAnalysisIndex++;
             }
-            if (mAnalysisIndex == characters.Count)
+            if (mAnalysisIndex >= characters.Count)
             {
                 mAnalysisIndex = 0;
             }
@@ -198,7 +198,7 @@ namespace GameProject1
                         float len = Math.Max(1, musterDir.Length());
                         Vector2 dirToMuster = mCharacter.mWorld.CalculateDir(mCharacter, mCurrentTarget);
                         float posToEnemy = dirToMuster.Length();
-                        float pullInStrength = Math.Max(2.0f * posToEnemy / len, 1);
+                        float pullInStrength = Math.Min(2.0f * posToEnemy / len, 1);
 
                         musterDir.Normalize();
                         facing = Vector2.Lerp(facing, musterDir, pullInStrength);

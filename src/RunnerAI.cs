@@ -119,7 +119,7 @@ namespace GameProject1
 
                 mAnalysisIndex++;
             }
-            if (mAnalysisIndex == characters.Count)
+            if (mAnalysisIndex >= characters.Count)
             {
                 mAnalysisIndex = 0;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
@@ -144,6 +145,47 @@ namespace GameProject1.Tests
 
                 Play(world, 0.5f); // the white hole pushes it away
                 Assert.True(Vector2.Distance(ship.mPosition, whiteHole.mPosition) > distance + 10.0f, "ship at " + ship.mPosition);
+            });
+        }
+
+        // Issue 12: an explosion (two shots that meet) damages the orbitrons around it, not only the ships.
+        [Fact]
+        public void AnExplosionDamagesTheOrbitronsNearIt()
+        {
+            mHost.ToMainMenu();
+            mHost.Run(() =>
+            {
+                World world = CreateWorld("Empty");
+                Character ship = SpawnShip(world, new Vector2(0, 0));
+                ship.CreateOrbitrons(2, true);
+                Play(world, Character.SPAWN_TIME + 0.1f);
+                Orbitron orbitron = ship.GetOrbitrons()[0];
+                float health = orbitron.GetHealth();
+
+                world.ApplyExplosionDamage(orbitron.mPosition, 10.0f, null, null);
+
+                Assert.True(orbitron.GetHealth() < health);
+            });
+        }
+
+        // Issue 12: a send tick sends the critical events before the collision events, and a collision of a ship or of
+        // a free orbitron is still pending for the collision events after them.
+        [Fact]
+        public void CollisionsStayPendingPastTheCriticalEvents()
+        {
+            mHost.ToMainMenu();
+            mHost.Run(() =>
+            {
+                World world = CreateWorld("Empty");
+                Character ship = SpawnShip(world, new Vector2(0, 0));
+                Orbitron orbitron = world.CreateOrbitron(-1);
+                orbitron.Initialize(new Vector2(20, 0), CharacterType.Fuzz, true);
+                ship.ApplyCollision(orbitron);
+
+                typeof(World).GetMethod("SendCriticalEvents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(world, null);
+
+                Assert.Equal(World.PacketTypes.Collision, ship.PendingPacket);
+                Assert.Equal(World.PacketTypes.Collision, orbitron.PendingPacket);
             });
         }
 

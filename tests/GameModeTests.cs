@@ -133,6 +133,101 @@ namespace GameProject1.Tests
             host.Frames(2);
         }
 
+        // Issue 12: the modes' score loops allow for a player with no ship at that moment, and so do their rules after
+        // them: Cluster Master goes on, Survivor ends when the only human is out of lives and has no ship.
+        [Fact]
+        public void AClusterMasterOrSurvivorRoundGoesOnWithAPlayerWhoHasNoShip()
+        {
+            PlayTests.StartMatch(host, false, GameModeEnum.ClusterMaster);
+            host.Run(() =>
+            {
+                Dictionary<Player, Actor> ships = host.State.GetPlayers().ToDictionary(p => p, p => p.Actor);
+                host.State.GetPlayers().ForEach(p => p.Actor = null);
+                try
+                {
+                    host.State.GameMode.Update(Frame);
+                }
+                finally
+                {
+                    host.State.GetPlayers().ForEach(p => p.Actor = ships[p]);
+                }
+                Assert.False(host.State.GameMode.mGameOver);
+            });
+
+            PlayTests.StartMatch(host, false, GameModeEnum.Survivor);
+            LocalPlayer local = host.Get(() => host.State.GetLocalPlayers()[0]);
+            host.Run(() =>
+            {
+                Actor ship = local.Actor;
+                local.PlayerData.Lives = 0;
+                local.Actor = null;
+                try
+                {
+                    host.State.GameMode.Update(Frame);
+                }
+                finally
+                {
+                    local.Actor = ship;
+                }
+                Assert.True(host.State.GameMode.mGameOver);
+            });
+            ResultsBox();
+        }
+
+        // Issue 12: when the local player's team survives, the local player wins, even when a team mate with more
+        // lives heads the team; the ranking at the end counts players who have no ship.
+        [Fact]
+        public void TeamSurvivorIsWonByTheLocalTeamWhoeverHeadsIt()
+        {
+            PlayTests.StartMatch(host, false, GameModeEnum.TeamSurvivor);
+            LocalPlayer local = host.Get(() => host.State.GetLocalPlayers()[0]);
+            host.WaitFor(() => local.Actor.Age > Character.SPAWN_TIME, 30);
+
+            host.Run(() =>
+            {
+                GameState state = host.State;
+                Player mate = state.GetAIPlayers().First(p => p.PlayerData.mTeamId == local.PlayerData.mTeamId);
+                mate.PlayerData.Lives = local.PlayerData.Lives + 1;
+                List<Player> enemies = state.GetPlayers().Where(p => p.PlayerData.mTeamId != local.PlayerData.mTeamId).ToList();
+                foreach (Player enemy in enemies)
+                {
+                    ((Character)enemy.Actor).ModifyHealth(-2 * ((Character)enemy.Actor).MaxHealth, local);
+                }
+                state.World.Update(Frame);
+                Actor gone = enemies[0].Actor;
+                enemies[0].Actor = null;
+                try
+                {
+                    state.GameMode.Update(Frame);
+                }
+                finally
+                {
+                    enemies[0].Actor = gone;
+                }
+            });
+
+            Assert.Equal(Winner(host.State, local) + " Wins!", Message(host, ResultsBox()));
+            Assert.Equal(GameMode.GameModeResult.LocalWin, host.Get(() => host.State.GameMode.mResult));
+        }
+
+        // Issue 12: a ship that respawns while the map holds its orbitrons (more than there are players) still gets its
+        // own cluster, as a ship that spawns does.
+        [Fact]
+        public void ARespawnedShipComesBackWithItsOrbitrons()
+        {
+            PlayTests.StartMatch(host, false, GameModeEnum.DeathMatch);
+            LocalPlayer local = host.Get(() => host.State.GetLocalPlayers()[0]);
+            host.Run(() =>
+            {
+                Character ship = (Character)local.Actor;
+                Assert.True(host.State.World.GetOrbitrons().Count >= World.MaximumPlayers);
+                ship.ModifyHealth(-2 * ship.MaxHealth, null);
+                host.State.World.Update(Frame);
+                host.State.World.RespawnCharacter(ship);
+                Assert.NotEmpty(ship.GetOrbitrons());
+            });
+        }
+
         // Issue 6: in Muster Cluster the player whose ship holds the Muster orbitron scores the seconds held, and
         // reaching the limit ends the round with that player as the winner.
         [Fact]

@@ -43,5 +43,30 @@ namespace GameProject1.Tests
 
             Assert.True(found.ContainsKey(edge));
         }
+
+        // Issue 12: a scene wider than it is high wraps its columns by the column count and its rows by the row count,
+        // for objects, particles and queries alike.
+        [Fact]
+        public void NearbyWrapsAroundTheEdgesOfAWideScene()
+        {
+            SpatialManager grid = new SpatialManager();
+            grid.Setup(2048, 1024, 128, 8);
+            GameObject right = new GameObject();
+            right.Position = new Vector2(1020, 0);
+            grid.RegisterObject(right, 4);
+            GameObject bottom = new GameObject();
+            bottom.Position = new Vector2(0, 512);
+            grid.RegisterParticle(bottom);
+
+            Dictionary<GameObject, int> found = new Dictionary<GameObject, int>();
+            Vector2 pos = new Vector2(-1020, 0);
+            grid.GetNearby(ref pos, 8, ref found);
+            Assert.True(found.ContainsKey(right));
+
+            found.Clear();
+            pos = new Vector2(0, 508);
+            grid.GetNearby(ref pos, 8, ref found);
+            Assert.True(found.ContainsKey(bottom));
+        }
     }
 }

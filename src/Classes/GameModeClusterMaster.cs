@@ -38,7 +38,7 @@ namespace GameProject1
 
             if (!mGameState.IsTeamGame())
             {
-                int playersScore = ((Character)mPlayers[0].Actor).GetOrbitrons().Count;
+                int playersScore = mPlayers[0].PlayerData.Score;
                 if (playersScore >= mLimit || mTimeRemaining == 0)
                 {
                     if (mGameState.IsHost())

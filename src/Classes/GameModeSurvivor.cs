@@ -102,7 +102,7 @@ namespace GameProject1
                 else
                 {
                     //Finalise Rank
-                    if (player == mPrimaryPlayer && !player.Actor.Alive && !mSavedRank && !mGameOver)
+                    if (player == mPrimaryPlayer && (player.Actor == null || !player.Actor.Alive) && !mSavedRank && !mGameOver)
                     {
                         UpdateLocalPlayerRank();
                     }
@@ -232,8 +232,8 @@ namespace GameProject1
                                 continue;
                             }
 
-                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor.Alive ? 1 : 0);
-                            int enemyScore = player.PlayerData.Score + (player.Actor.Alive ? 1 : 0);
+                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                            int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
                             rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
                         count = Math.Max(mPlayers.Count - 1, 1);
@@ -252,8 +252,8 @@ namespace GameProject1
                                 continue;
                             }
 
-                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor.Alive ? 1 : 0);
-                            int enemyScore = player.PlayerData.Score + (player.Actor.Alive ? 1 : 0);
+                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                            int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
                             rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
 
@@ -284,7 +284,7 @@ namespace GameProject1
         {
             if (!mGameOver)
             {
-                if (mPlayers[0].PlayerData.Score > mPlayers[1].PlayerData.Score || 
+                if (mPlayers.Count < 2 || mPlayers[0].PlayerData.Score > mPlayers[1].PlayerData.Score || 
                     ((mPlayers[0].PlayerData.Lives > mPlayers[1].PlayerData.Lives && mPlayers[1].PlayerData.Lives < 0) || (mGameState.Campaign && mPlayers[0] is LocalPlayer)))
                 {
                     Winner = mPlayers[0];
@@ -345,8 +345,8 @@ namespace GameProject1
 
                         Player player = mPlayers[j];
 
-                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor.Alive ? 1 : 0);
-                        int enemyScore = player.PlayerData.Score + (player.Actor.Alive ? 1 : 0);
+                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                        int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
 
                         if (!mGameState.IsLocal() || localPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {

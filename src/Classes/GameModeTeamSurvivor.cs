@@ -200,7 +200,7 @@ namespace GameProject1
 
             if (Winner != null)
             {
-                mResult = Winner is LocalPlayer ? GameModeResult.LocalWin : GameModeResult.Defeat;
+                mResult = Winner.PlayerData.mTeamId == mPrimaryPlayer.PlayerData.mTeamId ? GameModeResult.LocalWin : GameModeResult.Defeat;
             }
             else
             {
@@ -247,8 +247,8 @@ namespace GameProject1
                             continue;
                         }
 
-                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor.Alive ? 1 : 0);
-                        int enemyScore = player.PlayerData.Score + (player.Actor.Alive ? 1 : 0);
+                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                        int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
 
                         if (!mGameState.IsLocal() || localPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {

@@ -366,8 +366,15 @@ namespace GameProject1
 
             if (mLevelData.BackgroundLayers.Count > 0)
             {
+                if (mBackground == null)
+                {
+                    mBackground = new Background();
+                }
                 mBackground.Layers = mLevelData.BackgroundLayers;
-                starfield.Reset(levelIndex);
+                if (starfield != null)
+                {
+                    starfield.Reset(levelIndex);
+                }
             }
             else
             {
@@ -919,7 +926,7 @@ namespace GameProject1
 
             int numPlayers = Math.Max(mGameState.GetPlayers().Count, 1);
             int orbitronCount = Math.Min(World.MaximumPlayers / numPlayers, maxDistanceBetweenOrbitrons);
-            int maxCreatableOrbitrons = World.MaximumPlayers-GetOrbitrons().Count;
+            int maxCreatableOrbitrons = World.MaximumOrbitrons-GetOrbitrons().Count;
             character.CreateOrbitrons(Math.Min(orbitronCount, maxCreatableOrbitrons), true);
 
             SendCharacterSpawn(character);
@@ -1001,7 +1008,7 @@ namespace GameProject1
 
                 // pool index so the receiver can look up the same orbitron
                 packetWriter.Write(orbitron.Index); 
-                packetWriter.Write((byte)orbitron.mCharacterType);
+                packetWriter.Write((byte)type);
                 packetWriter.Write(hv.PackedValue);
                 mGameState.NetworkSession.LocalGamers[0].SendData(packetWriter, SendDataOptions.Reliable | SendDataOptions.InOrder);
                 orbitron.Initialize(pos, type, true);
@@ -1270,7 +1277,7 @@ namespace GameProject1
 
             // apply orbitron damage
             mNearbyObjects.Clear();
-            mCharacterSpatialManager.GetNearby(ref pos, 64, ref mNearbyObjects);
+            mObjectSpatialManager.GetNearby(ref pos, 64, ref mNearbyObjects);
 
             foreach (Actor actor in mNearbyObjects.Keys)
             {
@@ -2306,7 +2313,10 @@ namespace GameProject1
 
             foreach (Character character in mCharacters)
             {
-                character.PendingPacket = PacketTypes.None;
+                if (character.PendingPacket == PacketTypes.ActorDeath)
+                {
+                    character.PendingPacket = PacketTypes.None;
+                }
             }
 
             foreach (Orbitron orbitron in mOrbitrons)
@@ -2314,10 +2324,9 @@ namespace GameProject1
                 if (orbitron.PendingPacket == PacketTypes.ActorDeath)
                 {
                     SendOrbitronDeath(orbitron);
+                    orbitron.PendingPacket = PacketTypes.None;
                     sentMessage = true;
                 }
-
-                orbitron.PendingPacket = PacketTypes.None;
             }
 
             for (byte index = 0; index < mGravityActors.Count; ++index)
@@ -3126,6 +3135,10 @@ namespace GameProject1
                         else
                         {
                             mOrbitronPool[orbitronCtr].GetParent().DetachOrbitron(mOrbitronPool[orbitronCtr]);
+                            // the host sent its position, velocity and facing all the same
+                            packetReader.ReadUInt32();
+                            packetReader.ReadUInt32();
+                            packetReader.ReadUInt32();
                         }
                     }
                 }

@@ -175,7 +175,7 @@ namespace GameProject1
             mFireDir = new Vector2(0, 0);
             Owner = owner;
 
-            PlayAnim(CharacterDB.sInstance.GetParams(CharacterType.Fire).mAnimId, true, true, true);
+            PlayAnim(pParams.mAnimId, true, true, true);
         }
 
         private void CreateTrailEffect(bool immediate)

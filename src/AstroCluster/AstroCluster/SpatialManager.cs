@@ -83,17 +83,17 @@ namespace GameProject1
             {
                 int li = i;
                 if (li < 0)
-                    li += mCols;
-                else if (li >= mCols)
-                    li -= mCols;
+                    li += mRows;
+                else if (li >= mRows)
+                    li -= mRows;
                 int rowOffset = li * mCols;
                 for (int j = left; j <= right;++j)
                 {
                     int lj = j;
                     if (lj < 0)
-                        lj += mRows;
-                    else if (lj >= mRows)
-                        lj -= mRows;
+                        lj += mCols;
+                    else if (lj >= mCols)
+                        lj -= mCols;
                     mBuckets[lj + rowOffset].Add(obj);
                 }
             }
@@ -103,14 +103,14 @@ namespace GameProject1
         {
             int j = (obj.mPositionInt.X + mCenterX) / mCellSize;
             int i = (obj.mPositionInt.Y + mCenterY) / mCellSize;
-            if (i >= mCols)
-                i -= mCols;
+            if (i >= mRows)
+                i -= mRows;
             else if (i < 0)
-                i += mCols;
-            if (j >= mRows)
-                j -= mRows;
+                i += mRows;
+            if (j >= mCols)
+                j -= mCols;
             else if (j < 0)
-                j += mRows;
+                j += mCols;
             mBuckets[j + (i * mCols)].Add(obj);
         }
 
@@ -132,17 +132,17 @@ namespace GameProject1
             {
                 int li = i;
                 if (li < 0)
-                    li += mCols;
-                else if (li >= mCols)
-                    li -= mCols;
+                    li += mRows;
+                else if (li >= mRows)
+                    li -= mRows;
                 int rowOffset = li * mCols;
                 for (int j = left; j <= right;++j)
                 {
                     int lj = j;
                     if (lj < 0)
-                        lj += mRows;
-                    else if (lj >= mRows)
-                        lj -= mRows;
+                        lj += mCols;
+                    else if (lj >= mCols)
+                        lj -= mCols;
                     int offset = lj + rowOffset;
                     foreach (var val in mBuckets[offset])
                     {

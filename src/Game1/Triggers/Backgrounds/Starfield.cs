@@ -81,7 +81,7 @@ namespace GameProject1
 
                     float weight = (float)random.NextDouble();
 
-                    int which = RandomMath.Random.Next(3);
+                    int which = random.Next(3);
                     stars[cntr][index].mColor = which == 0 ? Color.Lerp(col1, col2, weight) :
                         which == 1 ? Color.Lerp(col2, col3, weight) : Color.Lerp(col3, col4, weight);
 

@@ -796,7 +796,7 @@ namespace GameProject1
         {
             if (!mGameOver)
             {
-                if (mPlayers[0].PlayerData.Score > mPlayers[1].PlayerData.Score)
+                if (mPlayers.Count < 2 || mPlayers[0].PlayerData.Score > mPlayers[1].PlayerData.Score)
                 {
                     Winner = mPlayers[0];
                 }
