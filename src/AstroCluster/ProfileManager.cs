@@ -433,7 +433,7 @@ namespace GameProject1
                     isLoading = true;
                     if ((mStorageDevice != null) && mStorageDevice.IsConnected)
                     {
-                        mStorageDevice.BeginOpenContainer("Astro Cluster", OpenContainerForRead, null);
+                        mStorageDevice.BeginOpenContainer("Astro Cluster", OpenContainerForRead, mStorageDevice);
                     }
                     else
                     {
@@ -448,8 +448,9 @@ namespace GameProject1
 
         void OpenContainerForRead(IAsyncResult result)
         {
-            StorageContainer container = mStorageDevice.EndOpenContainer(result);
-            if ((container != null) && (mStorageDevice != null) && mStorageDevice.IsConnected)
+            StorageDevice storageDevice = (StorageDevice)result.AsyncState;
+            StorageContainer container = storageDevice.EndOpenContainer(result);
+            if ((container != null) && (mStorageDevice != null) && storageDevice.IsConnected)
             {
                 if (container.FileExists("Save.sav"))
                 {
@@ -484,8 +485,9 @@ namespace GameProject1
 
         void OpenContainerForWrite(IAsyncResult result)
         {
-            StorageContainer container = mStorageDevice.EndOpenContainer(result);
-            if ((container != null) && (mStorageDevice != null) && mStorageDevice.IsConnected)
+            StorageDevice storageDevice = (StorageDevice)result.AsyncState;
+            StorageContainer container = storageDevice.EndOpenContainer(result);
+            if ((container != null) && (mStorageDevice != null) && storageDevice.IsConnected)
             {
                 Stream fileStream;
                 bool fileExists = container.FileExists("Save.sav");
@@ -518,9 +520,10 @@ namespace GameProject1
         {
             ProfileSaveState state = stateInfo as ProfileSaveState;
             ProfileManager profileManager = state.profileManager;
-            if (profileManager.mStorageDevice != null && profileManager.mStorageDevice.IsConnected)
+            StorageDevice storageDevice = profileManager.mStorageDevice;
+            if (storageDevice != null && storageDevice.IsConnected)
             {
-                profileManager.mStorageDevice.BeginOpenContainer("Astro Cluster", profileManager.OpenContainerForWrite, null);                
+                storageDevice.BeginOpenContainer("Astro Cluster", profileManager.OpenContainerForWrite, storageDevice);                
             }
             else
             {
