@@ -215,6 +215,44 @@ namespace GameProject1.Tests
             }
         }
 
+        // Job 19: left held on Controller Vibration past half a second repeats like the volumes do (each repeat starts
+        // the hold again), not on every frame.
+        [Fact]
+        public void VibrationHeldLeftTogglesOncePerRepeat()
+        {
+            host.ToMainMenu();
+            ProfileManager.ProfileSaveData data = host.Get(() => host.Game.ProfileManager.Data);
+            int vibration = host.Get(() => data.mVibration);
+            OptionsScreen options = null;
+            try
+            {
+                List<int> seen = host.Get(() =>
+                {
+                    options = host.State.SetState(GamerState.Options) as OptionsScreen;
+                    options.EnterScreen();
+                    List<InputState> input = Enumerable.Range(0, 4).Select(i => new InputState((PlayerIndex)i)).ToList();
+                    input[options.mPrimaryPlayerIndex].LeftHoldFullTime = 0.6f;
+                    List<int> values = new List<int>();
+                    for (int frame = 0; frame < 3; frame++)
+                    {
+                        options.HandleInput(input);
+                        values.Add(data.mVibration);
+                    }
+                    return values;
+                });
+                Assert.Equal(new[] { 1 - vibration, 1 - vibration, 1 - vibration }, seen);
+            }
+            finally
+            {
+                host.Run(() =>
+                {
+                    data.mVibration = vibration;
+                    options.ExitScreen();
+                });
+                host.WaitFor(() => Screen<OptionsScreen>() == null && MainMenu.ScreenState == ScreenState.Active, 5);
+            }
+        }
+
         // Job 19: out of the trial, leaving the options screen after a change saves it in Save.sav on the storage device.
         [Fact]
         public void ChangedOptionsAreSavedWhenNotATrial()

@@ -272,6 +272,77 @@ namespace GameProject1.Tests
             host.WaitFor(() => Active(host.State.mMainMenuScreen), 10);
         }
 
+        // Job 18: an invite accepted while the level select still creates a session, or the search still joins one,
+        // ends that session as well (here both complete at once, before the busy screen hands them on).
+        [Fact]
+        public void InviteWhileCreatingOrJoiningLeavesNoSessionOpen()
+        {
+            Func<int> localSessions = () => NetworkSession.EndFind(NetworkSession.BeginFind(NetworkSessionType.Local,
+                new[] { Gamer.SignedInGamers[PlayerIndex.One] }, null, null, null)).Count;
+            host.ToMainMenu();
+            int before = host.Get(localSessions);
+            Choose(host.State.mMainMenuScreen, 2);
+            host.WaitFor(() => Active(host.State.mLevelSelectScreen), 10);
+            host.Run(() =>
+            {
+                typeof(LevelSelectMenuScreen).GetMethod("CreateSession", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.State.mLevelSelectScreen, null);
+                host.Game.TestInviteAccepted();
+            });
+            Assert.Equal(before, host.Get(localSessions));
+            host.WaitFor(() => Message() != null, 10);
+            host.Press(PlayerIndex.One, GameHost.ButtonA);
+
+            SignInAgain(false);
+            NetworkSession other = HostOnOtherConsole();
+            try
+            {
+                SearchSystemLink();
+                host.Run(() =>
+                {
+                    SearchResultsScreen search = host.State.mSearchResultsScreen;
+                    MenuEntry entry = search.MenuEntryList[search.mPrimaryPlayerIndex].OfType<MenuEntryColumns>().First(e => e.Text[0] == "Other Console");
+                    typeof(SearchResultsScreen).GetMethod("OnSelectEntry", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(search, new object[] { entry, PlayerIndex.One, null });
+                    host.Game.TestInviteAccepted();
+                });
+                Assert.Equal(1, host.Get(() => other.AllGamers.Count));
+                host.WaitFor(() => Message() != null, 10);
+                host.Press(PlayerIndex.One, GameHost.ButtonA);
+            }
+            finally
+            {
+                host.Run(() => other.Dispose());
+                SignInAgain(true);
+            }
+        }
+
+        // Job 6 on a client: with two local players in the lobby, A on a third pad changes nothing.
+        [Fact]
+        public void AThirdPadInAClientLobbyWithTwoLocalPlayersChangesNothing()
+        {
+            host.ToMainMenu();
+            SignInAgain(false);
+            NetworkSession other = HostOnOtherConsole();
+            try
+            {
+                SearchSystemLink();
+                Choose(host.State.mSearchResultsScreen, 0);
+                host.WaitFor(() => Active(host.State.mLobbyScreen), 10);
+                host.AttachPad(PlayerIndex.Two);
+                host.Press(PlayerIndex.Two, GameHost.ButtonStart);
+                host.AttachPad(PlayerIndex.Three);
+                host.Press(PlayerIndex.Three, GameHost.ButtonA);
+
+                Assert.True(host.Get(() => Active(host.State.mLobbyScreen)));
+                Assert.Equal(2, host.Get(() => ((PlayerSet)host.State.NetworkSession.LocalGamers[0].Tag).Players.Count));
+                Assert.Contains("Mark Ready", Entries(host.State.mLobbyScreen, 1));
+            }
+            finally
+            {
+                host.Run(() => other.Dispose());
+                SignInAgain(true);
+            }
+        }
+
         // Job 6 and split screen: Start on pad Two joins the lobby as the second local player, and play gives each
         // local player half of the screen.
         [Fact]

@@ -384,7 +384,7 @@ namespace GameProject1
             }
             else
             {
-                Vector2 searchingPosition = new Vector2(mRenderParams.mViewport.X * 0.5f, mRenderParams.mViewport.Y * 0.1f);
+                Vector2 searchingPosition = new Vector2(mRenderParams.mViewport.Width * 0.5f, mRenderParams.mViewport.Height * 0.1f);
                 Vector2 searchingOrigin = new Vector2(0, (float)(mRenderer.Font.LineSpacing / 2));
                 Vector2 tempVector = mRenderer.Font.MeasureString(searchingText);
                 searchingPosition.X -= tempVector.X / 2;
@@ -590,7 +590,7 @@ namespace GameProject1
                 mGameState.GetBusyScreen().OperationCompleted -= LoadLobbyScreen;
                 try
                 {
-                    NetworkSession.EndJoin(this.mIAsyncResult);
+                    NetworkSession.EndJoin(this.mIAsyncResult).Dispose();
                 }
                 catch (NetworkException exception)
                 {

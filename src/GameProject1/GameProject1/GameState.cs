@@ -991,7 +991,7 @@ namespace GameProject1
                 }
             }
 
-            return foundGamer;
+            return null;
         }
 
         public LocalPlayer FindPlayerByPlayerIndex(PlayerIndex index)

@@ -899,7 +899,7 @@ namespace GameProject1
                 List<SignedInGamer> gamers = new List<SignedInGamer>(1);
                 gamers.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
 
-                int maxGamers = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)] / 2;
+                int maxGamers = (int)props[(int)NetworkSessionTypeEnum.MaxPlayers] / 2;
                 int maxPrivate = 0;
                 if (sessionType != NetworkSessionType.Local && sessionType != NetworkSessionType.PlayerMatch)
                 {
@@ -1001,7 +1001,7 @@ namespace GameProject1
 
                 try
                 {
-                    NetworkSession.EndCreate(mIAsyncResult);                    
+                    NetworkSession.EndCreate(mIAsyncResult).Dispose();
                 }
                 catch (NetworkException ex)
                 {

@@ -133,6 +133,7 @@ namespace GameProject1
                 int vibration = Game1.sInstance.ProfileManager.Data.mVibration;
                 if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
 				{
+					input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : 0.25f;
 					mSaveChanges = true;
 					vibration--;
 					if (vibration < 0)
@@ -146,6 +147,7 @@ namespace GameProject1
 
                 if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
 				{
+					input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : 0.25f;
 					mSaveChanges = true;
 					vibration++;
 					if (vibration > 1)

@@ -643,7 +643,7 @@ namespace GameProject1
                         TeamEnum teamId = TeamEnum.TeamNone;
                         if (mIsTeamGame)
                         {
-                            teamId = numTeamPlayers[0] > numTeamPlayers[1] ? TeamEnum.TeamB : TeamEnum.TeamA;
+                            teamId = numTeamPlayers[0] + numTeamAIPlayers[0] > numTeamPlayers[1] + numTeamAIPlayers[1] ? TeamEnum.TeamB : TeamEnum.TeamA;
                             numTeamAIPlayers[(int)teamId]++;
                         }
                         //always increment
@@ -967,7 +967,7 @@ namespace GameProject1
                             }
                         }
                         //swap character
-                        else if (proxyIndex == 1 || !mGameState.NetworkSession.IsHost)
+                        else if (proxyIndex == 1 || (proxyIndex == 0 && !mGameState.NetworkSession.IsHost))
                         {
                             if (input[i].MenuSelect && MenuEntryList[proxyIndex].SelectedEntry.mId == 3)
                             {
