@@ -122,8 +122,8 @@ namespace GameProject1
             //scaling for hdtvs
 
             float percentageToCutOff = (1f - percent) / 2;
-            retArea.X = (int)(percentageToCutOff * retArea.Width);
-            retArea.Y = (int)(percentageToCutOff * retArea.Height);
+            retArea.X += (int)(percentageToCutOff * retArea.Width);
+            retArea.Y += (int)(percentageToCutOff * retArea.Height);
             retArea.Width = (int)(percent * retArea.Width);
             retArea.Height = (int)(percent * retArea.Height);
 

@@ -43,6 +43,7 @@ namespace GameProject1
             outputStr.Append(' ');
             Util.AppendFree(outputStr, dt, 2);
             outputStr.Append('%');
+            Console.WriteLine(outputStr);
 
             stopwatch.Reset();        
         }

@@ -1,14 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace GameProject1.Tests
 {
     // The infrastructure of issue 3 the game runs on: gamepad rumble (InputManager) and tasks off the game thread
-    // (ThreadPoolComponent).
+    // (ThreadPoolComponent); and the utilities of issue 13: number text (Util), the safe area (ViewportRenderer), music.
     [Collection("Game")]
     public class InfrastructureTests
     {
@@ -100,6 +106,51 @@ namespace GameProject1.Tests
 
             Assert.NotEqual(gameThread, taskThread);
             Assert.Equal(gameThread, completionThread);
+        }
+
+        // Issue 13: a fraction that rounds up to a whole unit carries into the integer part.
+        [Fact]
+        public void AppendFreeCarriesARoundedUpFraction()
+        {
+            Assert.Equal("2.00", new StringBuilder().AppendFree(1.996, 2).ToString());
+            Assert.Equal("10.0", new StringBuilder().AppendFree(9.96, 1).ToString());
+        }
+
+        // Issue 13: a position clamped to the safe area stays in its viewport's coordinates (the right half of split screen).
+        [Fact]
+        public void SafeAreaClampKeepsTheViewportOffset()
+        {
+            mHost.ToMainMenu();
+            Vector2 position = mHost.Get(() =>
+            {
+                ViewportRendererParams rightHalf = new ViewportRendererParams(new Viewport(640, 0, 640, 720), 1, Vector2.Zero, 1, 1);
+                Vector2 p = new Vector2(600, 10);
+                new ViewportRenderer(null, mHost.Game, rightHalf, null).ClampToSafeAreaTopLeft(ref p);
+                return p;
+            });
+            Assert.Equal(new Vector2(512, 72), position);
+        }
+
+        // Issue 13: PauseMusic pauses the music that PlayMusic started (at start).
+        [Fact]
+        public void PauseMusicPausesThePlayingMusic()
+        {
+            mHost.ToMainMenu();
+            Cue music = mHost.Get(() =>
+            {
+                object engine = typeof(SoundManager).GetField("mEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SoundManager.sInstance);
+                List<Cue> cues = (List<Cue>)engine.GetType().GetField("ActiveCues", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+                return cues.Single(cue => cue.Name == "Astro Cluster");
+            });
+            try
+            {
+                mHost.Run(() => SoundManager.sInstance.PauseMusic());
+                Assert.True(mHost.Get(() => music.IsPaused));
+            }
+            finally
+            {
+                mHost.Run(() => music.Resume());
+            }
         }
     }
 }

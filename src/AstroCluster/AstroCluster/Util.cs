@@ -63,7 +63,7 @@ namespace GameProject1
             }
 
             int pow10 = (int)Math.Round(Math.Pow(10, numDecimal));
-            int intPart = (int)Math.Floor(doubleNumber);
+            int intPart = (int)Math.Round(doubleNumber * pow10) / pow10;
 
             int number = (int)Math.Round((doubleNumber) * pow10) - intPart * pow10;
 

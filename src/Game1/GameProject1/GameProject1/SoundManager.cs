@@ -19,6 +19,7 @@ namespace GameProject1
         WaveBank            mWaveBank;
         
         AudioCategory       mMusicCategory;
+        Cue                 mMusicCue;
         bool                mMusicPlaying;
 		bool				mPaused;
         static AudioListener[] sNullListener    = new AudioListener[0];
@@ -140,7 +141,8 @@ namespace GameProject1
         {
             if (!mMusicPlaying)
             {
-                mSoundBank.PlayCue("Astro Cluster");
+                mMusicCue = mSoundBank.GetCue("Astro Cluster");
+                mMusicCue.Play();
                 mMusicPlaying   = true;
             }
         }
@@ -149,8 +151,7 @@ namespace GameProject1
         {
             if (mMusicPlaying)
             {
-                Cue cue = mSoundBank.GetCue("Astro Cluster");
-                cue.Pause();
+                mMusicCue.Pause();
             }
         }
 

@@ -43,10 +43,10 @@ namespace GameProject1
 
         public void ClampToSafeAreaTopLeft(ref Vector2 pos) //only correct for 720p HD televisions, not 100% safe mode by any means.
         {
-            if (mParams.mViewport.X + pos.X < 128) pos.X = 128;
-            else if (mParams.mViewport.X + pos.X > 1152) pos.X = 1152;
-            if (mParams.mViewport.Y + pos.Y < 72) pos.Y = 72;
-            else if (mParams.mViewport.Y + pos.Y > 648) pos.Y = 648;
+            if (mParams.mViewport.X + pos.X < 128) pos.X = 128 - mParams.mViewport.X;
+            else if (mParams.mViewport.X + pos.X > 1152) pos.X = 1152 - mParams.mViewport.X;
+            if (mParams.mViewport.Y + pos.Y < 72) pos.Y = 72 - mParams.mViewport.Y;
+            else if (mParams.mViewport.Y + pos.Y > 648) pos.Y = 648 - mParams.mViewport.Y;
         }
 
         public void ClampToSafeArea(ref Vector2 pos) //only correct for 720p HD televisions, not 100% safe mode by any means.
