@@ -1567,7 +1567,7 @@ namespace GameProject1
             for (int index1 = 0; index1 < mProjectiles.Count; ++index1)
             {
                 Projectile projectile = mProjectiles[index1];
-                Vector2 krappyPOStement = projectile.mPosition;
+                Vector2 projectilePos = projectile.mPosition;
 
                 mNearbyObjects.Clear();
                 mObjectSpatialManager.GetNearby(projectile, ref mNearbyObjects);
@@ -1578,7 +1578,7 @@ namespace GameProject1
                     {               
                         ++projectileComparisons;
 
-                        if (TestCollision(projectile, ref krappyPOStement, actor))
+                        if (TestCollision(projectile, ref projectilePos, actor))
                         {
                             actor.ApplyProjectileCollision(projectile);
                             
@@ -1601,7 +1601,7 @@ namespace GameProject1
                         {
                             ++gravityComparisons;
 
-                            if (TestCollision(projectile, ref krappyPOStement, actor))
+                            if (TestCollision(projectile, ref projectilePos, actor))
                             {
                                 actor.ApplyProjectileCollision(projectile);
 
@@ -1621,7 +1621,7 @@ namespace GameProject1
                 Actor gravityActor1 = mGravityActors[index1];
                 if (gravityActor1.Alive)
                 {
-                    Vector2 krappyPOStement1 = gravityActor1.mPosition;
+                    Vector2 gravityActorPos = gravityActor1.mPosition;
                     mNearbyObjects.Clear();
                     mObjectSpatialManager.GetNearby(gravityActor1, ref mNearbyObjects);
 
@@ -1632,7 +1632,7 @@ namespace GameProject1
                         if (gravityActor1 is BlackHole || gravityActor1 is WhiteHole)
                         {
                             // black holes and white holes can collide with everything
-                            if (TestCollision(gravityActor1, ref krappyPOStement1, actor2, 0.0f))
+                            if (TestCollision(gravityActor1, ref gravityActorPos, actor2, 0.0f))
                             {
                                 gravityActor1.ApplyCollision(actor2);
                             }
@@ -1642,7 +1642,7 @@ namespace GameProject1
                             // everything else can't collide with black holes and white holes
                             if (!(actor2 is BlackHole || actor2 is WhiteHole))
                             {
-                                if (TestCollision(gravityActor1, ref krappyPOStement1, actor2))
+                                if (TestCollision(gravityActor1, ref gravityActorPos, actor2))
                                 {
                                     gravityActor1.ApplyCollision(actor2);
                                 }
@@ -1658,7 +1658,7 @@ namespace GameProject1
                 Actor planet1 = mPlanets[index1];
                 if (planet1.Alive)
                 {
-                    Vector2 krappyPOStement1 = planet1.mPosition;
+                    Vector2 planetPos = planet1.mPosition;
                     mNearbyObjects.Clear();
                     mObjectSpatialManager.GetNearby(planet1, ref mNearbyObjects);
 
@@ -1668,7 +1668,7 @@ namespace GameProject1
                         {
                             if (!planet1.CollidedThisFrame || !actor2.CollidedThisFrame)
                             {
-                                if (TestCollision(planet1, ref krappyPOStement1, actor2))
+                                if (TestCollision(planet1, ref planetPos, actor2))
                                 {
                                     planet1.ApplyCollision(actor2);
                                 }
@@ -1684,7 +1684,7 @@ namespace GameProject1
                 Actor asteroid1 = mAsteroids[index1];
                 if (asteroid1.Alive)
                 {
-                    Vector2 krappyPOStement1 = asteroid1.mPosition;
+                    Vector2 asteroidPos = asteroid1.mPosition;
                     mNearbyObjects.Clear();
                     mObjectSpatialManager.GetNearby(asteroid1, ref mNearbyObjects);
 
@@ -1696,7 +1696,7 @@ namespace GameProject1
                             {
                                 ++powerupComparisons;
 
-                                if (TestCollision(asteroid1, ref krappyPOStement1, actor2))
+                                if (TestCollision(asteroid1, ref asteroidPos, actor2))
                                 {
                                     asteroid1.ApplyCollision(actor2);
                                 }
@@ -3250,8 +3250,8 @@ namespace GameProject1
                 if (blackHole != null && blackHole.GetWhiteHole() == null)
                 {
                     float effectRadius = blackHole.mRadius / 3.0f;
-                    Vector2 krappyPOStement = CalculateDir(actor, blackHole);
-                    if (krappyPOStement.LengthSquared() < effectRadius * effectRadius)
+                    Vector2 separationVector = CalculateDir(actor, blackHole);
+                    if (separationVector.LengthSquared() < effectRadius * effectRadius)
                     {
                         PlaySoundEffect(SoundEffectID.BlackHoleIn, blackHole, 0.0f, 0.0f);
                         break;
