@@ -1563,7 +1563,7 @@ namespace GameProject1
             UpdateGravityObjects(gameTime);
 
             // Check for any projectile collisions
-            int projectileComparisons = 0, gravityComparisons = 0, asteroidComparisons = 0, powerupComparisons=0;
+            int projectileComparisons = 0, projectilePairComparisons = 0, gravityComparisons = 0, asteroidComparisons=0;
             for (int index1 = 0; index1 < mProjectiles.Count; ++index1)
             {
                 Projectile projectile = mProjectiles[index1];
@@ -1599,7 +1599,7 @@ namespace GameProject1
                     {
                         if (CanCollide(projectile, actor))
                         {
-                            ++gravityComparisons;
+                            ++projectilePairComparisons;
 
                             if (TestCollision(projectile, ref projectilePos, actor))
                             {
@@ -1627,7 +1627,7 @@ namespace GameProject1
 
                     foreach (Actor actor2 in mNearbyObjects.Keys)
                     {
-                        ++asteroidComparisons;
+                        ++gravityComparisons;
 
                         if (gravityActor1 is BlackHole || gravityActor1 is WhiteHole)
                         {
@@ -1694,7 +1694,7 @@ namespace GameProject1
                         {
                             if (!asteroid1.CollidedThisFrame || !actor2.CollidedThisFrame)
                             {
-                                ++powerupComparisons;
+                                ++asteroidComparisons;
 
                                 if (TestCollision(asteroid1, ref asteroidPos, actor2))
                                 {
