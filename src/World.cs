@@ -918,14 +918,14 @@ namespace GameProject1
             effect.SetBlendColor(Color.Lerp(character.mDesiredColor, Color.White, 0.5f));
             PlaySoundEffect(SoundEffectID.CharacterSpawn, character, 0.0f, 0.0f);
 
-            int maxDistanceBetweenOrbitrons = 2;
+            int maxSpawnOrbitrons = 2;
             if (mGameState.GameMode is GameModeClusterMaster || mGameState.GameMode is GameModeTeamClusterMaster)
             {
-                maxDistanceBetweenOrbitrons = 0;
+                maxSpawnOrbitrons = 0;
             }
 
             int numPlayers = Math.Max(mGameState.GetPlayers().Count, 1);
-            int orbitronCount = Math.Min(World.MaximumPlayers / numPlayers, maxDistanceBetweenOrbitrons);
+            int orbitronCount = Math.Min(World.MaximumPlayers / numPlayers, maxSpawnOrbitrons);
             int maxCreatableOrbitrons = World.MaximumOrbitrons-GetOrbitrons().Count;
             character.CreateOrbitrons(Math.Min(orbitronCount, maxCreatableOrbitrons), true);
 
@@ -940,14 +940,14 @@ namespace GameProject1
 
             if (createOrbitrons)
             {
-                int maxDistanceBetweenOrbitrons = 3;
+                int maxSpawnOrbitrons = 3;
                 if (mGameState.GameMode is GameModeClusterMaster || mGameState.GameMode is GameModeTeamClusterMaster)
                 {
-                    maxDistanceBetweenOrbitrons = 0;
+                    maxSpawnOrbitrons = 0;
                 }
 
                 int numPlayers = Math.Max(mGameState.GetPlayers().Count, 1);
-                int orbitronCount = Math.Min(World.MaximumPlayers / numPlayers, maxDistanceBetweenOrbitrons);
+                int orbitronCount = Math.Min(World.MaximumPlayers / numPlayers, maxSpawnOrbitrons);
                 int maxCreatableOrbitrons = World.MaximumOrbitrons - GetOrbitrons().Count;
                 character.CreateOrbitrons(Math.Min(orbitronCount, maxCreatableOrbitrons), true);
             }
