@@ -892,18 +892,18 @@ namespace GameProject1
             byte childCount = packetReader.ReadByte();
             for (byte i = 0; i < childCount; i++)
             {
-                byte ochildIndex = packetReader.ReadByte();
+                byte orbitronIndex = packetReader.ReadByte();
                 hv.PackedValue = packetReader.ReadUInt32();
-                if (!mOrbitronPool[ochildIndex].Alive)
+                if (!mOrbitronPool[orbitronIndex].Alive)
                 {
                     if(character!=null)
-                      character.CreateOrbitron(hv.ToVector2(), true, ochildIndex);
+                      character.CreateOrbitron(hv.ToVector2(), true, orbitronIndex);
                 }
                 else
                 {
                     if (character != null)
                     {
-                        mOrbitronPool[ochildIndex].Initialize(character, hv.ToVector2(), true);
+                        mOrbitronPool[orbitronIndex].Initialize(character, hv.ToVector2(), true);
                     }
                 }
             }
@@ -1910,14 +1910,14 @@ namespace GameProject1
                         }
                     }
                 }
-                for (int planet = 0; planet < mPlanets.Count; ++planet)
+                for (int planetIndex = 0; planetIndex < mPlanets.Count; ++planetIndex)
                 {
-                    if (mPlanets[planet].Alive)
+                    if (mPlanets[planetIndex].Alive)
                     {
                         packetWriter.Write((byte)1);
-                        HalfVector2 hv = new HalfVector2(mPlanets[planet].mPosition);
+                        HalfVector2 hv = new HalfVector2(mPlanets[planetIndex].mPosition);
                         packetWriter.Write(hv.PackedValue);
-                        hv = new HalfVector2(mPlanets[planet].mVelocity);
+                        hv = new HalfVector2(mPlanets[planetIndex].mVelocity);
                         packetWriter.Write(hv.PackedValue);
                     }
                     else
@@ -3244,9 +3244,9 @@ namespace GameProject1
                 return;
             }
 
-            foreach (Object object1 in mGravityActors)
+            foreach (Object gravityActor in mGravityActors)
             {
-                BlackHole blackHole = object1 as BlackHole;
+                BlackHole blackHole = gravityActor as BlackHole;
                 if (blackHole != null && blackHole.GetWhiteHole() == null)
                 {
                     float effectRadius = blackHole.mRadius / 3.0f;
@@ -3951,9 +3951,9 @@ namespace GameProject1
         {
             mPreDrawStateInfo.gameTime = gameTime;
 
-            for (int draFuncCtr = 0; draFuncCtr < mPreDrawFunctions.Length; ++draFuncCtr)
+            for (int functionCtr = 0; functionCtr < mPreDrawFunctions.Length; ++functionCtr)
             {
-                mPreDrawFunctions[draFuncCtr].Invoke(mPreDrawStateInfo);
+                mPreDrawFunctions[functionCtr].Invoke(mPreDrawStateInfo);
             }
 
             // update the particle effect manager
@@ -4045,11 +4045,11 @@ namespace GameProject1
                 {
                     mCharacters[characterCtr].DrawQuick(renderer);
                 }
-                for (int orbitroCtr = 0; orbitroCtr < mOrbitrons.Count; ++orbitroCtr)
+                for (int orbitronCtr = 0; orbitronCtr < mOrbitrons.Count; ++orbitronCtr)
                 {
-                    if (mOrbitrons[orbitroCtr].GetParent() == null)
+                    if (mOrbitrons[orbitronCtr].GetParent() == null)
                     {
-                        mOrbitrons[orbitroCtr].DrawQuick(renderer);
+                        mOrbitrons[orbitronCtr].DrawQuick(renderer);
                     }
                 }
                 for (int projCtr = 0; projCtr < mProjectiles.Count; ++projCtr)
@@ -4108,11 +4108,11 @@ namespace GameProject1
                 {
                     mCharacters[characterCtr].DrawQuick(renderer);
                 }
-                for (int orbitroCtr = 0; orbitroCtr < mOrbitrons.Count; ++orbitroCtr)
+                for (int orbitronCtr = 0; orbitronCtr < mOrbitrons.Count; ++orbitronCtr)
                 {
-                    if (mOrbitrons[orbitroCtr].GetParent() == null)
+                    if (mOrbitrons[orbitronCtr].GetParent() == null)
                     {
-                        mOrbitrons[orbitroCtr].DrawQuick(renderer);
+                        mOrbitrons[orbitronCtr].DrawQuick(renderer);
                     }
                 }
             }
