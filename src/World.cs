@@ -2087,14 +2087,14 @@ namespace GameProject1
             {
                 for (int playerCtr = 0; playerCtr < mGameState.GetAIPlayers().Count; ++playerCtr)
                 {
-                    Player playerData = mGameState.GetAIPlayers()[playerCtr];
+                    Player aiPlayer = mGameState.GetAIPlayers()[playerCtr];
 
-                    Character character = playerData.Actor as Character;
+                    Character character = aiPlayer.Actor as Character;
 
                     if (character != null && character.Alive)
                     {
                         WritePacketHeader(packetWriter, PacketTypes.CharacterData);
-                        packetWriter.Write(playerData.UniqueId);
+                        packetWriter.Write(aiPlayer.UniqueId);
                         character.Serialize(packetWriter, PacketTypes.CharacterData);
                         packetWriter.Write((byte)character.GetOrbitrons().Count);
                         foreach (Orbitron orbitron in character.GetOrbitrons())
@@ -2145,9 +2145,9 @@ namespace GameProject1
             {
                 for (int playerCtr = 0; playerCtr < mGameState.GetAIPlayers().Count; ++playerCtr)
                 {
-                    Player playerData = mGameState.GetAIPlayers()[playerCtr];
+                    Player aiPlayer = mGameState.GetAIPlayers()[playerCtr];
 
-                    Character character = playerData.Actor as Character;
+                    Character character = aiPlayer.Actor as Character;
 
                     if (character != null && character.Alive)
                     {
