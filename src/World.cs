@@ -1255,11 +1255,11 @@ namespace GameProject1
                 if (character.CanModifyHealth(-1.0f))
                 {
                     Vector2 dir = CalculateDir(ref pos, character);
-                    float distance = dir.LengthSquared();
+                    float distanceSquared = dir.LengthSquared();
 
-                    const float attenuationDistance = 4096.0f;
-                    float newHealth = Math.Max(0.0f, 1.0f - distance / attenuationDistance);
-                    float damage = payload * newHealth;
+                    const float attenuationDistanceSquared = 4096.0f;
+                    float falloff = Math.Max(0.0f, 1.0f - distanceSquared / attenuationDistanceSquared);
+                    float damage = payload * falloff;
 
                     if (damage > 0.0f)
                     {
@@ -1284,11 +1284,11 @@ namespace GameProject1
                 if (actor is Orbitron && actor.CanModifyHealth(-1.0f))
                 {
                     Vector2 dir = CalculateDir(ref pos, actor);
-                    float distance = dir.LengthSquared();
+                    float distanceSquared = dir.LengthSquared();
 
-                    const float attenuationDistance = 4096.0f;
-                    float newHealth = Math.Max(0.0f, 1.0f - distance / attenuationDistance);
-                    float damage = payload * newHealth;
+                    const float attenuationDistanceSquared = 4096.0f;
+                    float falloff = Math.Max(0.0f, 1.0f - distanceSquared / attenuationDistanceSquared);
+                    float damage = payload * falloff;
 
                     if (damage > 0.0f)
                     {
