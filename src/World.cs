@@ -1077,7 +1077,7 @@ namespace GameProject1
 
             // Test for a range of shrinking spawn positions
             searchRadius = radius;
-            for (int count = 0; count < World.updatesBetweenWorldDataSend; ++count)
+            for (int count = 0; count < 30; ++count)
             {
                 bool validPosition = true;
 
@@ -4012,17 +4012,17 @@ namespace GameProject1
 
                         DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 0.89f * direction, new Color(128, 255, 128, (int)(byte)(8 * visibility)), sunColor, 0.8f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + -0.55f * direction, new Color(192, 192, 255, (int)(byte)(24 * visibility)), sunColor, 0.3f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 1.45f * direction, new Color(World.MaximumOrbitrons, World.MaximumOrbitrons, 255, (int)(byte)(24 * visibility)), sunColor, 0.8f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture, mGravityActors[gravityCtr].mPosition + 1.45f * direction, new Color(64, 64, 255, (int)(byte)(24 * visibility)), sunColor, 0.8f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + 0.82f * direction, new Color(255, 255, 128, (int)(byte)(16 * visibility)), sunColor, 0.4f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + -0.38f * direction, new Color(255, World.MaximumOrbitrons, 255, (int)(byte)(32 * visibility)), sunColor, 0.5f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.17f * direction, new Color(255, World.MaximumOrbitrons, 255, (int)(byte)(8 * visibility)), sunColor, 0.67f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture2, mGravityActors[gravityCtr].mPosition + -0.38f * direction, new Color(255, 64, 255, (int)(byte)(32 * visibility)), sunColor, 0.5f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.17f * direction, new Color(255, 64, 255, (int)(byte)(8 * visibility)), sunColor, 0.67f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 1.8f * direction, new Color(255, 32, 192, (int)(byte)(16 * visibility)), sunColor, 1.4f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.58f * direction, new Color(255, 192, 96, (int)(byte)(16 * visibility)), sunColor, 0.6f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + 0.4f * direction, new Color(255, 32, 0, (int)(byte)(32 * visibility)), sunColor, 0.35f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture3, mGravityActors[gravityCtr].mPosition + -0.65f * direction, new Color(255, 192, 255, (int)(byte)(16 * visibility)), sunColor, 0.7f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 1.3f * direction, new Color(128, 255, 255, (int)(byte)(16 * visibility)), sunColor, 0.6f * sunScale);
                         DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + 0.32f * direction, new Color(128, 255, 96, (int)(byte)(32 * visibility)), sunColor, 0.5f * sunScale);
-                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + -0.45f * direction, new Color(96, World.MaximumOrbitrons, 255, (int)(byte)(16 * visibility)), sunColor, 0.2f * sunScale);
+                        DrawLensFlareTexture(renderer, mLensFlareTexture4, mGravityActors[gravityCtr].mPosition + -0.45f * direction, new Color(96, 64, 255, (int)(byte)(16 * visibility)), sunColor, 0.2f * sunScale);
                     }
                 }
             }
