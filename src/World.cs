@@ -424,7 +424,7 @@ namespace GameProject1
                 }
 
                 // create neutral orbitrons for collection
-                for (int orbitronCtr = 0; orbitronCtr < 8; ++orbitronCtr)
+                for (int orbitronCtr = 0; orbitronCtr < StartingOrbitrons; ++orbitronCtr)
                 {
                     Orbitron orbitron = CreateOrbitron(-1);
                     orbitron.Initialize(FindSpawnPoint(128), (CharacterType)RandomMath.Random.Next(3), true);
