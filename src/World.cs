@@ -200,7 +200,7 @@ namespace GameProject1
                 mProjectiles = new List<Projectile>(World.MaximumOrbitrons);
                 mCharacters = new List<Character>(World.MaximumPlayers);
                 mOrbitrons = new List<Orbitron>(World.MaximumOrbitrons);
-                mPowerUps = new List<PowerUp>(4);
+                mPowerUps = new List<PowerUp>((int)PowerUpType.NumPowerUpTypes);
 
                 mBackground = new Background();
                 starfield = new Starfield(this, 0);
@@ -500,7 +500,7 @@ namespace GameProject1
 
         private void AddPowerUps()
         {
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < (int)PowerUpType.NumPowerUpTypes; ++i)
             {
                 Vector2 pos = FindSpawnPoint(256);
                 mPowerUps.Add(new PowerUp(this, pos, (PowerUpType)i, 60.0f, (float)(60.0 * RandomMath.Random.NextDouble())));
@@ -1886,7 +1886,7 @@ namespace GameProject1
                     }
                 }
 
-                for (int i = 0; i < 4; ++i)
+                for (int i = 0; i < (int)PowerUpType.NumPowerUpTypes; ++i)
                 {
                     packetWriter.Write(mPowerUps[i].mPosition);
                     packetWriter.Write(mPowerUps[i].Age);
@@ -2936,7 +2936,7 @@ namespace GameProject1
                 }
             }
 
-            for (int powerUpIndex = 0; powerUpIndex < 4; ++powerUpIndex)
+            for (int powerUpIndex = 0; powerUpIndex < (int)PowerUpType.NumPowerUpTypes; ++powerUpIndex)
             {
                 mPowerUps.Add(new PowerUp(this, packetReaderIn.ReadVector2(), (PowerUpType)powerUpIndex, 60.0f, packetReaderIn.ReadSingle()));
             }
