@@ -690,7 +690,7 @@ namespace GameProject1
 
                 if (velocityAngle != null)
                 {
-                    angle = (float)MathHelper.ToRadians((float)velocityAngle);
+                    angle = MathHelper.ToRadians((float)velocityAngle);
                 }
 
                 float velMag = RandomMath.RandomBetween(minVel, maxVel);
