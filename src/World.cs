@@ -3283,15 +3283,15 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv2;
-            hv2 = new HalfVector2();
-            hv2.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netFacing;
+            netFacing = new HalfVector2();
+            netFacing.PackedValue = packetReader.ReadUInt32();
             mOrbitronPool[index].NetPosition = hv.ToVector2();
-            mOrbitronPool[index].mVelocity = hv1.ToVector2();
-            mOrbitronPool[index].SetFacing(hv2.ToVector2());
+            mOrbitronPool[index].mVelocity = netVelocity.ToVector2();
+            mOrbitronPool[index].SetFacing(netFacing.ToVector2());
         }
 
         private void ReceiveCollisionGravityActor()
@@ -3300,14 +3300,14 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
 
             if (index < mGravityActors.Count)
             {
                 mGravityActors[index].NetPosition = hv.ToVector2();
-                mGravityActors[index].mVelocity = hv1.ToVector2();
+                mGravityActors[index].mVelocity = netVelocity.ToVector2();
                 mGravityActors[index].SetFacing(mGravityActors[index].mVelocity);
             }
         }
@@ -3318,14 +3318,14 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
 
             if (index < mPlanets.Count)
             {
                 mPlanets[index].NetPosition = hv.ToVector2();
-                mPlanets[index].mVelocity = hv1.ToVector2();
+                mPlanets[index].mVelocity = netVelocity.ToVector2();
                 mPlanets[index].SetFacing(mPlanets[index].mVelocity);
             }
         }
@@ -3336,13 +3336,13 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
             if (index < mAsteroids.Count)
             {
                 mAsteroids[index].NetPosition = hv.ToVector2();
-                mAsteroids[index].mVelocity = hv1.ToVector2();
+                mAsteroids[index].mVelocity = netVelocity.ToVector2();
                 mAsteroids[index].SetFacing(mAsteroids[index].mVelocity);
             }
         }
@@ -3363,15 +3363,15 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv2;
-            hv2 = new HalfVector2();
-            hv2.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netFacing;
+            netFacing = new HalfVector2();
+            netFacing.PackedValue = packetReader.ReadUInt32();
             mOrbitronPool[index].Position = hv.ToVector2();
-            mOrbitronPool[index].mVelocity = hv1.ToVector2();
-            mOrbitronPool[index].SetFacing(hv2.ToVector2());
+            mOrbitronPool[index].mVelocity = netVelocity.ToVector2();
+            mOrbitronPool[index].SetFacing(netFacing.ToVector2());
             PlayPendingWhiteHoleSounds(holeIndex);
         }
 
@@ -3382,14 +3382,14 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
 
             if (index < mGravityActors.Count)
             {
                 mGravityActors[index].Position = hv.ToVector2();
-                mGravityActors[index].mVelocity = hv1.ToVector2();
+                mGravityActors[index].mVelocity = netVelocity.ToVector2();
                 mGravityActors[index].SetFacing(mGravityActors[index].mVelocity);
                 PlayPendingWhiteHoleSounds(holeIndex);
             }
@@ -3402,14 +3402,14 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
 
             if (index < mPlanets.Count)
             {
                 mPlanets[index].Position = hv.ToVector2();
-                mPlanets[index].mVelocity = hv1.ToVector2();
+                mPlanets[index].mVelocity = netVelocity.ToVector2();
                 mPlanets[index].SetFacing(mPlanets[index].mVelocity);
                 PlayPendingWhiteHoleSounds(holeIndex);
             }
@@ -3422,14 +3422,14 @@ namespace GameProject1
             HalfVector2 hv;
             hv = new HalfVector2();
             hv.PackedValue = packetReader.ReadUInt32();
-            HalfVector2 hv1;
-            hv1 = new HalfVector2();
-            hv1.PackedValue = packetReader.ReadUInt32();
+            HalfVector2 netVelocity;
+            netVelocity = new HalfVector2();
+            netVelocity.PackedValue = packetReader.ReadUInt32();
 
             if (index < mAsteroids.Count)
             {
                 mAsteroids[index].Position = hv.ToVector2();
-                mAsteroids[index].mVelocity = hv1.ToVector2();
+                mAsteroids[index].mVelocity = netVelocity.ToVector2();
                 mAsteroids[index].SetFacing(mAsteroids[index].mVelocity);
                 PlayPendingWhiteHoleSounds(holeIndex);
             }
