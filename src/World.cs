@@ -1153,8 +1153,7 @@ namespace GameProject1
 
             if (actor is Projectile)
             {
-                Projectile projectile = (Projectile)actor;
-                mProjectiles.Add(projectile);
+                mProjectiles.Add((Projectile)actor);
             }
             else if (actor is Explosion)
             {
@@ -1162,8 +1161,7 @@ namespace GameProject1
             }
             else if (actor is Orbitron)
             {
-                Orbitron orbitron = (Orbitron)actor;
-                mOrbitrons.Add(orbitron);
+                mOrbitrons.Add((Orbitron)actor);
             }
             else if (actor is Asteroid)
             {
@@ -1183,8 +1181,7 @@ namespace GameProject1
             }
             else if (actor is Character)
             {
-                Character character = (Character)actor;
-                mCharacters.Add(character);
+                mCharacters.Add((Character)actor);
             }
         }
 
@@ -2786,7 +2783,6 @@ namespace GameProject1
                             netVelocity.PackedValue = packetReader.ReadUInt32();
                             netFacing.PackedValue = packetReader.ReadUInt32();
                             alpha.PackedValue = packetReader.ReadByte();
-                            Orbitron orbitron = mOrbitronPool[orbitronIndex];
                             if (mOrbitronPool[orbitronIndex].Alive && mOrbitronPool[orbitronIndex].GetParent() != null)
                             {
                                 mOrbitronPool[orbitronIndex].GetParent().DetachOrbitron(mOrbitronPool[orbitronIndex]);
@@ -4345,8 +4341,7 @@ namespace GameProject1
 
         public Vector2 CalculateDir(Actor actor1, Actor actor2)
         {
-            Vector2 pos1 = actor1.mPosition;
-            Vector2 separationVector1 = actor2.mPosition - pos1;
+            Vector2 separationVector1 = actor2.mPosition - actor1.mPosition;
             ApplyExtentsCheap(ref separationVector1);
 
             if (separationVector1.LengthSquared() <= 0.01f)
