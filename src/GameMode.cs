@@ -802,7 +802,7 @@ namespace GameProject1
                 }
             }
 
-            byte index = Winner != null ? (byte)Winner.UniqueId : (byte)0;
+            byte winnerId = Winner != null ? Winner.UniqueId : (byte)0;
 
             mGameOver = true;
 
@@ -868,7 +868,7 @@ namespace GameProject1
                     p.PlayerData.Rank += p.PlayerData.RankChange;
                 }
 
-                mGameState.World.SendGameResults(index);
+                mGameState.World.SendGameResults(winnerId);
             }
 
             Game1.sInstance.ProfileManager.Data.Rank = mPrimaryPlayer.PlayerData.Rank;
@@ -896,7 +896,7 @@ namespace GameProject1
                 }
             }
 
-            byte index = Winner != null ? (byte)Winner.UniqueId : (byte)0;
+            byte winnerId = Winner != null ? Winner.UniqueId : (byte)0;
 
             mGameOver = true;
             if (Winner != null)
@@ -970,7 +970,7 @@ namespace GameProject1
                     p.PlayerData.Rank += p.PlayerData.RankChange;
                 }
 
-                mGameState.World.SendGameResults(index);
+                mGameState.World.SendGameResults(winnerId);
             }
 
             Game1.sInstance.ProfileManager.Data.Rank = mPrimaryPlayer.PlayerData.Rank;
