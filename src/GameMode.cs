@@ -1010,8 +1010,7 @@ namespace GameProject1
 
             float K = this.calculateKValue(player1Rank);
 
-            float r = K * (outcome - E_A);
-            return r;
+            return K * (outcome - E_A);
         }
     }
 }
