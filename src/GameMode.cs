@@ -195,7 +195,7 @@ namespace GameProject1
 
                 if (this is GameModeClusterMaster || this is GameModeTeamClusterMaster)
                 {
-                    orbitronCount = Math.Min(64, mLimit + 16);
+                    orbitronCount = Math.Min(World.MaximumOrbitrons, mLimit + 16);
                 }
 
                 orbitronCount -= mGameState.World.GetOrbitrons().Count;
@@ -403,8 +403,8 @@ namespace GameProject1
         {
         }
 
-        private List<LocalPlayer> mLocalPlayers = new List<LocalPlayer>(4);
-        private List<LocalPlayer> mLocalTeamPlayers = new List<LocalPlayer>(4);
+        private List<LocalPlayer> mLocalPlayers = new List<LocalPlayer>(LocalPlayer.LocalPlayerLimit);
+        private List<LocalPlayer> mLocalTeamPlayers = new List<LocalPlayer>(LocalPlayer.LocalPlayerLimit);
 
         protected StringBuilder textStr = new StringBuilder(48,48);
         private int mPreviousTimerSeconds = -1;
