@@ -241,10 +241,10 @@ namespace GameProject1
 
             DrawTime(renderer, localPlayer);
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int diff = (localPlayer.PlayerData.Score - max_score);
 
@@ -262,7 +262,7 @@ namespace GameProject1
                 textStr.Append(')');
             }
             Vector2 nameSize = renderer.Font.MeasureString(textStr);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
 
             if (localPlayer.Actor != null && !localPlayer.Actor.Alive)
             {
@@ -276,12 +276,12 @@ namespace GameProject1
                 Util.CreateFree(textStr, "Respawn in : ");
                 Util.AppendFree(textStr, seconds);
 
-                Vector2 p2 = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
-                renderer.DrawShadowString(renderer.LargeFont, textStr, p2, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
+                Vector2 respawnPos = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
+                renderer.DrawShadowString(renderer.LargeFont, textStr, respawnPos, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
             }
             else
             {
-                DrawHealth(renderer, localPlayer, new Vector2(p1.X, p1.Y + nameSize.Y * 2.5f));
+                DrawHealth(renderer, localPlayer, new Vector2(topLeft.X, topLeft.Y + nameSize.Y * 2.5f));
             }
         }
 
@@ -303,10 +303,10 @@ namespace GameProject1
                 textCol = Color.Lerp(textCol, Color.Black, 0.25f);
             }
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int seconds = (int)Math.Ceiling(mTimeRemaining);
             int minutes = seconds / 60;
@@ -319,7 +319,7 @@ namespace GameProject1
                 textStr.Append('0');
             }
             Util.AppendFree(textStr, seconds);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y), textCol, 1.00f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y), textCol, 1.00f, Vector2.Zero);
 
             if (minutes == 0 && seconds <= 5 && seconds > 0 && seconds != mPreviousTimerSeconds)
             {
@@ -354,10 +354,10 @@ namespace GameProject1
             int score = mTeamScore[GetEnemyTeamIndex(localPlayer)];
             DrawTime(renderer, localPlayer);
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int diff = (mTeamScore[(int)(localPlayer.PlayerData.mTeamId)] - score);
 
@@ -375,7 +375,7 @@ namespace GameProject1
                 textStr.Append(')');
             }
             Vector2 nameSize = renderer.Font.MeasureString(textStr);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
 
             if (localPlayer.Actor != null && !localPlayer.Actor.Alive)
             {
@@ -390,12 +390,12 @@ namespace GameProject1
                 Util.CreateFree(textStr, "Respawn in : ");
                 Util.AppendFree(textStr, seconds);
 
-                Vector2 p2 = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
-                renderer.DrawShadowString(renderer.LargeFont, textStr, p2, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
+                Vector2 respawnPos = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
+                renderer.DrawShadowString(renderer.LargeFont, textStr, respawnPos, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
             }
             else
             {
-                DrawHealth(renderer, localPlayer, new Vector2(p1.X, p1.Y + nameSize.Y * 2.5f));
+                DrawHealth(renderer, localPlayer, new Vector2(topLeft.X, topLeft.Y + nameSize.Y * 2.5f));
             }
         }
 
@@ -708,13 +708,13 @@ namespace GameProject1
 
             if (dist > limit)
             {
-                Vector2 p1 = (dir / dist) * limit;
+                Vector2 arrowOffset = (dir / dist) * limit;
 
                 float alpha = Math.Max(1.00f - (limit / dist), 0);
                 color *= alpha;
 
                 float cycle = (0.50f + ((float)Math.Sin(mTimeRemaining * Math.PI * 2) + 1.00f) * 0.025f);
-                renderer.DrawFixed(mTexture, renderer.mParams.mHalfViewportSize + p1, null,
+                renderer.DrawFixed(mTexture, renderer.mParams.mHalfViewportSize + arrowOffset, null,
                                    color, angle, new Vector2(mTexture.Width / 2, mTexture.Height / 2), cycle, SpriteEffects.None, 0);
             }
         }
