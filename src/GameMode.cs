@@ -415,26 +415,26 @@ namespace GameProject1
             Vector2 offset = Vector2.Zero;
             int min_spacing = 10;
 
-            Vector2 rankPos = new Vector2(posOffset.X + offset.X, 0);
+            Vector2 rowPos = new Vector2(posOffset.X + offset.X, 0);
 
-            Vector2 vicSize = renderer.SmallFont.MeasureString(scoreText);
-            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rankPos.X, rankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            Vector2 scoreHeaderSize = renderer.SmallFont.MeasureString(scoreText);
+            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rowPos.X, rowPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             string name = "Player";
-            Vector2 namePos = new Vector2(rankPos.X + vicSize.X + min_spacing, 0);
+            Vector2 namePos = new Vector2(rowPos.X + scoreHeaderSize.X + min_spacing, 0);
             Vector2 nameSize = renderer.SmallFont.MeasureString(name);
             renderer.DrawShadowString(renderer.SmallFont, name, new Vector2(namePos.X, namePos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
-            Vector2 ranking = Vector2.Zero;
-            Vector2 rankRankPos = Vector2.Zero;
+            Vector2 rankHeaderSize = Vector2.Zero;
+            Vector2 rankColumnPos = Vector2.Zero;
             string rankingText = "Rank";
-            ranking = renderer.SmallFont.MeasureString(rankingText);
+            rankHeaderSize = renderer.SmallFont.MeasureString(rankingText);
 
             string rankingText2 = mGameOver ? "0000 (+0000)" : "0000";
-            Vector2 ranking2 = renderer.SmallFont.MeasureString(rankingText2);
+            Vector2 widestRankSize = renderer.SmallFont.MeasureString(rankingText2);
 
-            rankRankPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (ranking2.X + ranking.X) / 2 - 4, 0);
-            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankRankPos.X, rankRankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            rankColumnPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (widestRankSize.X + rankHeaderSize.X) / 2 - 4, 0);
+            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankColumnPos.X, rankColumnPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             Vector2 scoreSize = Vector2.Zero;
             Vector2 scorePos = Vector2.Zero;
@@ -456,16 +456,16 @@ namespace GameProject1
             for (int i = 0; i < mPlayers.Count; i++)
             {
                 Player p = mPlayers[i];
-                rankPos.Y += vicSize.Y;
-                if (rankPos.Y + vicSize.Y < renderer.mParams.mViewport.Height)
+                rowPos.Y += scoreHeaderSize.Y;
+                if (rowPos.Y + scoreHeaderSize.Y < renderer.mParams.mViewport.Height)
                 {
                     mLocalPlayers.Remove(p as LocalPlayer);
 
-                    if (mLocalPlayers.Count > 0 && rankPos.Y + (1 + mLocalPlayers.Count) * vicSize.Y > renderer.mParams.mViewport.Height)
+                    if (mLocalPlayers.Count > 0 && rowPos.Y + (1 + mLocalPlayers.Count) * scoreHeaderSize.Y > renderer.mParams.mViewport.Height)
                     {
                         if (!(mPlayers[i] is LocalPlayer))
                         {
-                            Vector2 pos = new Vector2(0, (int)rankPos.Y);
+                            Vector2 pos = new Vector2(0, (int)rowPos.Y);
                             renderer.DrawHorzLine(pos, renderer.mParams.mViewport.Width, new Color(255, 255, 255, 64));
 
                             for (int j = i + 1; j < mPlayers.Count; ++j)
@@ -491,10 +491,10 @@ namespace GameProject1
 
                     Util.CreateFree(textStr, p.PlayerData.Score);
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankPos.X + (vicSize.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rowPos.X + (scoreHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
 
-                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rankPos.Y), textCol, 1, Vector2.Zero);
+                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rowPos.Y), textCol, 1, Vector2.Zero);
 
                     Util.CreateFree(textStr, p.PlayerData.Rank);
                     if (mGameOver)
@@ -513,8 +513,8 @@ namespace GameProject1
                         }
                     }
 
-                    Vector2 pos2 = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankRankPos.X + (ranking.X - pos2.X) / 2, rankPos.Y);
+                    Vector2 rankSize = renderer.SmallFont.MeasureString(textStr);
+                    scorePos = new Vector2(rankColumnPos.X + (rankHeaderSize.X - rankSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                 }
             }
@@ -569,26 +569,26 @@ namespace GameProject1
             Vector2 posOffset = new Vector2(4, 0);
             Vector2 offset = Vector2.Zero;
             int min_spacing = 10;
-            Vector2 rankPos = new Vector2(posOffset.X + offset.X, rect.Top);
+            Vector2 rowPos = new Vector2(posOffset.X + offset.X, rect.Top);
 
-            Vector2 vicSize = renderer.SmallFont.MeasureString(scoreText);
-            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rankPos.X, rankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            Vector2 scoreHeaderSize = renderer.SmallFont.MeasureString(scoreText);
+            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rowPos.X, rowPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             string name = "Player";
-            Vector2 namePos = new Vector2(rankPos.X + vicSize.X + min_spacing, rankPos.Y);
+            Vector2 namePos = new Vector2(rowPos.X + scoreHeaderSize.X + min_spacing, rowPos.Y);
             Vector2 nameSize = renderer.SmallFont.MeasureString(name);
             renderer.DrawShadowString(renderer.SmallFont, name, new Vector2(namePos.X, namePos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
-            Vector2 ranking = Vector2.Zero;
-            Vector2 rankRankPos = Vector2.Zero;
+            Vector2 rankHeaderSize = Vector2.Zero;
+            Vector2 rankColumnPos = Vector2.Zero;
             string rankingText = "Rank";
-            ranking = renderer.SmallFont.MeasureString(rankingText);
+            rankHeaderSize = renderer.SmallFont.MeasureString(rankingText);
 
             string rankingText2 = mGameOver ? "0000 (+0000)" : "0000";
-            Vector2 ranking2 = renderer.SmallFont.MeasureString(rankingText2);
+            Vector2 widestRankSize = renderer.SmallFont.MeasureString(rankingText2);
 
-            rankRankPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (ranking2.X + ranking.X) / 2 - 4, rankPos.Y);
-            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankRankPos.X, rankRankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            rankColumnPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (widestRankSize.X + rankHeaderSize.X) / 2 - 4, rowPos.Y);
+            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankColumnPos.X, rankColumnPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             Vector2 scoreSize = Vector2.Zero;
             Vector2 scorePos = Vector2.Zero;
@@ -617,17 +617,17 @@ namespace GameProject1
             {
                 Player p = players[i];
 
-                rankPos.Y += vicSize.Y;
+                rowPos.Y += scoreHeaderSize.Y;
 
-                if (rankPos.Y + vicSize.Y < rect.Bottom)
+                if (rowPos.Y + scoreHeaderSize.Y < rect.Bottom)
                 {
                     mLocalTeamPlayers.Remove(p as LocalPlayer);
 
-                    if (mLocalTeamPlayers.Count > 0 && rankPos.Y + (1 + mLocalTeamPlayers.Count) * vicSize.Y > rect.Bottom)
+                    if (mLocalTeamPlayers.Count > 0 && rowPos.Y + (1 + mLocalTeamPlayers.Count) * scoreHeaderSize.Y > rect.Bottom)
                     {
                         if (!(players[i] is LocalPlayer))
                         {
-                            Vector2 pos = new Vector2(0, (int)rankPos.Y);
+                            Vector2 pos = new Vector2(0, (int)rowPos.Y);
                             renderer.DrawHorzLine(pos, rect.Width, new Color(255, 255, 255, 64));
 
                             for (int j = i + 1; j < players.Count; ++j)
@@ -656,17 +656,17 @@ namespace GameProject1
                         Util.CreateFree(textStr, i + 1);
 
                         scoreSize = renderer.SmallFont.MeasureString(textStr);
-                        scorePos = new Vector2(posOffset.X + (offset.X - scoreSize.X) / 2, rankPos.Y);
+                        scorePos = new Vector2(posOffset.X + (offset.X - scoreSize.X) / 2, rowPos.Y);
                         renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                     }
 
                     Util.CreateFree(textStr, p.PlayerData.Score);
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankPos.X + (vicSize.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rowPos.X + (scoreHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
 
 
-                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rankPos.Y), textCol, 1, Vector2.Zero);
+                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rowPos.Y), textCol, 1, Vector2.Zero);
 
                     Util.CreateFree(textStr, p.PlayerData.Rank);
                     if (mGameOver)
@@ -686,7 +686,7 @@ namespace GameProject1
                     }
 
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankRankPos.X + (ranking.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rankColumnPos.X + (rankHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                 }
             }
