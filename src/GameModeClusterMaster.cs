@@ -38,8 +38,7 @@ namespace GameProject1
 
             if (!mGameState.IsTeamGame())
             {
-                int playersScore = mPlayers[0].PlayerData.Score;
-                if (playersScore >= mLimit || mTimeRemaining == 0)
+                if (mPlayers[0].PlayerData.Score >= mLimit || mTimeRemaining == 0)
                 {
                     if (mGameState.IsHost())
                     {
