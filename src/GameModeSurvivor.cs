@@ -133,7 +133,7 @@ namespace GameProject1
             renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + dim.Y), c, 1, Vector2.Zero);
 
             Util.CreateFree(textStr, "Lives : ");
-            Util.AppendFree(textStr, (int)Math.Max(localPlayer.PlayerData.Lives, 0));
+            Util.AppendFree(textStr, Math.Max(localPlayer.PlayerData.Lives, 0));
             renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + dim.Y * 2), c, 1, Vector2.Zero);
 
             if (localPlayer.Actor != null && !localPlayer.Actor.Alive)
