@@ -334,7 +334,7 @@ namespace GameProject1
             {
                 for (int i = 0; i < mPlayers.Count; i++)
                 {
-                    Player localPlayer = mPlayers[i];
+                    Player rankedPlayer = mPlayers[i];
                     float rankDifference = 0;
                     for (int j = 0; j < mPlayers.Count; j++)
                     {
@@ -345,23 +345,23 @@ namespace GameProject1
 
                         Player player = mPlayers[j];
 
-                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                        int playerScore = rankedPlayer.PlayerData.Score + (rankedPlayer.Actor != null && rankedPlayer.Actor.Alive ? 1 : 0);
                         int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
 
-                        if (!mGameState.IsLocal() || localPlayer is LocalPlayer == false || player is LocalPlayer == false)
+                        if (!mGameState.IsLocal() || rankedPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {
-                            rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
+                            rankDifference += calculateNewRankDifference(rankedPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
                     }
 
                     float count = Math.Max(mPlayers.Count - 1, 1);
 
-                    localPlayer.PlayerData.RankChange = (int)(rankDifference / count + 0.5f);
+                    rankedPlayer.PlayerData.RankChange = (int)(rankDifference / count + 0.5f);
                 }
 
-                foreach (Player localPlayer in mPlayers)
+                foreach (Player player in mPlayers)
                 {
-                    localPlayer.PlayerData.Rank += localPlayer.PlayerData.RankChange;
+                    player.PlayerData.Rank += player.PlayerData.RankChange;
                 }
 
                 mGameState.World.SendGameResults(winnerId);

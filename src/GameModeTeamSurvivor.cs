@@ -237,42 +237,42 @@ namespace GameProject1
             {
                 for (int i = 0; i < mPlayers.Count; i++)
                 {
-                    Player localPlayer = mPlayers[i];
+                    Player rankedPlayer = mPlayers[i];
                     float rankDifference = 0;
 
-                    foreach (Player player in mTeamPlayers[(int)localPlayer.PlayerData.mTeamId])
+                    foreach (Player player in mTeamPlayers[(int)rankedPlayer.PlayerData.mTeamId])
                     {
-                        if (localPlayer == player)
+                        if (rankedPlayer == player)
                         {
                             continue;
                         }
 
-                        int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
+                        int playerScore = rankedPlayer.PlayerData.Score + (rankedPlayer.Actor != null && rankedPlayer.Actor.Alive ? 1 : 0);
                         int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
 
-                        if (!mGameState.IsLocal() || localPlayer is LocalPlayer == false || player is LocalPlayer == false)
+                        if (!mGameState.IsLocal() || rankedPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {
-                            rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
+                            rankDifference += calculateNewRankDifference(rankedPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
                     }
 
-                    int enemyTeamIdx = localPlayer.PlayerData.mTeamId == 0 ? 1 : 0;
+                    int enemyTeamIdx = rankedPlayer.PlayerData.mTeamId == 0 ? 1 : 0;
                     foreach (var player in mTeamPlayers[enemyTeamIdx])
                     {
-                        if (!mGameState.IsLocal() || localPlayer is LocalPlayer == false || player is LocalPlayer == false)
+                        if (!mGameState.IsLocal() || rankedPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {
-                            rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, mTeamScore[(int)localPlayer.PlayerData.mTeamId], mTeamScore[enemyTeamIdx]);
+                            rankDifference += calculateNewRankDifference(rankedPlayer.PlayerData.Rank, player.PlayerData.Rank, mTeamScore[(int)rankedPlayer.PlayerData.mTeamId], mTeamScore[enemyTeamIdx]);
                         }
                     }
 
-                    float count = Math.Max(mTeamPlayers[(int)localPlayer.PlayerData.mTeamId].Count, 1);
+                    float count = Math.Max(mTeamPlayers[(int)rankedPlayer.PlayerData.mTeamId].Count, 1);
 
-                    localPlayer.PlayerData.RankChange = (int)(rankDifference / count + 0.5f);
+                    rankedPlayer.PlayerData.RankChange = (int)(rankDifference / count + 0.5f);
                 }
 
-                foreach (Player localPlayer in mPlayers)
+                foreach (Player player in mPlayers)
                 {
-                    localPlayer.PlayerData.Rank += localPlayer.PlayerData.RankChange;
+                    player.PlayerData.Rank += player.PlayerData.RankChange;
                 }
 
                 mGameState.World.SendGameResults(winnerId);
