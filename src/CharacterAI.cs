@@ -135,15 +135,15 @@ namespace GameProject1
                 {
                     if (!(actor is BlackHole) || ((BlackHole)actor).GetWhiteHole() == null)
                     {
-                        Object obj = (actor as Object);
+                        Object body = (actor as Object);
 
-                        if (obj != null)
+                        if (body != null)
                         {
-                            Vector2 test = mCharacter.mWorld.CalculateDir(mCharacter, obj);
-                            float len = test.Length();
-                            obj.GetGravityModifier();
-                            float modifier = 1.5f + (float)Math.Sqrt((obj.mMass / 5000.0f));
-                            float planetDist = Math.Max(0.0f, len - obj.mRadius * modifier);
+                            Vector2 dirToBody = mCharacter.mWorld.CalculateDir(mCharacter, body);
+                            float len = dirToBody.Length();
+                            body.GetGravityModifier();
+                            float modifier = 1.5f + (float)Math.Sqrt((body.mMass / 5000.0f));
+                            float planetDist = Math.Max(0.0f, len - body.mRadius * modifier);
 
                             //0.0f <= planetDist < mAvoidanceDist 
                             //LERP over 1-0
@@ -151,11 +151,11 @@ namespace GameProject1
                             {
                                 float lerpVal = (float)Math.Sqrt((mAvoidanceDist - planetDist) / mAvoidanceDist);
                                 Vector2 currDir = facing * len;
-                                Vector2 dirToAvoid = currDir - test;
-                                float lenSq = dirToAvoid.Length();
+                                Vector2 dirToAvoid = currDir - dirToBody;
+                                float passDist = dirToAvoid.Length();
 
-                                float safeDist = obj.mRadius * modifier + 32;
-                                if (lenSq < safeDist)
+                                float safeDist = body.mRadius * modifier + 32;
+                                if (passDist < safeDist)
                                 {
                                     dirToAvoid.Normalize();
                                     facing = Vector2.Lerp(facing, dirToAvoid, lerpVal);
