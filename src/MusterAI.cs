@@ -196,9 +196,9 @@ namespace GameProject1
                     if (musterer != mCurrentTarget && musterer != mCharacter && musterer != null)
                     {
                         float len = Math.Max(1, musterDir.Length());
-                        Vector2 dirToMuster = mCharacter.mWorld.CalculateDir(mCharacter, mCurrentTarget);
-                        float posToEnemy = dirToMuster.Length();
-                        float pullInStrength = Math.Min(2.0f * posToEnemy / len, 1);
+                        Vector2 dirToTarget = mCharacter.mWorld.CalculateDir(mCharacter, mCurrentTarget);
+                        float distToTarget = dirToTarget.Length();
+                        float pullInStrength = Math.Min(2.0f * distToTarget / len, 1);
 
                         musterDir.Normalize();
                         facing = Vector2.Lerp(facing, musterDir, pullInStrength);
