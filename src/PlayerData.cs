@@ -64,7 +64,7 @@ namespace GameProject1
         public string Name { get { return mName; } set { mName = value; } }
         public int Score { get { return mScore; } set { mScore = value; } }
         public int Lives { get { return mLives; } set { mLives = value; } }
-        public int Rank { get { return mRank; } set { mRank = Math.Min(Math.Max(value, 0), MAX_RANK); } }
+        public int Rank { get { return mRank; } set { mRank = Math.Min(Math.Max(value, MIN_RANK), MAX_RANK); } }
         public int RankChange { get { return mRankChange; } set { mRankChange = value; } }
         #endregion
 
