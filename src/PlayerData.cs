@@ -50,11 +50,11 @@ namespace GameProject1
                 Color color = Color;
                 
                 float max = Math.Max(Math.Max(color.R, color.G), color.B);
-                float f = 255.0f/max;
+                float scale = 255.0f/max;
 
-                color.R = (byte)(color.R * f);
-                color.G = (byte)(color.G * f);
-                color.B = (byte)(color.B * f);
+                color.R = (byte)(color.R * scale);
+                color.G = (byte)(color.G * scale);
+                color.B = (byte)(color.B * scale);
 
                 return color;
             }
