@@ -19,7 +19,7 @@ namespace GameProject1
 
         public Color mDesiredColor = Color.White;
 
-        private float[] mPowerUpTimers = new float[4];
+        private float[] mPowerUpTimers = new float[(int)PowerUpType.NumPowerUpTypes];
 
         public float mRegenerationRate = 100.0f / 1000.0f;
         public int mFireIndex = -1;
