@@ -495,8 +495,7 @@ namespace GameProject1
                 }
                 mFireIndex++;
 
-                float mult = GetFireParams(true).mRate * (float)Math.Pow(mOrbitrons.Count + 1, 0.67f) / (mOrbitrons.Count + 1);
-                mFireTimeRemaining = mult;
+                mFireTimeRemaining = GetFireParams(true).mRate * (float)Math.Pow(mOrbitrons.Count + 1, 0.67f) / (mOrbitrons.Count + 1);
             }
         }
 
@@ -596,8 +595,7 @@ namespace GameProject1
             // Attach the orbitron to us
             mOrbitrons.Add(orbitron);
             orbitron.SetParent(this);
-            Color orbColor = orbitron.GetColor();
-            orbitron.SetTrailColor(orbColor);
+            orbitron.SetTrailColor(orbitron.GetColor());
 
             ResortOrbitrons();
         }
