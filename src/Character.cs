@@ -538,7 +538,7 @@ namespace GameProject1
             {
                 return;
             }
-            float theta = (float)Math.PI * 2.0f / (float)numOrbitrons;
+            float theta = (float)Math.PI * 2.0f / numOrbitrons;
             float orbitDist = 25.0f;
             float orbitTheta = 0.0f;
             for (int i = 0; i < numOrbitrons; i++)
