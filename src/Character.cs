@@ -603,9 +603,9 @@ namespace GameProject1
         public virtual void ResortOrbitrons()
         {
             // Hand out orbit index values 1..n in list order
-            float div = (float)mOrbitrons.Count; // number of orbitrons in the whole system
+            float count = mOrbitrons.Count; // number of orbitrons in the whole system
             int orb = 0;
-            for (int i = 0; i < div; i++)
+            for (int i = 0; i < count; i++)
             {
                 mOrbitrons[i].mOrbitIndex = (orb += 1);
             }
