@@ -890,11 +890,11 @@ namespace GameProject1
                 dir.Normalize();
                 float sqrt = (float)Math.Sqrt(orbitIndex);
 
-                // charPull is the strength of the tether between a character's orbitrons
+                // charForce is the strength of the tether between a character's orbitrons
                 // and a character itself.
                 Vector2 charForce = (dir / (dirLen + 1.0f)) * 6000.0f / sqrt;
 
-                // charPush is the strength of the repulsion between a character's orbitrons and a character.
+                // contForce is the strength of the repulsion between a character's orbitrons and a character.
                 Vector2 contForce = (-dir * 30.0f * dirLen) / sqrt;
             
                 // We're checking if the orbitron is attached to this actor
