@@ -130,10 +130,10 @@ namespace GameProject1
 
         public LevelData GetLevelData(string name)
         {
-            foreach (LevelData l in Levels)
+            foreach (LevelData level in Levels)
             {
-                if (l.Name == name)
-                    return l;
+                if (level.Name == name)
+                    return level;
             }
             return null;
         }
