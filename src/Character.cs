@@ -19,7 +19,7 @@ namespace GameProject1
 
         public Color mDesiredColor = Color.White;
 
-        private float[] mPowerUpTimers = new float[4];
+        private float[] mPowerUpTimers = new float[(int)PowerUpType.NumPowerUpTypes];
 
         public float mRegenerationRate = 100.0f / 1000.0f;
         public int mFireIndex = -1;
@@ -495,8 +495,7 @@ namespace GameProject1
                 }
                 mFireIndex++;
 
-                float mult = GetFireParams(true).mRate * (float)Math.Pow(mOrbitrons.Count + 1, 0.67f) / (mOrbitrons.Count + 1);
-                mFireTimeRemaining = mult;
+                mFireTimeRemaining = GetFireParams(true).mRate * (float)Math.Pow(mOrbitrons.Count + 1, 0.67f) / (mOrbitrons.Count + 1);
             }
         }
 
@@ -539,7 +538,7 @@ namespace GameProject1
             {
                 return;
             }
-            float theta = (float)Math.PI * 2.0f / (float)numOrbitrons;
+            float theta = (float)Math.PI * 2.0f / numOrbitrons;
             float orbitDist = 25.0f;
             float orbitTheta = 0.0f;
             for (int i = 0; i < numOrbitrons; i++)
@@ -596,8 +595,7 @@ namespace GameProject1
             // Attach the orbitron to us
             mOrbitrons.Add(orbitron);
             orbitron.SetParent(this);
-            Color orbColor = orbitron.GetColor();
-            orbitron.SetTrailColor(orbColor);
+            orbitron.SetTrailColor(orbitron.GetColor());
 
             ResortOrbitrons();
         }
@@ -605,9 +603,9 @@ namespace GameProject1
         public virtual void ResortOrbitrons()
         {
             // Hand out orbit index values 1..n in list order
-            float div = (float)mOrbitrons.Count; // number of orbitrons in the whole system
+            float count = mOrbitrons.Count; // number of orbitrons in the whole system
             int orb = 0;
-            for (int i = 0; i < div; i++)
+            for (int i = 0; i < count; i++)
             {
                 mOrbitrons[i].mOrbitIndex = (orb += 1);
             }
@@ -892,11 +890,11 @@ namespace GameProject1
                 dir.Normalize();
                 float sqrt = (float)Math.Sqrt(orbitIndex);
 
-                // charPull is the strength of the tether between a character's orbitrons
+                // charForce is the strength of the tether between a character's orbitrons
                 // and a character itself.
                 Vector2 charForce = (dir / (dirLen + 1.0f)) * 6000.0f / sqrt;
 
-                // charPush is the strength of the repulsion between a character's orbitrons and a character.
+                // contForce is the strength of the repulsion between a character's orbitrons and a character.
                 Vector2 contForce = (-dir * 30.0f * dirLen) / sqrt;
             
                 // We're checking if the orbitron is attached to this actor

@@ -195,7 +195,7 @@ namespace GameProject1
 
                 if (this is GameModeClusterMaster || this is GameModeTeamClusterMaster)
                 {
-                    orbitronCount = Math.Min(64, mLimit + 16);
+                    orbitronCount = Math.Min(World.MaximumOrbitrons, mLimit + 16);
                 }
 
                 orbitronCount -= mGameState.World.GetOrbitrons().Count;
@@ -241,10 +241,10 @@ namespace GameProject1
 
             DrawTime(renderer, localPlayer);
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int diff = (localPlayer.PlayerData.Score - max_score);
 
@@ -262,7 +262,7 @@ namespace GameProject1
                 textStr.Append(')');
             }
             Vector2 nameSize = renderer.Font.MeasureString(textStr);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
 
             if (localPlayer.Actor != null && !localPlayer.Actor.Alive)
             {
@@ -276,12 +276,12 @@ namespace GameProject1
                 Util.CreateFree(textStr, "Respawn in : ");
                 Util.AppendFree(textStr, seconds);
 
-                Vector2 p2 = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
-                renderer.DrawShadowString(renderer.LargeFont, textStr, p2, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
+                Vector2 respawnPos = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
+                renderer.DrawShadowString(renderer.LargeFont, textStr, respawnPos, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
             }
             else
             {
-                DrawHealth(renderer, localPlayer, new Vector2(p1.X, p1.Y + nameSize.Y * 2.5f));
+                DrawHealth(renderer, localPlayer, new Vector2(topLeft.X, topLeft.Y + nameSize.Y * 2.5f));
             }
         }
 
@@ -303,10 +303,10 @@ namespace GameProject1
                 textCol = Color.Lerp(textCol, Color.Black, 0.25f);
             }
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int seconds = (int)Math.Ceiling(mTimeRemaining);
             int minutes = seconds / 60;
@@ -319,7 +319,7 @@ namespace GameProject1
                 textStr.Append('0');
             }
             Util.AppendFree(textStr, seconds);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y), textCol, 1.00f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y), textCol, 1.00f, Vector2.Zero);
 
             if (minutes == 0 && seconds <= 5 && seconds > 0 && seconds != mPreviousTimerSeconds)
             {
@@ -354,10 +354,10 @@ namespace GameProject1
             int score = mTeamScore[GetEnemyTeamIndex(localPlayer)];
             DrawTime(renderer, localPlayer);
 
-            Vector2 p1 = Vector2.Zero;
-            p1.X = 10;
-            p1.Y = 10;
-            renderer.ClampToSafeAreaTopLeft(ref p1);
+            Vector2 topLeft = Vector2.Zero;
+            topLeft.X = 10;
+            topLeft.Y = 10;
+            renderer.ClampToSafeAreaTopLeft(ref topLeft);
 
             int diff = (mTeamScore[(int)(localPlayer.PlayerData.mTeamId)] - score);
 
@@ -375,7 +375,7 @@ namespace GameProject1
                 textStr.Append(')');
             }
             Vector2 nameSize = renderer.Font.MeasureString(textStr);
-            renderer.DrawShadowString(textStr, new Vector2(p1.X, p1.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
+            renderer.DrawShadowString(textStr, new Vector2(topLeft.X, topLeft.Y + nameSize.Y), textCol, 1.0f, Vector2.Zero);
 
             if (localPlayer.Actor != null && !localPlayer.Actor.Alive)
             {
@@ -390,12 +390,12 @@ namespace GameProject1
                 Util.CreateFree(textStr, "Respawn in : ");
                 Util.AppendFree(textStr, seconds);
 
-                Vector2 p2 = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
-                renderer.DrawShadowString(renderer.LargeFont, textStr, p2, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
+                Vector2 respawnPos = renderer.mParams.mHalfViewportSize - deadSize / 2.0f;
+                renderer.DrawShadowString(renderer.LargeFont, textStr, respawnPos, localPlayer.PlayerData.TextColor, 1.0f, Vector2.Zero);
             }
             else
             {
-                DrawHealth(renderer, localPlayer, new Vector2(p1.X, p1.Y + nameSize.Y * 2.5f));
+                DrawHealth(renderer, localPlayer, new Vector2(topLeft.X, topLeft.Y + nameSize.Y * 2.5f));
             }
         }
 
@@ -403,8 +403,8 @@ namespace GameProject1
         {
         }
 
-        private List<LocalPlayer> mLocalPlayers = new List<LocalPlayer>(4);
-        private List<LocalPlayer> mLocalTeamPlayers = new List<LocalPlayer>(4);
+        private List<LocalPlayer> mLocalPlayers = new List<LocalPlayer>(LocalPlayer.LocalPlayerLimit);
+        private List<LocalPlayer> mLocalTeamPlayers = new List<LocalPlayer>(LocalPlayer.LocalPlayerLimit);
 
         protected StringBuilder textStr = new StringBuilder(48,48);
         private int mPreviousTimerSeconds = -1;
@@ -415,26 +415,26 @@ namespace GameProject1
             Vector2 offset = Vector2.Zero;
             int min_spacing = 10;
 
-            Vector2 rankPos = new Vector2(posOffset.X + offset.X, 0);
+            Vector2 rowPos = new Vector2(posOffset.X + offset.X, 0);
 
-            Vector2 vicSize = renderer.SmallFont.MeasureString(scoreText);
-            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rankPos.X, rankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            Vector2 scoreHeaderSize = renderer.SmallFont.MeasureString(scoreText);
+            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rowPos.X, rowPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             string name = "Player";
-            Vector2 namePos = new Vector2(rankPos.X + vicSize.X + min_spacing, 0);
+            Vector2 namePos = new Vector2(rowPos.X + scoreHeaderSize.X + min_spacing, 0);
             Vector2 nameSize = renderer.SmallFont.MeasureString(name);
             renderer.DrawShadowString(renderer.SmallFont, name, new Vector2(namePos.X, namePos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
-            Vector2 ranking = Vector2.Zero;
-            Vector2 rankRankPos = Vector2.Zero;
+            Vector2 rankHeaderSize = Vector2.Zero;
+            Vector2 rankColumnPos = Vector2.Zero;
             string rankingText = "Rank";
-            ranking = renderer.SmallFont.MeasureString(rankingText);
+            rankHeaderSize = renderer.SmallFont.MeasureString(rankingText);
 
             string rankingText2 = mGameOver ? "0000 (+0000)" : "0000";
-            Vector2 ranking2 = renderer.SmallFont.MeasureString(rankingText2);
+            Vector2 widestRankSize = renderer.SmallFont.MeasureString(rankingText2);
 
-            rankRankPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (ranking2.X + ranking.X) / 2 - 4, 0);
-            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankRankPos.X, rankRankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            rankColumnPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (widestRankSize.X + rankHeaderSize.X) / 2 - 4, 0);
+            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankColumnPos.X, rankColumnPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             Vector2 scoreSize = Vector2.Zero;
             Vector2 scorePos = Vector2.Zero;
@@ -456,16 +456,16 @@ namespace GameProject1
             for (int i = 0; i < mPlayers.Count; i++)
             {
                 Player p = mPlayers[i];
-                rankPos.Y += vicSize.Y;
-                if (rankPos.Y + vicSize.Y < renderer.mParams.mViewport.Height)
+                rowPos.Y += scoreHeaderSize.Y;
+                if (rowPos.Y + scoreHeaderSize.Y < renderer.mParams.mViewport.Height)
                 {
                     mLocalPlayers.Remove(p as LocalPlayer);
 
-                    if (mLocalPlayers.Count > 0 && rankPos.Y + (1 + mLocalPlayers.Count) * vicSize.Y > renderer.mParams.mViewport.Height)
+                    if (mLocalPlayers.Count > 0 && rowPos.Y + (1 + mLocalPlayers.Count) * scoreHeaderSize.Y > renderer.mParams.mViewport.Height)
                     {
                         if (!(mPlayers[i] is LocalPlayer))
                         {
-                            Vector2 pos = new Vector2(0, (int)rankPos.Y);
+                            Vector2 pos = new Vector2(0, (int)rowPos.Y);
                             renderer.DrawHorzLine(pos, renderer.mParams.mViewport.Width, new Color(255, 255, 255, 64));
 
                             for (int j = i + 1; j < mPlayers.Count; ++j)
@@ -491,10 +491,10 @@ namespace GameProject1
 
                     Util.CreateFree(textStr, p.PlayerData.Score);
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankPos.X + (vicSize.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rowPos.X + (scoreHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
 
-                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rankPos.Y), textCol, 1, Vector2.Zero);
+                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rowPos.Y), textCol, 1, Vector2.Zero);
 
                     Util.CreateFree(textStr, p.PlayerData.Rank);
                     if (mGameOver)
@@ -513,8 +513,8 @@ namespace GameProject1
                         }
                     }
 
-                    Vector2 pos2 = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankRankPos.X + (ranking.X - pos2.X) / 2, rankPos.Y);
+                    Vector2 rankSize = renderer.SmallFont.MeasureString(textStr);
+                    scorePos = new Vector2(rankColumnPos.X + (rankHeaderSize.X - rankSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                 }
             }
@@ -569,26 +569,26 @@ namespace GameProject1
             Vector2 posOffset = new Vector2(4, 0);
             Vector2 offset = Vector2.Zero;
             int min_spacing = 10;
-            Vector2 rankPos = new Vector2(posOffset.X + offset.X, rect.Top);
+            Vector2 rowPos = new Vector2(posOffset.X + offset.X, rect.Top);
 
-            Vector2 vicSize = renderer.SmallFont.MeasureString(scoreText);
-            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rankPos.X, rankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            Vector2 scoreHeaderSize = renderer.SmallFont.MeasureString(scoreText);
+            renderer.DrawShadowString(renderer.SmallFont, scoreText, new Vector2(rowPos.X, rowPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             string name = "Player";
-            Vector2 namePos = new Vector2(rankPos.X + vicSize.X + min_spacing, rankPos.Y);
+            Vector2 namePos = new Vector2(rowPos.X + scoreHeaderSize.X + min_spacing, rowPos.Y);
             Vector2 nameSize = renderer.SmallFont.MeasureString(name);
             renderer.DrawShadowString(renderer.SmallFont, name, new Vector2(namePos.X, namePos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
-            Vector2 ranking = Vector2.Zero;
-            Vector2 rankRankPos = Vector2.Zero;
+            Vector2 rankHeaderSize = Vector2.Zero;
+            Vector2 rankColumnPos = Vector2.Zero;
             string rankingText = "Rank";
-            ranking = renderer.SmallFont.MeasureString(rankingText);
+            rankHeaderSize = renderer.SmallFont.MeasureString(rankingText);
 
             string rankingText2 = mGameOver ? "0000 (+0000)" : "0000";
-            Vector2 ranking2 = renderer.SmallFont.MeasureString(rankingText2);
+            Vector2 widestRankSize = renderer.SmallFont.MeasureString(rankingText2);
 
-            rankRankPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (ranking2.X + ranking.X) / 2 - 4, rankPos.Y);
-            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankRankPos.X, rankRankPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
+            rankColumnPos = new Vector2(renderer.mParams.mViewport.Width - 4 - (widestRankSize.X + rankHeaderSize.X) / 2 - 4, rowPos.Y);
+            renderer.DrawShadowString(renderer.SmallFont, rankingText, new Vector2(rankColumnPos.X, rankColumnPos.Y), new Color(255, 255, 255, 255), 1, Vector2.Zero);
 
             Vector2 scoreSize = Vector2.Zero;
             Vector2 scorePos = Vector2.Zero;
@@ -617,17 +617,17 @@ namespace GameProject1
             {
                 Player p = players[i];
 
-                rankPos.Y += vicSize.Y;
+                rowPos.Y += scoreHeaderSize.Y;
 
-                if (rankPos.Y + vicSize.Y < rect.Bottom)
+                if (rowPos.Y + scoreHeaderSize.Y < rect.Bottom)
                 {
                     mLocalTeamPlayers.Remove(p as LocalPlayer);
 
-                    if (mLocalTeamPlayers.Count > 0 && rankPos.Y + (1 + mLocalTeamPlayers.Count) * vicSize.Y > rect.Bottom)
+                    if (mLocalTeamPlayers.Count > 0 && rowPos.Y + (1 + mLocalTeamPlayers.Count) * scoreHeaderSize.Y > rect.Bottom)
                     {
                         if (!(players[i] is LocalPlayer))
                         {
-                            Vector2 pos = new Vector2(0, (int)rankPos.Y);
+                            Vector2 pos = new Vector2(0, (int)rowPos.Y);
                             renderer.DrawHorzLine(pos, rect.Width, new Color(255, 255, 255, 64));
 
                             for (int j = i + 1; j < players.Count; ++j)
@@ -656,17 +656,17 @@ namespace GameProject1
                         Util.CreateFree(textStr, i + 1);
 
                         scoreSize = renderer.SmallFont.MeasureString(textStr);
-                        scorePos = new Vector2(posOffset.X + (offset.X - scoreSize.X) / 2, rankPos.Y);
+                        scorePos = new Vector2(posOffset.X + (offset.X - scoreSize.X) / 2, rowPos.Y);
                         renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                     }
 
                     Util.CreateFree(textStr, p.PlayerData.Score);
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankPos.X + (vicSize.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rowPos.X + (scoreHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
 
 
-                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rankPos.Y), textCol, 1, Vector2.Zero);
+                    renderer.DrawShadowString(renderer.SmallFont, p.PlayerData.Name, new Vector2(namePos.X, rowPos.Y), textCol, 1, Vector2.Zero);
 
                     Util.CreateFree(textStr, p.PlayerData.Rank);
                     if (mGameOver)
@@ -686,7 +686,7 @@ namespace GameProject1
                     }
 
                     scoreSize = renderer.SmallFont.MeasureString(textStr);
-                    scorePos = new Vector2(rankRankPos.X + (ranking.X - scoreSize.X) / 2, rankPos.Y);
+                    scorePos = new Vector2(rankColumnPos.X + (rankHeaderSize.X - scoreSize.X) / 2, rowPos.Y);
                     renderer.DrawShadowString(renderer.SmallFont, textStr, scorePos, textCol, 1, Vector2.Zero);
                 }
             }
@@ -708,13 +708,13 @@ namespace GameProject1
 
             if (dist > limit)
             {
-                Vector2 p1 = (dir / dist) * limit;
+                Vector2 arrowOffset = (dir / dist) * limit;
 
                 float alpha = Math.Max(1.00f - (limit / dist), 0);
                 color *= alpha;
 
                 float cycle = (0.50f + ((float)Math.Sin(mTimeRemaining * Math.PI * 2) + 1.00f) * 0.025f);
-                renderer.DrawFixed(mTexture, renderer.mParams.mHalfViewportSize + p1, null,
+                renderer.DrawFixed(mTexture, renderer.mParams.mHalfViewportSize + arrowOffset, null,
                                    color, angle, new Vector2(mTexture.Width / 2, mTexture.Height / 2), cycle, SpriteEffects.None, 0);
             }
         }
@@ -802,7 +802,7 @@ namespace GameProject1
                 }
             }
 
-            byte index = Winner != null ? (byte)Winner.UniqueId : (byte)0;
+            byte winnerId = Winner != null ? Winner.UniqueId : (byte)0;
 
             mGameOver = true;
 
@@ -868,7 +868,7 @@ namespace GameProject1
                     p.PlayerData.Rank += p.PlayerData.RankChange;
                 }
 
-                mGameState.World.SendGameResults(index);
+                mGameState.World.SendGameResults(winnerId);
             }
 
             Game1.sInstance.ProfileManager.Data.Rank = mPrimaryPlayer.PlayerData.Rank;
@@ -896,7 +896,7 @@ namespace GameProject1
                 }
             }
 
-            byte index = Winner != null ? (byte)Winner.UniqueId : (byte)0;
+            byte winnerId = Winner != null ? Winner.UniqueId : (byte)0;
 
             mGameOver = true;
             if (Winner != null)
@@ -970,7 +970,7 @@ namespace GameProject1
                     p.PlayerData.Rank += p.PlayerData.RankChange;
                 }
 
-                mGameState.World.SendGameResults(index);
+                mGameState.World.SendGameResults(winnerId);
             }
 
             Game1.sInstance.ProfileManager.Data.Rank = mPrimaryPlayer.PlayerData.Rank;
@@ -1010,8 +1010,7 @@ namespace GameProject1
 
             float K = this.calculateKValue(player1Rank);
 
-            float r = K * (outcome - E_A);
-            return r;
+            return K * (outcome - E_A);
         }
     }
 }

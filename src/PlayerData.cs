@@ -50,11 +50,11 @@ namespace GameProject1
                 Color color = Color;
                 
                 float max = Math.Max(Math.Max(color.R, color.G), color.B);
-                float f = 255.0f/max;
+                float scale = 255.0f/max;
 
-                color.R = (byte)(color.R * f);
-                color.G = (byte)(color.G * f);
-                color.B = (byte)(color.B * f);
+                color.R = (byte)(color.R * scale);
+                color.G = (byte)(color.G * scale);
+                color.B = (byte)(color.B * scale);
 
                 return color;
             }
@@ -64,7 +64,7 @@ namespace GameProject1
         public string Name { get { return mName; } set { mName = value; } }
         public int Score { get { return mScore; } set { mScore = value; } }
         public int Lives { get { return mLives; } set { mLives = value; } }
-        public int Rank { get { return mRank; } set { mRank = Math.Min(Math.Max(value, 0), MAX_RANK); } }
+        public int Rank { get { return mRank; } set { mRank = Math.Min(Math.Max(value, MIN_RANK), MAX_RANK); } }
         public int RankChange { get { return mRankChange; } set { mRankChange = value; } }
         #endregion
 
