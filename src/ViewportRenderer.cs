@@ -457,8 +457,8 @@ namespace GameProject1
         {
             color *= mParams.mAlpha;
             Color darkColor = new Color(0,0,0,(int)(byte)(mParams.mAlpha*255));
-            float sm1 = 2;
-            mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
+            float shadowOffset = 2;
+            mSpriteBatch.DrawString(font, text, pos + new Vector2(shadowOffset, shadowOffset), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
         }
 
@@ -467,8 +467,8 @@ namespace GameProject1
         {
             color *= mParams.mAlpha;
             Color darkColor = new Color(0, 0, 0, (int)(byte)(mParams.mAlpha * 255));
-            int sm1 = 2;
-            mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
+            int shadowOffset = 2;
+            mSpriteBatch.DrawString(font, text, pos + new Vector2(shadowOffset, shadowOffset), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
         }
 
@@ -518,8 +518,8 @@ namespace GameProject1
             NormalisePosition(ref pos);
             color *= mParams.mAlpha;
             Color darkColor = new Color(0, 0, 0, (int)(byte)(mParams.mAlpha * 128));
-            int sm1 = 2;
-            mSpriteBatch.DrawString(font, text, pos + new Vector2(sm1, sm1), darkColor, 0, origin, scale, SpriteEffects.None, 0);
+            int shadowOffset = 2;
+            mSpriteBatch.DrawString(font, text, pos + new Vector2(shadowOffset, shadowOffset), darkColor, 0, origin, scale, SpriteEffects.None, 0);
             mSpriteBatch.DrawString(font, text, pos, color, 0, origin, scale, SpriteEffects.None, 0);
         }
 
