@@ -33,9 +33,9 @@ namespace GameProject1
 
         public SpriteBlendMode mSpriteBlendMode;
 
-        public Vector4 sNormalisedExtents = Vector4.One;
-        public Vector2 sNormalisedExtentsSize = Vector2.One;
-        public Vector2 sViewportOffset = Vector2.One;
+        public Vector4 mNormalisedExtents = Vector4.One;
+        public Vector2 mNormalisedExtentsSize = Vector2.One;
+        public Vector2 mViewportOffset = Vector2.One;
 
 
         public ViewportRendererParams Params { set { this.mParams = value; } }
@@ -131,10 +131,10 @@ namespace GameProject1
 
         public void ApplyExtentsCheap(ref Vector2 pos)
         {
-            if (pos.X < sNormalisedExtents.X) pos.X += sNormalisedExtentsSize.X;
-            else if (pos.X > sNormalisedExtents.Z) pos.X -= sNormalisedExtentsSize.X;
-            if (pos.Y < sNormalisedExtents.Y) pos.Y += sNormalisedExtentsSize.Y;
-            else if (pos.Y > sNormalisedExtents.W) pos.Y -= sNormalisedExtentsSize.Y;
+            if (pos.X < mNormalisedExtents.X) pos.X += mNormalisedExtentsSize.X;
+            else if (pos.X > mNormalisedExtents.Z) pos.X -= mNormalisedExtentsSize.X;
+            if (pos.Y < mNormalisedExtents.Y) pos.Y += mNormalisedExtentsSize.Y;
+            else if (pos.Y > mNormalisedExtents.W) pos.Y -= mNormalisedExtentsSize.Y;
         }
 
 
@@ -142,7 +142,7 @@ namespace GameProject1
         {
             ApplyExtentsCheap(ref position);
             position*= mParams.mViewScale; //scale client position to our screen scale
-            position += sViewportOffset; 
+            position += mViewportOffset; 
             
         }
 
@@ -160,13 +160,13 @@ namespace GameProject1
             sortMode = SpriteSortMode.Deferred;
             if (mWorld != null)
             {
-                 sNormalisedExtents = mWorld.mExtents;
-                 sNormalisedExtents.X += mParams.mViewPos.X;
-                 sNormalisedExtents.Y += mParams.mViewPos.Y;
-                 sNormalisedExtents.Z += mParams.mViewPos.X;
-                 sNormalisedExtents.W += mParams.mViewPos.Y;
-                 sNormalisedExtentsSize = mWorld.mExtentsSize;
-                 sViewportOffset = mParams.mHalfViewportSize - (mParams.mViewPos * mParams.mViewScale);
+                 mNormalisedExtents = mWorld.mExtents;
+                 mNormalisedExtents.X += mParams.mViewPos.X;
+                 mNormalisedExtents.Y += mParams.mViewPos.Y;
+                 mNormalisedExtents.Z += mParams.mViewPos.X;
+                 mNormalisedExtents.W += mParams.mViewPos.Y;
+                 mNormalisedExtentsSize = mWorld.mExtentsSize;
+                 mViewportOffset = mParams.mHalfViewportSize - (mParams.mViewPos * mParams.mViewScale);
             }
             if (blendMode == BlendState.AlphaBlend) mSpriteBlendMode = SpriteBlendMode.AlphaBlend;
             else mSpriteBlendMode = SpriteBlendMode.Additive;
