@@ -70,11 +70,11 @@ namespace GameProject1
 			if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == 0)
 			{
                 int sfxVolume = Game1.sInstance.ProfileManager.Data.SfxVolume;
-                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
 				{
                     if (sfxVolume > 0)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
 
                         mSaveChanges = true;
                         sfxVolume = Math.Max(sfxVolume - 1, 0);
@@ -84,11 +84,11 @@ namespace GameProject1
                     }
 				}
 
-				if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+				if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
 				{
                     if (sfxVolume < 10)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
                         mSaveChanges = true;
                         sfxVolume = Math.Min(sfxVolume + 1, 10);
                         Game1.sInstance.ProfileManager.Data.SfxVolume = sfxVolume;
@@ -101,11 +101,11 @@ namespace GameProject1
 			if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == 1)
             {
 				int musicVolume = (int)(SoundManager.sInstance.MusicVolume * 10.0f + 0.5f);
-                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
 				{
                     if (musicVolume > 0)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
 						mSaveChanges = true;
 						musicVolume = Math.Max(musicVolume - 1, 0);
 						Game1.sInstance.ProfileManager.Data.MusicVolume = musicVolume;
@@ -114,11 +114,11 @@ namespace GameProject1
                     }
 				}
 
-				if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+				if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
 				{
                     if (musicVolume < 10)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
 						mSaveChanges = true;
 						musicVolume = Math.Min(musicVolume + 1, 10);
 						Game1.sInstance.ProfileManager.Data.MusicVolume = musicVolume;
@@ -131,9 +131,9 @@ namespace GameProject1
 			if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == 3)
 			{
                 int vibration = Game1.sInstance.ProfileManager.Data.mVibration;
-                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
 				{
-					input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : 0.25f;
+					input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
 					mSaveChanges = true;
 					vibration--;
 					if (vibration < 0)
@@ -145,9 +145,9 @@ namespace GameProject1
                     SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
 				}
 
-                if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
 				{
-					input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : 0.25f;
+					input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0.0f : InputState.HoldTime - InputState.HoldDelta;
 					mSaveChanges = true;
 					vibration++;
 					if (vibration > 1)
