@@ -35,10 +35,10 @@ namespace GameProject1
         {
             for (int i = 0; i < Players.Count; ++i)
             {
-                PlayerData player = Players[i];
-                if ((player.Player != null) && (player.Player.PlayerData.PlayerIndex == playerIndex))
+                PlayerData playerData = Players[i];
+                if ((playerData.Player != null) && (playerData.Player.PlayerData.PlayerIndex == playerIndex))
                 {
-                    return player.Player;
+                    return playerData.Player;
                 }
             }
 
@@ -49,10 +49,10 @@ namespace GameProject1
         {
             for (int i = 0; i < Players.Count; ++i)
             {
-                PlayerData player = Players[i];
-                if ((player.Player != null) && (player.Player.UniqueId == uniqueId))
+                PlayerData playerData = Players[i];
+                if ((playerData.Player != null) && (playerData.Player.UniqueId == uniqueId))
                 {
-                    return player.Player;
+                    return playerData.Player;
                 }
             }
 
