@@ -27,13 +27,13 @@ namespace GameProject1
 
             World.CreateLevel(ref mWorld, Game1.sInstance, -2, World.WorldCreationType.Background, true);
 
-            Viewport v = new Viewport();
-            v.Height = 720;
-            v.Width = 1280;
-            v.X = 0;
-            v.Y = 0;
+            Viewport viewport = new Viewport();
+            viewport.Height = 720;
+            viewport.Width = 1280;
+            viewport.X = 0;
+            viewport.Y = 0;
 
-            mWorldRenderParams = new ViewportRendererParams(v, 1.0f, new Vector2(600.0f, 330.0f), 1.0f, 1);
+            mWorldRenderParams = new ViewportRendererParams(viewport, 1.0f, new Vector2(600.0f, 330.0f), 1.0f, 1);
 
             mWorldRenderer = new ViewportRenderer(mWorld, Game1.sInstance, mWorldRenderParams, null);
         }
