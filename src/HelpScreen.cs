@@ -35,10 +35,10 @@ namespace GameProject1
 
         Vector2 mMusterOrbitronPos   = new Vector2(1370, 826);
 
-        Vector2 mPowerUpInvincibility   = new Vector2(450, 993);
-        Vector2 mPowerUpSpeed           = new Vector2(771, 993);
-        Vector2 mPowerUpInvisibility    = new Vector2(996, 993);
-        Vector2 mPowerUpDamage          = new Vector2(1293, 993);
+        Vector2 mPowerUpInvincibilityPos = new Vector2(450, 993);
+        Vector2 mPowerUpSpeedPos         = new Vector2(771, 993);
+        Vector2 mPowerUpInvisibilityPos  = new Vector2(996, 993);
+        Vector2 mPowerUpDamagePos        = new Vector2(1293, 993);
         
         public HelpScreen()
         {
@@ -101,10 +101,10 @@ namespace GameProject1
 
             mRenderer.mParams.mViewScale = 0.5f;
 
-            mProxyWorld.GetPowerUps().Add( new PowerUp( mProxyWorld, mPowerUpInvincibility, PowerUpType.Invincibility, 60, 0 ) );
-            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpDamage, PowerUpType.Damage, 60, 0));
-            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpSpeed, PowerUpType.Speed, 60, 0));
-            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpInvisibility, PowerUpType.Invisibility, 60, 0));
+            mProxyWorld.GetPowerUps().Add( new PowerUp( mProxyWorld, mPowerUpInvincibilityPos, PowerUpType.Invincibility, 60, 0 ) );
+            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpDamagePos, PowerUpType.Damage, 60, 0));
+            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpSpeedPos, PowerUpType.Speed, 60, 0));
+            mProxyWorld.GetPowerUps().Add(new PowerUp(mProxyWorld, mPowerUpInvisibilityPos, PowerUpType.Invisibility, 60, 0));
 
             mFuzzOrbitron = mProxyWorld.CreateOrbitron( -1 );
             mFuzzOrbitron.Initialize( mFuzzOrbitronPos, CharacterType.Fire, true );
