@@ -29,8 +29,7 @@ namespace GameProject1
             TransitionType = TransitionType.TransitionFromRight;
             this.ClearMenuEntries();
             mPrimaryPlayerIndex = Game1.sInstance.ProfileManager.GetPrimaryPlayerIndex();
-            MenuEntry item = new MenuEntry(mRenderer.Font, 0, "Back");
-            MenuEntryList[mPrimaryPlayerIndex].AddEntry(item);
+            MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntry(mRenderer.Font, 0, "Back"));
         }
 
 
