@@ -205,8 +205,7 @@ namespace GameProject1
 
         public override void Draw(GameTime gameTime)
         {
-            float alpha = TransitionAlpha / 255f;
-            mRenderer.mParams.mAlpha = alpha;
+            mRenderer.mParams.mAlpha = TransitionAlpha / 255f;
             mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
             mRenderer.FadeBackBufferToBlack((byte)(TransitionAlpha * mBackBufferAlpha));
             Viewport viewport = ScreenManager.GraphicsDevice.Viewport;
