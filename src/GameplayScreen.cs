@@ -357,7 +357,7 @@ namespace GameProject1
                 messageBox.ClearMenuEntries();
                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 1, "Start"), mPrimaryPlayerIndex);
                 messageBox.UpdateSelectionScales();
-                messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnStartMessageBoxEvent);
+                messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnStartMessageBoxEvent);
 
                 mGameState.Paused = true;
             }
@@ -511,8 +511,8 @@ namespace GameProject1
                         resultsMessageBox.mMessageOffset = mRenderer.SmallFont.LineSpacing / 2.0f;
                     }
                     resultsMessageBox.MessageColor = mGameState.GameMode.Winner != null ? mGameState.GameMode.Winner.PlayerData.TextColor : new Color(255, 223, 160, 255);
-                    resultsMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
-                    resultsMessageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                    resultsMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                    resultsMessageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
                     resultsMessageBox.MenuEntryList[mPrimaryPlayerIndex].mEnableSticks = false;
                     mResultsTimer = 0.0f;
 
@@ -577,7 +577,7 @@ namespace GameProject1
                         mGameState.Paused = true;
                         InitLevelMessageBox(pauseMessageBox, true);
                         pauseMessageBox.ClearMenuEntries();
-                        pauseMessageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
+                        pauseMessageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
                         pauseMessageBox.Cancelled += new EventHandler<EventArgs>(OnPauseMessageBoxEvent);
                         pauseMessageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
 
@@ -640,7 +640,7 @@ namespace GameProject1
         private void OnPauseMessageBoxEvent(object sender, MessageBoxEventArgs e)
         {
             pauseMessageBox.Cancelled -= new EventHandler<EventArgs>(OnPauseMessageBoxEvent);
-            pauseMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
+            pauseMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
 
             if (e.menuEntryId == 1)
             {
@@ -682,7 +682,7 @@ namespace GameProject1
         {
             mGameState.Paused = false;
             confirmQuitMessageBox.Cancelled -= new EventHandler<EventArgs>(OnConfirmQuitMessageBoxEvent);
-            confirmQuitMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
+            confirmQuitMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
 
             if (e.menuEntryId == 0)
             {
@@ -711,8 +711,8 @@ namespace GameProject1
                     resultsMessageBox.mMessageOffset = mRenderer.SmallFont.LineSpacing / 2.0f;
                 }
                 resultsMessageBox.MessageColor = mGameState.GameMode.Winner != null ? mGameState.GameMode.Winner.PlayerData.TextColor : new Color(255, 223, 160, 255);
-                resultsMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
-                resultsMessageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                resultsMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                resultsMessageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
 
                 if (mGameState.NetworkSession.AllGamers.Count > 1)
                 {
@@ -734,7 +734,7 @@ namespace GameProject1
 
         private void OnStartMessageBoxEvent(object sender, MessageBoxEventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= new EventHandler<MessageBoxEventArgs>(OnStartMessageBoxEvent);
+            mGameState.GetMessageBoxScreen().EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnStartMessageBoxEvent);
 
             mGameState.Paused = false;
 
@@ -752,7 +752,7 @@ namespace GameProject1
         private void OnPauseMessageBoxEvent(object sender, EventArgs e)
         {
             pauseMessageBox.Cancelled -= new EventHandler<EventArgs>(OnPauseMessageBoxEvent);
-            pauseMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
+            pauseMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnPauseMessageBoxEvent);
 
             mGameState.Paused = false;
 
@@ -763,7 +763,7 @@ namespace GameProject1
         {
             mGameState.Paused = false;
             confirmQuitMessageBox.Cancelled -= new EventHandler<EventArgs>(OnConfirmQuitMessageBoxEvent);
-            confirmQuitMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
+            confirmQuitMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
 
             if (mGameOver)
             {
@@ -786,8 +786,8 @@ namespace GameProject1
                     resultsMessageBox.mMessageOffset = mRenderer.SmallFont.LineSpacing / 2.0f;
                 }
                 resultsMessageBox.MessageColor = mGameState.GameMode.Winner != null ? mGameState.GameMode.Winner.PlayerData.TextColor : new Color(255, 223, 160, 255);
-                resultsMessageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
-                resultsMessageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                resultsMessageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+                resultsMessageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
 
                 if (mGameState.NetworkSession.AllGamers.Count > 1)
                 {
@@ -809,7 +809,7 @@ namespace GameProject1
 
         private void OnEndedMessageBoxEvent(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
+            mGameState.GetMessageBoxScreen().EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
 
             SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
 
@@ -822,7 +822,7 @@ namespace GameProject1
         private void OnResultsMessageBoxEvent(object sender, MessageBoxEventArgs e)
         {
             MessageBoxScreen messageBox = mGameState.GetMessageBoxScreen();
-            messageBox.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
+            messageBox.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnResultsMessageBoxEvent);
 
             switch (e.menuEntryId)
             {
@@ -847,7 +847,7 @@ namespace GameProject1
                     {
                         mGameState.Paused = true;
                         confirmQuitMessageBox.EnterScreen("Are you sure you want to Quit?");
-                        confirmQuitMessageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
+                        confirmQuitMessageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnConfirmQuitMessageBoxEvent);
                         confirmQuitMessageBox.Cancelled += new EventHandler<EventArgs>(OnConfirmQuitMessageBoxEvent);
                         confirmQuitMessageBox.UpdateSelectionScales();
                         if (!ScreenManager.ScreenAdded(confirmQuitMessageBox))
@@ -1297,8 +1297,8 @@ namespace GameProject1
                 message.AddMenuEntry(new MenuEntry(mRenderer.Font, 1, "Quit"), mPrimaryPlayerIndex);
                 message.UpdateSelectionScales();
                 message.MessageColor = new Color(255, 223, 160, 255);
-                message.EventHandler -= new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
-                message.EventHandler += new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
+                message.EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
+                message.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnEndedMessageBoxEvent);
 
                 mGameState.DisposeNetworkSession(false);
             }

@@ -413,7 +413,7 @@ namespace GameProject1
         /// </summary>
         void LevelUnlockMessageBox(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= LevelUnlockMessageBox;
+            mGameState.GetMessageBoxScreen().EntrySelected -= LevelUnlockMessageBox;
             mGameState.GetMessageBoxScreen().Cancelled -= LevelUnlockMessageBox;
         }
 
@@ -436,7 +436,7 @@ namespace GameProject1
                     messageBox.ClearMenuEntries();
                     messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                     messageBox.UpdateSelectionScales();                    
-                    messageBox.EventHandler += LevelUnlockMessageBox;
+                    messageBox.EntrySelected += LevelUnlockMessageBox;
                     messageBox.Cancelled += LevelUnlockMessageBox;
 
                     SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
@@ -922,7 +922,7 @@ namespace GameProject1
                 messageBox.ClearMenuEntries();
                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBox.UpdateSelectionScales();
-                messageBox.EventHandler += FailedMessageBox;
+                messageBox.EntrySelected += FailedMessageBox;
                 messageBox.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Failed to create session:  " + ex.Message);
@@ -934,7 +934,7 @@ namespace GameProject1
                 messageBox.ClearMenuEntries();
                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBox.UpdateSelectionScales();
-                messageBox.EventHandler += FailedMessageBox;
+                messageBox.EntrySelected += FailedMessageBox;
                 messageBox.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Insufficient privilege to create session:  " + gx.Message);
@@ -959,7 +959,7 @@ namespace GameProject1
                 messageBox.ClearMenuEntries();
                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBox.UpdateSelectionScales();
-                messageBox.EventHandler += FailedMessageBox;
+                messageBox.EntrySelected += FailedMessageBox;
                 messageBox.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Failed to create session:  " + ex.Message);
@@ -972,7 +972,7 @@ namespace GameProject1
                 messageBox.ClearMenuEntries();
                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBox.UpdateSelectionScales();
-                messageBox.EventHandler += FailedMessageBox;
+                messageBox.EntrySelected += FailedMessageBox;
                 messageBox.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Insufficient privilege to create session:  " + gx.Message);
@@ -1040,7 +1040,7 @@ namespace GameProject1
 
         void FailedMessageBox(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= FailedMessageBox;
+            mGameState.GetMessageBoxScreen().EntrySelected -= FailedMessageBox;
             mGameState.GetMessageBoxScreen().Cancelled -= FailedMessageBox;
             mGameState.SetState(GamerState.Previous);
             ExitScreen();

@@ -885,7 +885,7 @@ namespace GameProject1
                                     messageBox.ClearMenuEntries();
                                     messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                                     messageBox.UpdateSelectionScales();
-                                    messageBox.EventHandler += this.FailedMessageBox;
+                                    messageBox.EntrySelected += this.FailedMessageBox;
                                     messageBox.Cancelled += this.FailedMessageBox;
                                     SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
                                 }
@@ -897,7 +897,7 @@ namespace GameProject1
                                     messageBox.ClearMenuEntries();
                                     messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                                     messageBox.UpdateSelectionScales();
-                                    messageBox.EventHandler += this.FailedMessageBox;
+                                    messageBox.EntrySelected += this.FailedMessageBox;
                                     messageBox.Cancelled += this.FailedMessageBox;
                                     SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
 
@@ -929,7 +929,7 @@ namespace GameProject1
                                         messageBox.ClearMenuEntries();
                                         messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                                         messageBox.UpdateSelectionScales();
-                                        messageBox.EventHandler += this.FailedMessageBox;
+                                        messageBox.EntrySelected += this.FailedMessageBox;
                                         messageBox.Cancelled += this.FailedMessageBox;
                                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
 
@@ -960,7 +960,7 @@ namespace GameProject1
                                 messageBox.ClearMenuEntries();
                                 messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), playerIndex);
                                 messageBox.UpdateSelectionScales();
-                                messageBox.EventHandler += this.FailedOnlineJoinMessageBox;
+                                messageBox.EntrySelected += this.FailedOnlineJoinMessageBox;
                                 messageBox.Cancelled += this.FailedOnlineJoinMessageBox;
                                 SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
 
@@ -1660,7 +1660,7 @@ namespace GameProject1
         }
         void OnEndedMessageBoxEvent(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= OnEndedMessageBoxEvent;
+            mGameState.GetMessageBoxScreen().EntrySelected -= OnEndedMessageBoxEvent;
             SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
             mGameState.SetState(GamerState.Menu);
             if (!IsExiting)
@@ -1684,8 +1684,8 @@ namespace GameProject1
                 message.UpdateSelectionScales();
                 message.MessageColor = new Color(255, 223, 160, 255);
 
-                message.EventHandler -= OnEndedMessageBoxEvent;
-                message.EventHandler += OnEndedMessageBoxEvent;
+                message.EntrySelected -= OnEndedMessageBoxEvent;
+                message.EntrySelected += OnEndedMessageBoxEvent;
                 mGameState.DisposeNetworkSession(false);
 
             }

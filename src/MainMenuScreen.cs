@@ -273,7 +273,7 @@ namespace GameProject1
                      messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), (int)index);
                      messageBox.UpdateSelectionScales();
                      
-                     messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(FailedStartMessageBox);
+                     messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(FailedStartMessageBox);
                      messageBox.Cancelled += new EventHandler<EventArgs>(FailedStartMessageBox);
                      
                   }
@@ -345,7 +345,7 @@ namespace GameProject1
          messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 2, "Cancel"), playerIndex);
          messageBox.UpdateSelectionScales();
 
-         messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
+         messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
          messageBox.Cancelled += new EventHandler<EventArgs>(OnExitMessageBoxEvent);
          SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMessage);
       }
@@ -361,14 +361,14 @@ namespace GameProject1
          messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 2, "Cancel"), playerIndex);
          messageBox.UpdateSelectionScales();
 
-         messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
+         messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
          messageBox.Cancelled += new EventHandler<EventArgs>(OnExitMessageBoxEvent);
          SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMessage);
       }
 
       private void OnExitMessageBoxEvent(object sender, MessageBoxEventArgs e)
       {
-         mGameState.GetMessageBoxScreen().EventHandler -= new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
+         mGameState.GetMessageBoxScreen().EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
          mGameState.GetMessageBoxScreen().Cancelled -= new EventHandler<EventArgs>(OnExitMessageBoxEvent);
 
          if (e.menuEntryId == 0)
@@ -388,7 +388,7 @@ namespace GameProject1
 
       private void OnExitMessageBoxEvent(object sender, EventArgs e)
       {
-         mGameState.GetMessageBoxScreen().EventHandler -= new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
+         mGameState.GetMessageBoxScreen().EntrySelected -= new EventHandler<MessageBoxEventArgs>(OnExitMessageBoxEvent);
          mGameState.GetMessageBoxScreen().Cancelled -= new EventHandler<EventArgs>(OnExitMessageBoxEvent);
 
          SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
@@ -469,7 +469,7 @@ namespace GameProject1
             messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
             messageBox.UpdateSelectionScales();
 
-            messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
+            messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
             messageBox.Cancelled += new EventHandler<EventArgs>(FailedMessageBox);
 
             System.Console.WriteLine("Failed to search for session:  " + e.Message);
@@ -485,7 +485,7 @@ namespace GameProject1
             messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
             messageBox.UpdateSelectionScales();
 
-            messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
+            messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
             messageBox.Cancelled += new EventHandler<EventArgs>(FailedMessageBox);
 
             System.Console.WriteLine("Insufficient privilege to search for session:  " + e.Message);
@@ -515,7 +515,7 @@ namespace GameProject1
             messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
             messageBox.UpdateSelectionScales();
 
-            messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
+            messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
             messageBox.Cancelled += new EventHandler<EventArgs>(FailedMessageBox);
 
             System.Console.WriteLine("Failed to search for sessions:  " + e2.Message);
@@ -530,7 +530,7 @@ namespace GameProject1
             messageBox.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
             messageBox.UpdateSelectionScales();
 
-            messageBox.EventHandler += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
+            messageBox.EntrySelected += new EventHandler<MessageBoxEventArgs>(FailedMessageBox);
             messageBox.Cancelled += new EventHandler<EventArgs>(FailedMessageBox);
 
             System.Console.WriteLine("Insufficient privilege to search for session:  " + e2.Message);

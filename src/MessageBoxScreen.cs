@@ -117,7 +117,7 @@ namespace GameProject1
             }
         }
 
-        public event EventHandler<MessageBoxEventArgs> EventHandler;
+        public event EventHandler<MessageBoxEventArgs> EntrySelected;
         public event EventHandler<EventArgs> Cancelled;
 
         public MessageBoxScreen()
@@ -167,7 +167,7 @@ namespace GameProject1
 
         public override void ExitScreen()
         {
-            EventHandler = null;
+            EntrySelected = null;
             Cancelled = null;
             base.ExitScreen();
         }
@@ -191,9 +191,9 @@ namespace GameProject1
 
         protected override void OnSelectEntry(MenuEntry entry, PlayerIndex index, InputState inputState)
         {
-            if (EventHandler != null)
+            if (EntrySelected != null)
             {
-                EventHandler(this, new MessageBoxEventArgs(entry.mId, index));
+                EntrySelected(this, new MessageBoxEventArgs(entry.mId, index));
             }
 
             ExitScreen();

@@ -547,7 +547,7 @@ namespace GameProject1
 
         void CloseMessageBox(object sender, EventArgs e)
         {
-            Game1.sInstance.GameState.GetMessageBoxScreen().EventHandler -= CloseMessageBox;
+            Game1.sInstance.GameState.GetMessageBoxScreen().EntrySelected -= CloseMessageBox;
             Game1.sInstance.GameState.GetMessageBoxScreen().Cancelled -= CloseMessageBox;
             LoadGame();
             SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
@@ -596,7 +596,7 @@ namespace GameProject1
                         messageBoxScreen.ClearMenuEntries();
                         messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)MenuEntryName.Continue, "Continue"), GetPrimaryPlayerIndex());
                         messageBoxScreen.UpdateSelectionScales();
-                        messageBoxScreen.EventHandler += CloseMessageBox;
+                        messageBoxScreen.EntrySelected += CloseMessageBox;
                         messageBoxScreen.Cancelled += CloseMessageBox;
                     }
                     else
@@ -609,7 +609,7 @@ namespace GameProject1
                         messageBoxScreen.ClearMenuEntries();
                         messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)MenuEntryName.Continue, "Continue"), GetPrimaryPlayerIndex());
                         messageBoxScreen.UpdateSelectionScales();
-                        messageBoxScreen.EventHandler += CloseMessageBox;
+                        messageBoxScreen.EntrySelected += CloseMessageBox;
                         messageBoxScreen.Cancelled += CloseMessageBox;
                     }
                 }
@@ -622,7 +622,7 @@ namespace GameProject1
                     messageBoxScreen.ClearMenuEntries();
                     messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)MenuEntryName.Continue, "Continue"), GetPrimaryPlayerIndex());
                     messageBoxScreen.UpdateSelectionScales();
-                    messageBoxScreen.EventHandler += CloseMessageBox;
+                    messageBoxScreen.EntrySelected += CloseMessageBox;
                     messageBoxScreen.Cancelled += CloseMessageBox;
                     SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
                 }
@@ -682,7 +682,7 @@ namespace GameProject1
                             messageBoxScreen.ClearMenuEntries();
                             messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)MenuEntryName.Continue, "Continue"), GetPrimaryPlayerIndex());
                             messageBoxScreen.UpdateSelectionScales();
-                            messageBoxScreen.EventHandler += CloseMessageBox;
+                            messageBoxScreen.EntrySelected += CloseMessageBox;
                             messageBoxScreen.Cancelled += CloseMessageBox;
                         }
                         else
@@ -705,7 +705,7 @@ namespace GameProject1
                         messageBoxScreen.ClearMenuEntries();
                         messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)MenuEntryName.Continue, "Continue"), GetPrimaryPlayerIndex());
                         messageBoxScreen.UpdateSelectionScales();
-                        messageBoxScreen.EventHandler += CloseMessageBox;
+                        messageBoxScreen.EntrySelected += CloseMessageBox;
                         messageBoxScreen.Cancelled += CloseMessageBox;
                     }
                 }

@@ -154,7 +154,7 @@ namespace GameProject1
                     messageBoxScreen.ClearMenuEntries();
                     messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                     messageBoxScreen.UpdateSelectionScales();
-                    messageBoxScreen.EventHandler += RefreshFailedMessageBox;
+                    messageBoxScreen.EntrySelected += RefreshFailedMessageBox;
                     messageBoxScreen.Cancelled += RefreshFailedMessageBox;
 
                     Console.WriteLine("Failed to join session:  " + e.Message);
@@ -169,7 +169,7 @@ namespace GameProject1
                     messageBoxScreen.ClearMenuEntries();
                     messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                     messageBoxScreen.UpdateSelectionScales();
-                    messageBoxScreen.EventHandler += RefreshFailedMessageBox;
+                    messageBoxScreen.EntrySelected += RefreshFailedMessageBox;
                     messageBoxScreen.Cancelled += RefreshFailedMessageBox;
 
                     Console.WriteLine("Insufficient privilege to join session:  " +
@@ -209,7 +209,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += FailedMessageBox;
+                messageBoxScreen.EntrySelected += FailedMessageBox;
                 messageBoxScreen.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Failed to search for session:  " +
@@ -225,7 +225,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += FailedMessageBox;
+                messageBoxScreen.EntrySelected += FailedMessageBox;
                 messageBoxScreen.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Insufficient privilege to search for session:  " +
@@ -255,7 +255,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += FailedMessageBox;
+                messageBoxScreen.EntrySelected += FailedMessageBox;
                 messageBoxScreen.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Failed to search for sessions:  " + exception.Message);
@@ -270,7 +270,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += FailedMessageBox;
+                messageBoxScreen.EntrySelected += FailedMessageBox;
                 messageBoxScreen.Cancelled += FailedMessageBox;
 
                 Console.WriteLine("Insufficient privilege to search for session:  " +
@@ -304,8 +304,8 @@ namespace GameProject1
                 selectFilterGameType.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)GameModeEnum.TeamClusterMaster, "Team Cluster Master"), mPrimaryPlayerIndex);
                 selectFilterGameType.AddMenuEntry(new MenuEntry(mRenderer.Font, (int)GameModeEnum.TeamClusterMuster, "Team Muster Cluster"), mPrimaryPlayerIndex);
                 selectFilterGameType.UpdateSelectionScales();
-                selectFilterGameType.EventHandler -= OnFilterMessageBoxEvent;
-                selectFilterGameType.EventHandler += OnFilterMessageBoxEvent;
+                selectFilterGameType.EntrySelected -= OnFilterMessageBoxEvent;
+                selectFilterGameType.EntrySelected += OnFilterMessageBoxEvent;
                 selectFilterGameType.Cancelled -= OnCancelFilterMessageBoxEvent;
                 selectFilterGameType.Cancelled += OnCancelFilterMessageBoxEvent;
             }
@@ -313,7 +313,7 @@ namespace GameProject1
 
         void OnFilterMessageBoxEvent(object sender, MessageBoxEventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= OnFilterMessageBoxEvent;
+            mGameState.GetMessageBoxScreen().EntrySelected -= OnFilterMessageBoxEvent;
             mGameState.GetMessageBoxScreen().Cancelled -= OnCancelFilterMessageBoxEvent;
             mFilter = e.menuEntryId;
             // Kick off a matchmaking query to look for available sessions of the specified type.
@@ -322,7 +322,7 @@ namespace GameProject1
 
         void OnCancelFilterMessageBoxEvent(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= OnFilterMessageBoxEvent;
+            mGameState.GetMessageBoxScreen().EntrySelected -= OnFilterMessageBoxEvent;
             mGameState.GetMessageBoxScreen().Cancelled -= OnCancelFilterMessageBoxEvent;
         }
         protected override void OnCancel()
@@ -542,7 +542,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += RefreshFailedMessageBox;
+                messageBoxScreen.EntrySelected += RefreshFailedMessageBox;
                 messageBoxScreen.Cancelled += RefreshFailedMessageBox;
 
                 Console.WriteLine("Failed joining session:  " +
@@ -558,7 +558,7 @@ namespace GameProject1
                 messageBoxScreen.ClearMenuEntries();
                 messageBoxScreen.AddMenuEntry(new MenuEntry(mRenderer.Font, 0, "Continue"), mPrimaryPlayerIndex);
                 messageBoxScreen.UpdateSelectionScales();
-                messageBoxScreen.EventHandler += RefreshFailedMessageBox;
+                messageBoxScreen.EntrySelected += RefreshFailedMessageBox;
                 messageBoxScreen.Cancelled += RefreshFailedMessageBox;
 
                 Console.WriteLine("Insufficient privilege to join session:  " +
@@ -633,7 +633,7 @@ namespace GameProject1
         }
         private void FailedMessageBox(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= FailedMessageBox;
+            mGameState.GetMessageBoxScreen().EntrySelected -= FailedMessageBox;
             mGameState.GetMessageBoxScreen().Cancelled -= FailedMessageBox;
             TransitionType = TransitionType.TransitionFromRight;
             ExitScreen();
@@ -641,7 +641,7 @@ namespace GameProject1
         }
         private void RefreshFailedMessageBox(object sender, EventArgs e)
         {
-            mGameState.GetMessageBoxScreen().EventHandler -= RefreshFailedMessageBox;
+            mGameState.GetMessageBoxScreen().EntrySelected -= RefreshFailedMessageBox;
             mGameState.GetMessageBoxScreen().Cancelled -= RefreshFailedMessageBox;
             FindSession(mFilter);
         }
