@@ -14,17 +14,17 @@ namespace GameProject1
         public float mRotation;
 
         //This will update the physics of the particle, movement via acceleration, velocity etc
-        public void Update(float angularVelocity, float scaleDeltaPerSecond, float opacityDeltaPerSecond)
+        public void Update(float rotationDelta, float scaleDelta, float opacityDelta)
         {
             this.mVelocity += this.mAcceleration;
 
             this.Position = this.mPosition + this.mVelocity;
-            this.mRotation += angularVelocity;
-            this.mScale += scaleDeltaPerSecond;
+            this.mRotation += rotationDelta;
+            this.mScale += scaleDelta;
             if (this.mScale < 0.0f)
                 this.mScale = 0.0f;
             this.mRadius = this.mScale * 32.0f;
-            this.mColor.A = (byte)MathHelper.Clamp(this.mColor.A + (opacityDeltaPerSecond * 255.0f), 0f, 255.0f);
+            this.mColor.A = (byte)MathHelper.Clamp(this.mColor.A + (opacityDelta * 255.0f), 0f, 255.0f);
         }
     }
 }

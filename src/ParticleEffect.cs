@@ -98,7 +98,7 @@ namespace GameProject1
                 }
             }
 
-            float angularVelocity = settings.AngularVelocity * dt;
+            float rotationDelta = settings.AngularVelocity * dt;
             float scaleDelta = settings.ScaleDelta * dt;
             float opacityDelta = settings.OpacityDelta * dt;
             for (int i = mParticles.Count - 1; i >= 0; --i)
@@ -112,7 +112,7 @@ namespace GameProject1
                 }
                 else
                 {
-                    particle.Update(angularVelocity, scaleDelta, opacityDelta);
+                    particle.Update(rotationDelta, scaleDelta, opacityDelta);
                     Vector2 position = particle.mPosition;
                     manager.ApplyExtents(ref position);
                     particle.Position = position;
