@@ -221,8 +221,8 @@ namespace GameProject1
                 mColorTime += dt;
                 if (mParent == null)
                     mColorTime += dt;
-                float dist = (float)Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
-                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, (float)dist);
+                float lerpVal = (float)Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
+                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, (float)lerpVal);
             }
 
             float scale = 1.0f;
@@ -245,8 +245,8 @@ namespace GameProject1
                     else
                     {
                         // Invincible so flash (sin wave).
-                        float dist = (float)(Math.Abs(Math.Sin(2 * Math.PI * mParent.Age))) * (0.65f);
-                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, (int)drawColor.A), dist);
+                        float lerpVal = (float)(Math.Abs(Math.Sin(2 * Math.PI * mParent.Age))) * (0.65f);
+                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, (int)drawColor.A), lerpVal);
                     }
                 }
 
