@@ -369,9 +369,9 @@ namespace GameProject1
                         if (other != this)
                         {
                             Vector2 dir = mWorld.CalculateDir(other, this);
-                            float l = dir.Length();
-                            dir /= l;
-                            Vector2 f = dir * 2000 / (l + 1) / (float)Math.Sqrt(mOrbitIndex);
+                            float dist = dir.Length();
+                            dir /= dist;
+                            Vector2 f = dir * 2000 / (dist + 1) / (float)Math.Sqrt(mOrbitIndex);
                             orbitronsAttractionForce += f;
                         }
                     }
