@@ -221,14 +221,14 @@ namespace GameProject1
                 mColorTime += dt;
                 if (mParent == null)
                     mColorTime += dt;
-                float lerpVal = (float)Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
-                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, (float)lerpVal);
+                float lerpVal = Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
+                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, lerpVal);
             }
 
             float scale = 1.0f;
             if (mAge < 1.0f)
             {
-                scale = (float)Math.Max(Math.Min((mAge + dt) / 1.0f, 1.0f), 0.0f);
+                scale = Math.Max(Math.Min((mAge + dt) / 1.0f, 1.0f), 0.0f);
                 mCurrentColor.A = (byte)(mCurrentColor.A * scale);
             }
 
@@ -489,9 +489,9 @@ namespace GameProject1
         public override void UpdateVelocity(float dt)
         {
             if (mParent != null && mParent.mSpeedy)
-                mVelocity = Vector2.Lerp(mVelocity, mFacing, (float)Math.Min(mAccel * dt * 2, 1.0f));
+                mVelocity = Vector2.Lerp(mVelocity, mFacing, Math.Min(mAccel * dt * 2, 1.0f));
             else
-                mVelocity = Vector2.Lerp(mVelocity, mFacing, (float)Math.Min(mAccel * dt, 1.0f));
+                mVelocity = Vector2.Lerp(mVelocity, mFacing, Math.Min(mAccel * dt, 1.0f));
 
             if (mNetPosUpdates > 0)
             {
