@@ -130,11 +130,9 @@ namespace GameProject1
 
             SetColor(parent.mDesiredColor, true);
 
-            FireParams fireParams = parent.GetFireParams(false);
-            SetFireParams(fireParams);
+            SetFireParams(parent.GetFireParams(false));
 
-            AnimationID currentID = characterParams.mOrbitronAnimId;
-            PlayAnim(currentID, true, true, true);
+            PlayAnim(characterParams.mOrbitronAnimId, true, true, true);
 
             Update(0.0f);
         }
@@ -151,8 +149,7 @@ namespace GameProject1
 
             CharacterParams characterParams = CharacterDB.sInstance.GetParams(characterType);
 
-            FireParams fireParams = characterParams.mFireParams;
-            SetFireParams(fireParams);
+            SetFireParams(characterParams.mFireParams);
 
             mMaxHealth = characterParams.mMaxHealth * 0.5f;
             MaxVelocity = (characterParams.mMaxVelocity * 1.5f);
@@ -195,8 +192,7 @@ namespace GameProject1
                 SetColor(new Color(128, 128, 128, 255), true);
             }
 
-            AnimationID id = characterParams.mOrbitronAnimId;
-            PlayAnim(id, true, true, true);
+            PlayAnim(characterParams.mOrbitronAnimId, true, true, true);
 
             Update(0.0f);
         }
@@ -371,8 +367,7 @@ namespace GameProject1
                             Vector2 dir = mWorld.CalculateDir(other, this);
                             float dist = dir.Length();
                             dir /= dist;
-                            Vector2 f = dir * 2000 / (dist + 1) / (float)Math.Sqrt(mOrbitIndex);
-                            orbitronsAttractionForce += f;
+                            orbitronsAttractionForce += dir * 2000 / (dist + 1) / (float)Math.Sqrt(mOrbitIndex);
                         }
                     }
 
