@@ -642,7 +642,7 @@ namespace GameProject1
         /// Apply gravity to Orbitron
         ///</summary>
         /// <param name="gravityForce">How much gravity to apply</param>
-        /// <param name="gravityDir">The nonnormalized direction of gravity</param>
+        /// <param name="gravityDir">The normalised direction of gravity</param>
         public override void ApplyGravity(ref float gravityForce, ref Vector2 gravityDir, Actor sourceActor)
         {
             float movingGravity = gravityForce * sourceActor.mMass * sourceActor.GetGravityModifier();
