@@ -11,8 +11,7 @@ namespace GameProject1
         public Sun(World world)
             : base(world, null)
         {
-            Vector2 pos = Vector2.Zero;
-            Position = pos;
+            Position = Vector2.Zero;
 
             SetAccel(999.9f);
             mMass = 999.9f;
@@ -57,9 +56,6 @@ namespace GameProject1
             Vector2 positionOffset = pushDir * ((distMin - dist) / distMin);
 
             pushDir /= dist;
-
-            Vector2 actorPositionStore = actor.mPosition;
-            Vector2 starPositionStore = mPosition;
 
             Vector2 actorVelocityStore = actor.mVelocity;
             Vector2 starVelocityStore = mVelocity;
@@ -106,8 +102,7 @@ namespace GameProject1
             float actorVelocityChange;
             float starVelocityChange;
             {
-                Vector2 deltaF = actorVelocityTemp - actorVelocityStore;
-                actorVelocityChange = deltaF.LengthSquared();
+                actorVelocityChange = (actorVelocityTemp - actorVelocityStore).LengthSquared();
                 starVelocityChange = (starVelocityTemp - starVelocityStore).LengthSquared();
             }
 
