@@ -109,7 +109,7 @@ namespace GameProject1
             else
             {
                 // Fade in/out
-                byte newAlpha = (byte)255;
+                byte newAlpha = 255;
                 if (mAge < 0.2f)
                 {
                     newAlpha = (byte)(Math.Max(Math.Min(mAge / 0.2f, 1.0f), 0.0f) * 255);
