@@ -37,8 +37,7 @@ namespace GameProject1
             mVelocity = velocity;
             SetFacing(facing * mMaxVelocity);
             
-            var newRotation = (float)Math.Atan2(facing.X, -facing.Y);
-            mAnimControl.Rotation = newRotation;
+            mAnimControl.Rotation = (float)Math.Atan2(facing.X, -facing.Y);
 
             SetDefaultScale(actor.GetFireParams(true).mScale);
             SetColor(actor.GetColor());
