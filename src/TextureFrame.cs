@@ -30,11 +30,11 @@ namespace GameProject1
         public float Time { get { return mTime; } set { mTime = value; } }
         /* Hook for animation IO from XML.  The texture used for this frame
         */
-        public string Texture { get { return mTexture.Name; } set { mTexture = AnimationDB.AddTexture(value); if (!mSourceRectangle.HasValue) { Origin = new Vector2((float)(mTexture.Width / 2), (float)(mTexture.Height / 2)); } } }
+        public string Texture { get { return mTexture.Name; } set { mTexture = AnimationDB.AddTexture(value); if (!mSourceRectangle.HasValue) { Origin = new Vector2(mTexture.Width / 2, mTexture.Height / 2); } } }
         /* Hook for animation IO from XML.  The source rectagle of the texture into sprite sheets.
             If not set, then the full texture is assumed.
         */
-        public Rectangle? SourceRectangle { get { return mSourceRectangle; } set { mSourceRectangle = value; if (value.HasValue) { Origin = new Vector2((float)(mSourceRectangle.Value.Width / 2), (float)(mSourceRectangle.Value.Height / 2)); } } }
+        public Rectangle? SourceRectangle { get { return mSourceRectangle; } set { mSourceRectangle = value; if (value.HasValue) { Origin = new Vector2(mSourceRectangle.Value.Width / 2, mSourceRectangle.Value.Height / 2); } } }
         /* Hook for animation IO from XML.  The offset position of the frame relative to the AnimationInstance's mPosition
         */
         public Vector2 Position { get { return mPosition; } set { mPosition = value; } }
