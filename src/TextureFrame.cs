@@ -10,7 +10,7 @@ using Microsoft.Xna.Framework.Media;
 
 namespace GameProject1
 {
-    /* A texture frame represents an image in an AnimationData sequence
+    /* A texture frame represents an image in an AnimatedTexture sequence
     */
     public class TextureFrame
     {
@@ -35,13 +35,13 @@ namespace GameProject1
             If not set, then the full texture is assumed.
         */
         public Rectangle? SourceRectangle { get { return mSourceRectangle; } set { mSourceRectangle = value; if (value.HasValue) { Origin = new Vector2(mSourceRectangle.Value.Width / 2, mSourceRectangle.Value.Height / 2); } } }
-        /* Hook for animation IO from XML.  The offset position of the frame relative to the AnimationInstance's mPosition
+        /* Hook for animation IO from XML.  The offset position of the frame relative to its parent's (the AnimationController's or the parent AnimatedTexture's)
         */
         public Vector2 Position { get { return mPosition; } set { mPosition = value; } }
         /* Hook for animation IO from XML.  The color tint of the frame.
         */
         public Color Color { get { return mColor; } set { mColor = value; } }
-        /* Hook for animation IO from XML.  The rotation in radians of the frame relative to the AnimationInstance's rotation
+        /* Hook for animation IO from XML.  The rotation in radians of the frame; an AnimatedTextureStatic adds its parent's rotation
         */
         public float Rotation { get { return mRotation; } set { mRotation = value; } }
         public float Scale { get { return mScale; } set { mScale = value; } }
@@ -50,8 +50,7 @@ namespace GameProject1
         */
         public Vector2 Origin { get { return mOrigin; } set { mOrigin = value; } }
         /* Hook for animation IO from XML.  The optional collision sphere for this frame.
-            When set, overrides and takes priority over the AnimationInstance's collision sphere.
-            When not set, inherits the AnimationInstance's collision sphere.
+            An AnimatedTexture uses the sphere of its first frame only.
         */
         public BoundingSphere? CollisionSphere { get { return mCollisionSphere; } set { mCollisionSphere = value; } }
 
