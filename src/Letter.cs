@@ -223,16 +223,16 @@ namespace GameProject1
 
             Vector2 targetPosition = mPosition + mShapePositions[shapeIndex];
 
-            Vector2 dist = mWorld.CalculateDir(ref targetPosition, orbitron);
+            Vector2 dir = mWorld.CalculateDir(ref targetPosition, orbitron);
 
-            float length = dist.Length();
-            dist.Normalize();
+            float length = dir.Length();
+            dir.Normalize();
 
             float time = 1f;
-            Vector2 attractForce = (dist / (length + 1f)) * 6000f / time;
+            Vector2 attractForce = (dir / (length + 1f)) * 6000f / time;
 
             const float k_tightness = 30f;
-            Vector2 repelForce = -dist * k_tightness * length / time;
+            Vector2 repelForce = -dir * k_tightness * length / time;
 
             if (this == orbitron.GetParent())
             {
