@@ -113,12 +113,12 @@ namespace GameProject1
 
             for (int i = 0; i < mAnimatedTextures.Count; ++i)
             {
-                AnimatedTexture animState = mAnimatedTextures[i];
+                AnimatedTexture animatedTexture = mAnimatedTextures[i];
                 TextureFrame state = mAnimatedTextureStates[i];
 
-                if (animState.mParentIndex == -1)
+                if (animatedTexture.mParentIndex == -1)
                 {
-                    animState.GetAnimationFrameState(mAnimTime, ref state, mReferenceFrame, mReferenceFrame.mColor, mPositionRotation);
+                    animatedTexture.GetAnimationFrameState(mAnimTime, ref state, mReferenceFrame, mReferenceFrame.mColor, mPositionRotation);
 
                     if (mAnimatedTextureStates[i].mCollisionSphere.HasValue)
                     {
@@ -127,7 +127,7 @@ namespace GameProject1
                 }
                 else
                 {
-                    animState.GetAnimationFrameState(mAnimTime, ref state, mAnimatedTextureStates[animState.mParentIndex], mReferenceFrame.mColor, mPositionRotation);
+                    animatedTexture.GetAnimationFrameState(mAnimTime, ref state, mAnimatedTextureStates[animatedTexture.mParentIndex], mReferenceFrame.mColor, mPositionRotation);
 
                     if (mAnimatedTextureStates[i].mCollisionSphere.HasValue)
                     {
