@@ -48,26 +48,26 @@ namespace GameProject1
 		}
 		private static void UpdateStateAnimatedTextureTypes()
 		{
-			foreach (var actionSet in mAnimatedTextureSetMap)
+			foreach (var textureSet in mAnimatedTextureSetMap)
 			{
-				for (int i = 0; i < actionSet.mAnimatedTextures.Count; i++)
+				for (int i = 0; i < textureSet.mAnimatedTextures.Count; i++)
 				{
-					AnimatedTexture t = actionSet.mAnimatedTextures[i];
-					if (t.mType == (int)AnimationTypes.ANIMATE)
+					AnimatedTexture animatedTexture = textureSet.mAnimatedTextures[i];
+					if (animatedTexture.mType == (int)AnimationTypes.ANIMATE)
 					{
-						actionSet.mAnimatedTextures[i] = new AnimatedTextureRotate(actionSet.mAnimatedTextures[i]);
+						textureSet.mAnimatedTextures[i] = new AnimatedTextureRotate(textureSet.mAnimatedTextures[i]);
 					}
-					else if (t.mType == (int)AnimationTypes.COLORSCALE)
+					else if (animatedTexture.mType == (int)AnimationTypes.COLORSCALE)
 					{
-						actionSet.mAnimatedTextures[i] = new AnimatedTextureColorScale(actionSet.mAnimatedTextures[i]);
+						textureSet.mAnimatedTextures[i] = new AnimatedTextureColorScale(textureSet.mAnimatedTextures[i]);
 					}
-					else if (t.mType == (int)AnimationTypes.FRAME)
+					else if (animatedTexture.mType == (int)AnimationTypes.FRAME)
 					{
-						actionSet.mAnimatedTextures[i] = new AnimatedTextureFrame(actionSet.mAnimatedTextures[i]);
+						textureSet.mAnimatedTextures[i] = new AnimatedTextureFrame(textureSet.mAnimatedTextures[i]);
 					}
-					else if (t.mType == (int)AnimationTypes.STATICFRAME)
+					else if (animatedTexture.mType == (int)AnimationTypes.STATICFRAME)
 					{
-						actionSet.mAnimatedTextures[i] = new AnimatedTextureStatic(actionSet.mAnimatedTextures[i]);
+						textureSet.mAnimatedTextures[i] = new AnimatedTextureStatic(textureSet.mAnimatedTextures[i]);
 					}
 				}
 			}
