@@ -71,13 +71,13 @@ namespace GameProject1
         }
         internal void RegisterObject(GameObject obj, float radius)
         {
-            Vector2 t = new Vector2(obj.mPosition.X + mCenter.X - radius, obj.mPosition.Y + mCenter.Y - radius);
-            Vector2 b = new Vector2(obj.mPosition.X + mCenter.X + radius, obj.mPosition.Y + mCenter.Y + radius);
+            Vector2 topLeft = new Vector2(obj.mPosition.X + mCenter.X - radius, obj.mPosition.Y + mCenter.Y - radius);
+            Vector2 bottomRight = new Vector2(obj.mPosition.X + mCenter.X + radius, obj.mPosition.Y + mCenter.Y + radius);
 
-            int left = CalculateRow(t.X);
-            int right = CalculateRow(b.X);
-            int top = CalculateRow(t.Y);
-            int bottom = CalculateRow(b.Y);
+            int left = CalculateRow(topLeft.X);
+            int right = CalculateRow(bottomRight.X);
+            int top = CalculateRow(topLeft.Y);
+            int bottom = CalculateRow(bottomRight.Y);
 
             for (int i = top; i <= bottom; ++i)
             {
@@ -120,13 +120,13 @@ namespace GameProject1
         }
         public void GetNearby(ref Vector2 pos, float radius, ref Dictionary<GameObject, int> nearbyObjects)
         {
-            Vector2 t = new Vector2(pos.X + mCenter.X - radius, pos.Y + mCenter.Y - radius);
-            Vector2 b = new Vector2(pos.X + mCenter.X + radius, pos.Y + mCenter.Y + radius);
+            Vector2 topLeft = new Vector2(pos.X + mCenter.X - radius, pos.Y + mCenter.Y - radius);
+            Vector2 bottomRight = new Vector2(pos.X + mCenter.X + radius, pos.Y + mCenter.Y + radius);
 
-            int left = CalculateRow(t.X);
-            int right = CalculateRow(b.X);
-            int top = CalculateRow(t.Y);
-            int bottom = CalculateRow(b.Y);
+            int left = CalculateRow(topLeft.X);
+            int right = CalculateRow(bottomRight.X);
+            int top = CalculateRow(topLeft.Y);
+            int bottom = CalculateRow(bottomRight.Y);
             
             for (int i = top; i <= bottom; ++i)
             {
