@@ -385,7 +385,7 @@ namespace GameProject1
                 }
 
                 facing += (charactersAttractionForce + orbitronsAttractionForce);
-                if (mParent == null && mHealth / mMaxHealth> 0.5f)
+                if (mParent == null && mHealth / mMaxHealth> Character.ATTACHMENT_HEALTH)
                 {
                     Character closestCandidate = null;
                     float closestDist = 1e9f;
