@@ -393,8 +393,8 @@ namespace GameProject1
                     {
                         if (candidate.Alive)
                         {
-                            Vector2 closestCandidateDist = mWorld.CalculateDir(candidate, this);
-                            float length2 = closestCandidateDist.Length();
+                            Vector2 candidateDir = mWorld.CalculateDir(candidate, this);
+                            float length2 = candidateDir.Length();
                             if (length2 < closestDist && (length2 <= MIN_ATTACHMENT_DIST))
                             {
                                 closestCandidate = candidate;
@@ -405,8 +405,8 @@ namespace GameProject1
                                 for (int i = 0; i < candidate.GetOrbitrons().Count; ++i)
                                 {
                                     Orbitron other = candidate.GetOrbitrons()[i];
-                                    closestCandidateDist = mWorld.CalculateDir(other, this);
-                                    length2 = closestCandidateDist.Length();
+                                    candidateDir = mWorld.CalculateDir(other, this);
+                                    length2 = candidateDir.Length();
                                     float min = (candidate.GetOrbitrons().Count - i - 1) * 5.0f + 100.0f;
                                     if (length2 < closestDist && (length2 <= min))
                                     {
