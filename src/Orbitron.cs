@@ -130,11 +130,9 @@ namespace GameProject1
 
             SetColor(parent.mDesiredColor, true);
 
-            FireParams fireParams = parent.GetFireParams(false);
-            SetFireParams(fireParams);
+            SetFireParams(parent.GetFireParams(false));
 
-            AnimationID currentID = characterParams.mOrbitronAnimId;
-            PlayAnim(currentID, true, true, true);
+            PlayAnim(characterParams.mOrbitronAnimId, true, true, true);
 
             Update(0.0f);
         }
@@ -151,8 +149,7 @@ namespace GameProject1
 
             CharacterParams characterParams = CharacterDB.sInstance.GetParams(characterType);
 
-            FireParams fireParams = characterParams.mFireParams;
-            SetFireParams(fireParams);
+            SetFireParams(characterParams.mFireParams);
 
             mMaxHealth = characterParams.mMaxHealth * 0.5f;
             MaxVelocity = (characterParams.mMaxVelocity * 1.5f);
@@ -195,8 +192,7 @@ namespace GameProject1
                 SetColor(new Color(128, 128, 128, 255), true);
             }
 
-            AnimationID id = characterParams.mOrbitronAnimId;
-            PlayAnim(id, true, true, true);
+            PlayAnim(characterParams.mOrbitronAnimId, true, true, true);
 
             Update(0.0f);
         }
@@ -221,14 +217,14 @@ namespace GameProject1
                 mColorTime += dt;
                 if (mParent == null)
                     mColorTime += dt;
-                float dist = (float)Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
-                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, (float)dist);
+                float lerpVal = Math.Min(mColorTime / MAX_COLOR_TIME, 1.0f);
+                mCurrentColor = Color.Lerp(mSourceColor, mTargetColor, lerpVal);
             }
 
             float scale = 1.0f;
             if (mAge < 1.0f)
             {
-                scale = (float)Math.Max(Math.Min((mAge + dt) / 1.0f, 1.0f), 0.0f);
+                scale = Math.Max(Math.Min((mAge + dt) / 1.0f, 1.0f), 0.0f);
                 mCurrentColor.A = (byte)(mCurrentColor.A * scale);
             }
 
@@ -245,8 +241,8 @@ namespace GameProject1
                     else
                     {
                         // Invincible so flash (sin wave).
-                        float dist = (float)(Math.Abs(Math.Sin(2 * Math.PI * mParent.Age))) * (0.65f);
-                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, (int)drawColor.A), dist);
+                        float lerpVal = (float)(Math.Abs(Math.Sin(2 * Math.PI * mParent.Age))) * (0.65f);
+                        drawColor = Color.Lerp(drawColor, new Color(192, 192, 192, (int)drawColor.A), lerpVal);
                     }
                 }
 
@@ -369,10 +365,9 @@ namespace GameProject1
                         if (other != this)
                         {
                             Vector2 dir = mWorld.CalculateDir(other, this);
-                            float l = dir.Length();
-                            dir /= l;
-                            Vector2 f = dir * 2000 / (l + 1) / (float)Math.Sqrt(mOrbitIndex);
-                            orbitronsAttractionForce += f;
+                            float dist = dir.Length();
+                            dir /= dist;
+                            orbitronsAttractionForce += dir * 2000 / (dist + 1) / (float)Math.Sqrt(mOrbitIndex);
                         }
                     }
 
@@ -390,7 +385,7 @@ namespace GameProject1
                 }
 
                 facing += (charactersAttractionForce + orbitronsAttractionForce);
-                if (mParent == null && mHealth / mMaxHealth> 0.5f)
+                if (mParent == null && mHealth / mMaxHealth> Character.ATTACHMENT_HEALTH)
                 {
                     Character closestCandidate = null;
                     float closestDist = 1e9f;
@@ -398,8 +393,8 @@ namespace GameProject1
                     {
                         if (candidate.Alive)
                         {
-                            Vector2 closestCandidateDist = mWorld.CalculateDir(candidate, this);
-                            float length2 = closestCandidateDist.Length();
+                            Vector2 candidateDir = mWorld.CalculateDir(candidate, this);
+                            float length2 = candidateDir.Length();
                             if (length2 < closestDist && (length2 <= MIN_ATTACHMENT_DIST))
                             {
                                 closestCandidate = candidate;
@@ -410,8 +405,8 @@ namespace GameProject1
                                 for (int i = 0; i < candidate.GetOrbitrons().Count; ++i)
                                 {
                                     Orbitron other = candidate.GetOrbitrons()[i];
-                                    closestCandidateDist = mWorld.CalculateDir(other, this);
-                                    length2 = closestCandidateDist.Length();
+                                    candidateDir = mWorld.CalculateDir(other, this);
+                                    length2 = candidateDir.Length();
                                     float min = (candidate.GetOrbitrons().Count - i - 1) * 5.0f + 100.0f;
                                     if (length2 < closestDist && (length2 <= min))
                                     {
@@ -489,9 +484,9 @@ namespace GameProject1
         public override void UpdateVelocity(float dt)
         {
             if (mParent != null && mParent.mSpeedy)
-                mVelocity = Vector2.Lerp(mVelocity, mFacing, (float)Math.Min(mAccel * dt * 2, 1.0f));
+                mVelocity = Vector2.Lerp(mVelocity, mFacing, Math.Min(mAccel * dt * 2, 1.0f));
             else
-                mVelocity = Vector2.Lerp(mVelocity, mFacing, (float)Math.Min(mAccel * dt, 1.0f));
+                mVelocity = Vector2.Lerp(mVelocity, mFacing, Math.Min(mAccel * dt, 1.0f));
 
             if (mNetPosUpdates > 0)
             {
@@ -647,7 +642,7 @@ namespace GameProject1
         /// Apply gravity to Orbitron
         ///</summary>
         /// <param name="gravityForce">How much gravity to apply</param>
-        /// <param name="gravityDir">The nonnormalized direction of gravity</param>
+        /// <param name="gravityDir">The normalised direction of gravity</param>
         public override void ApplyGravity(ref float gravityForce, ref Vector2 gravityDir, Actor sourceActor)
         {
             float movingGravity = gravityForce * sourceActor.mMass * sourceActor.GetGravityModifier();

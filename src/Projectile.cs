@@ -37,8 +37,7 @@ namespace GameProject1
             mVelocity = velocity;
             SetFacing(facing * mMaxVelocity);
             
-            var newRotation = (float)Math.Atan2(facing.X, -facing.Y);
-            mAnimControl.Rotation = newRotation;
+            mAnimControl.Rotation = (float)Math.Atan2(facing.X, -facing.Y);
 
             SetDefaultScale(actor.GetFireParams(true).mScale);
             SetColor(actor.GetColor());
@@ -109,7 +108,7 @@ namespace GameProject1
             else
             {
                 // Fade in/out
-                byte newAlpha = (byte)255;
+                byte newAlpha = 255;
                 if (mAge < 0.2f)
                 {
                     newAlpha = (byte)(Math.Max(Math.Min(mAge / 0.2f, 1.0f), 0.0f) * 255);
