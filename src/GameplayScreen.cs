@@ -17,7 +17,7 @@ namespace GameProject1
     /// </summary>
     public class GameplayScreen : MenuScreen, IDisposable
     {
-        private static float sMaxViewScale = 0.5f;
+        private static float sMinViewScale = 0.5f;
 
         private int mPreviousCountdownTimer = 0;
 
@@ -113,7 +113,7 @@ namespace GameProject1
             pauseMessageBox.ExitScreen();
             Game1.sInstance.ProfileManager.SaveGame();
 
-            sMaxViewScale = mGameState.GetLocalPlayers().Count > 1 ? 0.45f : 0.5f;
+            sMinViewScale = mGameState.GetLocalPlayers().Count > 1 ? 0.45f : 0.5f;
 
             mPrimaryPlayerIndex = Game1.sInstance.ProfileManager.GetPrimaryPlayerIndex();
 
@@ -1008,7 +1008,7 @@ namespace GameProject1
                     float prevZoom = player.mRenderer.mParams.mViewScale;
                     float zoomdist = prevZoom < viewZoom ? 0.33f : 1.0f;
                     viewZoom = MathHelper.Lerp(prevZoom, viewZoom, zoomdist * (float)gameTime.ElapsedGameTime.TotalSeconds);
-                    viewZoom = Math.Max(viewZoom, sMaxViewScale);
+                    viewZoom = Math.Max(viewZoom, sMinViewScale);
                     player.mRenderer.mParams.mViewScale = viewZoom;
                 }
                 player.mRenderer.mParams.mViewPos = actor.mPosition;
