@@ -1000,14 +1000,14 @@ namespace GameProject1
                 {
                     float viewZoom = 1.0f;
                     // Calc view scale.
-                    float a = actor.mVelocity.Length() / actor.mMaxVelocity;
-                    float c = actor.GetFacing().Length() / actor.mMaxVelocity;
-                    float bc = Math.Max(c, a);
-                    viewZoom = 1.0f - 0.75f * bc;
+                    float speedRatio = actor.mVelocity.Length() / actor.mMaxVelocity;
+                    float facingRatio = actor.GetFacing().Length() / actor.mMaxVelocity;
+                    float motionRatio = Math.Max(facingRatio, speedRatio);
+                    viewZoom = 1.0f - 0.75f * motionRatio;
 
                     float prevZoom = player.mRenderer.mParams.mViewScale;
-                    float zoomdist = prevZoom < viewZoom ? 0.33f : 1.0f;
-                    viewZoom = MathHelper.Lerp(prevZoom, viewZoom, zoomdist * (float)gameTime.ElapsedGameTime.TotalSeconds);
+                    float zoomRate = prevZoom < viewZoom ? 0.33f : 1.0f;
+                    viewZoom = MathHelper.Lerp(prevZoom, viewZoom, zoomRate * (float)gameTime.ElapsedGameTime.TotalSeconds);
                     viewZoom = Math.Max(viewZoom, sMinViewScale);
                     player.mRenderer.mParams.mViewScale = viewZoom;
                 }
