@@ -170,7 +170,7 @@ namespace GameProject1
 
         private void InitLevelMessageBox(MessageBoxScreen messageBox, bool resetTitleMessage)
         {
-            int frags = mGameState.mProperties.mLimit;
+            int limit = mGameState.mProperties.mLimit;
             int time = mGameState.mProperties.mTimeLimit / 60;
             AILevel difficulty = mGameState.mProperties.mDifficulty;
 
@@ -202,7 +202,7 @@ namespace GameProject1
                         messageBox.AddMessage("Deathmatch");
                     }
                     messageBox.AddMessage("Destroy the most enemies");
-                    messageBox.AddMessage("Frag Limit :" + frags);
+                    messageBox.AddMessage("Frag Limit :" + limit);
                     break;
                 case GameModeEnum.TeamDeathMatch:
                     if (mGameState.Campaign)
@@ -222,7 +222,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("destroy the most enemies");
-                    messageBox.AddMessage("Frag Limit :" + frags);
+                    messageBox.AddMessage("Frag Limit :" + limit);
                     break;
                 case GameModeEnum.Survivor:
                     if (mGameState.Campaign)
@@ -279,7 +279,7 @@ namespace GameProject1
                         messageBox.AddMessage("Cluster Master");
                     }
                     messageBox.AddMessage("Become the biggest cluster");
-                    messageBox.AddMessage("Cluster Limit :" + frags);
+                    messageBox.AddMessage("Cluster Limit :" + limit);
                     break;
                 case GameModeEnum.TeamClusterMaster:
                     if (mGameState.Campaign)
@@ -299,7 +299,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("hold the most clusters");
-                    messageBox.AddMessage("Cluster Limit :" + frags);
+                    messageBox.AddMessage("Cluster Limit :" + limit);
                     break;
                 case GameModeEnum.ClusterMuster:
                     if (mGameState.Campaign)
@@ -319,7 +319,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Hold the 'Muster' cluster");
                     messageBox.AddMessage("for the longest time");
-                    messageBox.AddMessage("Score Limit :" + frags);
+                    messageBox.AddMessage("Score Limit :" + limit);
                     break;
                 case GameModeEnum.TeamClusterMuster:
                     if (mGameState.Campaign)
@@ -340,7 +340,7 @@ namespace GameProject1
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("hold the 'Muster' cluster");
                     messageBox.AddMessage("for the longest time");
-                    messageBox.AddMessage("Score Limit :" + frags);
+                    messageBox.AddMessage("Score Limit :" + limit);
                     break;
                 default:
                     break;
