@@ -971,7 +971,7 @@ namespace GameProject1
                             {
                                 shadowOffset = renderer.SmallFont.MeasureString(player.PlayerData.Name) / 2 + new Vector2(0,20);
                                 Color c = player.PlayerData.TextColor;
-                                c *= (((float)localPlayer.mNamesAlpha) / 255.0f);
+                                c *= localPlayer.mNamesAlpha / 255.0f;
                                 renderer.DrawShadowStringNormalised(renderer.SmallFont, player.PlayerData.Name,
                                                     player.Actor.mPosition,
                                                     c, 1.0f, shadowOffset);
@@ -1185,7 +1185,7 @@ namespace GameProject1
             // Split up the screen into a section for each player.
             int player_index = 0;
             // Fade the viewports to black as the game over overview appears.
-            float blacken = Math.Max((float)(mGameOverAlpha * 4.0f - 3.0f), 0.0f);
+            float blacken = Math.Max(mGameOverAlpha * 4.0f - 3.0f, 0.0f);
             SoundManager.sInstance.MuteSfxVolume(blacken > 0.0f);
 
             foreach (LocalPlayer player in mGameState.GetLocalPlayers())
@@ -1233,7 +1233,7 @@ namespace GameProject1
                 }
                 if (mGameOverAlpha>0.0f)
                 {
-                    float overViewAlpha = Math.Max((float)(mGameOverAlpha * 4.0f - 3.0f), 0.0f);
+                    float overViewAlpha = Math.Max(mGameOverAlpha * 4.0f - 3.0f, 0.0f);
                     mWorldRenderer.mParams.mAlpha = alpha *  overViewAlpha;
                     Game1.sInstance.GameState.World.DrawOverview(gameTime, mWorldRenderer, true);
                     mWorldRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
