@@ -903,7 +903,7 @@ namespace GameProject1
             mGameState.mWorld.Exit();
             base.ExitScreen();
 
-            mGameState.NetworkSession.SessionProperties[0] = mGameState.Level;
+            mGameState.NetworkSession.SessionProperties[(int)SessionProperty.Level] = mGameState.Level;
             mGameState.NetworkSession.GamerJoined -= new EventHandler<GamerJoinedEventArgs>(mGameState.mLobbyScreen.networkSession_GamerJoined);
             mGameState.NetworkSession.GamerJoined += new EventHandler<GamerJoinedEventArgs>(mGameState.mLobbyScreen.networkSession_GamerJoined);
             mGameState.NetworkSession.EndGame();
