@@ -133,7 +133,7 @@ namespace GameProject1
         public const int AIDifficulty = (int)SessionProperty.AILevel;
         public const int ScoreLimit = (int)SessionProperty.Limit;
         public const int TimeLimit = (int)SessionProperty.TimeLimit;
-        public const int AllowsCampaignMode = (int)SessionProperty.FriendlyFire; // friendly fire in bit 0, + 2 for Cycle Map
+        public const int FriendlyFire = (int)SessionProperty.FriendlyFire; // friendly fire in bit 0, + 2 for Cycle Map
     }
 
     public enum AILevel

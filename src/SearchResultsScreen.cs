@@ -478,8 +478,8 @@ namespace GameProject1
                             names.Add(AI_DIFFICULTY_STRINGS[(int)props[NetworkSessionProp.AIDifficulty]]);
                         else
                             names.Add("Off");
-                        names.Add(props[NetworkSessionProp.AllowsCampaignMode] >= 2 ? "On" : "Off");
-                        names.Add(((int?)props[NetworkSessionProp.AllowsCampaignMode] % 2) == 1 ? "On" : "Off");
+                        names.Add(props[NetworkSessionProp.FriendlyFire] >= 2 ? "On" : "Off");
+                        names.Add(((int?)props[NetworkSessionProp.FriendlyFire] % 2) == 1 ? "On" : "Off");
                         MenuEntryColumns sessionEntry = new MenuEntryColumns(mRenderer.SmallFont, i);
                         sessionEntry.ColumnWidths = widths;
                         sessionEntry.Text = names;
