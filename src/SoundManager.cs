@@ -426,7 +426,7 @@ namespace GameProject1
         {
 			for (int i = mSoundEffectInstances.Count - 1; i >= 0; --i)
 			{
-                if ((int)mSoundEffectInstances[i].mId > 7)
+                if ((int)mSoundEffectInstances[i].mId >= (int)SoundEffectID.Shoot)
                 {
 				    mSoundEffectInstances[i].mInstance.Stop();
 				    List<PositionalSoundEffectInstance> instancePool = mSoundEffectInstancePool[(int)mSoundEffectInstances[i].mId];
@@ -436,7 +436,7 @@ namespace GameProject1
 
 			for (int i = mPendingSoundEffectInstances.Count - 1; i >= 0; --i)
 			{
-                if ((int)mPendingSoundEffectInstances[i].mId > 7)
+                if ((int)mPendingSoundEffectInstances[i].mId >= (int)SoundEffectID.Shoot)
                 {
 				    mPendingSoundEffectInstances[i].mInstance.Stop();
 				    List<PositionalSoundEffectInstance> instancePool = mSoundEffectInstancePool[(int)mPendingSoundEffectInstances[i].mId];
