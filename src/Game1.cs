@@ -406,7 +406,7 @@ namespace GameProject1
         public void DrawLoading(GameTime gameTime)
         {
             float time = gameTime.TotalGameTime.Milliseconds / 1000.0f;
-            float rotation = 6.283185307179586f * (time % 1f);
+            float rotation = MathHelper.TwoPi * (time % 1f);
 
             mLoadingRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, false);
 
