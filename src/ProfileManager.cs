@@ -761,11 +761,11 @@ namespace GameProject1
         {
             if (isSaving || isLoading)
             {
-                Vector2 drawPos = new Vector2(mSaveTexture.Width / 2, mSaveTexture.Height / 2);
+                Vector2 origin = new Vector2(mSaveTexture.Width / 2, mSaveTexture.Height / 2);
                 float totalSecondMultiplier = gameTime.TotalGameTime.Milliseconds / 1000f;
                 float rotation = (float)(2 * Math.PI * (totalSecondMultiplier % 1f));
                 mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, false);
-                mRenderer.DrawFixed(mSaveTexture, mRenderParams.mHalfViewportSize, null, Color.White, rotation, drawPos,
+                mRenderer.DrawFixed(mSaveTexture, mRenderParams.mHalfViewportSize, null, Color.White, rotation, origin,
                     1, SpriteEffects.None, 1);
                 mRenderer.EndDraw(Game1.sNullGameTime, false, false);
             }
