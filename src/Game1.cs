@@ -414,7 +414,7 @@ namespace GameProject1
             mLoadingRenderer.DrawFixed(mLoadingBackground, Vector2.Zero, Color.White, 1f);
 
             // Loading text
-            Vector2 loadingOrigin = new Vector2((float)(mLoadingTexture.Width / 2), (float)(mLoadingTexture.Height / 2));
+            Vector2 loadingOrigin = new Vector2(mLoadingTexture.Width / 2, mLoadingTexture.Height / 2);
             Vector2 loadingPos = mLoadingRenderParams.mHalfViewportSize + new Vector2(180f, 64f);
             mLoadingRenderer.DrawFixed(mLoadingTexture, loadingPos, null, Color.White, rotation, loadingOrigin, 1f, SpriteEffects.None, 1f);
 
