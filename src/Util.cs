@@ -40,8 +40,8 @@ namespace GameProject1
             int numberBufferIndex = 0;
             do
             {
-                int tmp = number % 10; // offset 48 from char '0'
-                numberBuffer[numberBufferIndex] = (char)(48 + tmp);
+                int digit = number % 10; // offset 48 from char '0'
+                numberBuffer[numberBufferIndex] = (char)(48 + digit);
                 number /= 10;
                 ++numberBufferIndex;
             }
@@ -72,8 +72,8 @@ namespace GameProject1
             {
                 do
                 {
-                    int tmp = number % 10; // offset 48 from char '0'
-                    numberBuffer[numberBufferIndex] = (char)(48 + tmp);
+                    int digit = number % 10; // offset 48 from char '0'
+                    numberBuffer[numberBufferIndex] = (char)(48 + digit);
                     number /= 10;
                     ++numberBufferIndex;
                 }
@@ -85,8 +85,8 @@ namespace GameProject1
 
             do
             {
-                int tmp = intPart % 10; // offset 48 from char '0'
-                numberBuffer[numberBufferIndex] = (char)(48 + tmp);
+                int digit = intPart % 10; // offset 48 from char '0'
+                numberBuffer[numberBufferIndex] = (char)(48 + digit);
                 intPart /= 10;
                 ++numberBufferIndex;
             }
