@@ -115,8 +115,7 @@ namespace GameProject1
 | System.Reflection.BindingFlags.Static);
             if (fi == null)
                 return stringBuilder.ToString();
-            string val = (string)fi.GetValue(stringBuilder);
-            return val;
+            return (string)fi.GetValue(stringBuilder);
         }
     }
 }
