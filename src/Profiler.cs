@@ -36,12 +36,12 @@ namespace GameProject1
 
         public void Print(double totalTime)
         {
-            double dt = stopwatch.Elapsed.TotalSeconds * 100.0 / totalTime;
+            double percent = stopwatch.Elapsed.TotalSeconds * 100.0 / totalTime;
             outputStr.Remove(0, outputStr.Length);
             Util.AppendFree(outputStr, ref name);
             outputStr.Append(':');
             outputStr.Append(' ');
-            Util.AppendFree(outputStr, dt, 2);
+            Util.AppendFree(outputStr, percent, 2);
             outputStr.Append('%');
             Console.WriteLine(outputStr);
 
