@@ -229,19 +229,19 @@ namespace GameProject1
                 mShowNames = 1;
                 mSecondaryShowNames = 1;
 
-                mLevelSelectIndices[0] = 0;
-                mLevelSelectIndices[1] = 0;
-                mLevelSelectIndices[2] = 3;
-                mLevelSelectIndices[3] = 1;
-                mLevelSelectIndices[4] = 1;
-                mLevelSelectIndices[5] = 3;
-                mLevelSelectIndices[6] = 3;
-                mLevelSelectIndices[7] = 0;
-                mLevelSelectIndices[8] = 2;
-                mLevelSelectIndices[9] = 2;
-                mLevelSelectIndices[10] = 1;
-                mLevelSelectIndices[11] = 1;
-                mLevelSelectIndices[12] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.Map] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.GameMode] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.MaxPlayers] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.AIEnabled] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.FragLimit] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.MusterLimit] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.ClusterLimit] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.SurvivorLives] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.Difficulty] = 2;
+                mLevelSelectIndices[(int)LevelSelectIndices.TimeLimit] = 2;
+                mLevelSelectIndices[(int)LevelSelectIndices.FriendlyFire] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.CycleMap] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.PrivateMatch] = 0;
 
                 mSfxVolume = 10;
                 mMusicVolume = 10;
