@@ -248,7 +248,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -264,7 +264,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -280,7 +280,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -307,7 +307,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -323,7 +323,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
