@@ -92,7 +92,7 @@ namespace GameProject1
         public float mMinPitch;
         public float mMaxPitch;
         public float mEmitterRadius;
-        public float mMaxDist;
+        public float mMaxDistSquared;
         public SoundInstancePool(SoundEffectID id, string filename, float volume, float minPitch, float maxPitch, float maxDist, float distScale, int maxInstances, bool loop)
             : base(maxInstances)
         {
@@ -102,7 +102,7 @@ namespace GameProject1
             mVolume = volume;
             mMinPitch = minPitch;
             mMaxPitch = maxPitch;
-            mMaxDist = maxDist * maxDist;
+            mMaxDistSquared = maxDist * maxDist;
 
             mEffect = Game1.sInstance.Content.Load<SoundEffect>(@"Audio\Sfx\" + filename);
 

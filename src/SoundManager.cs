@@ -299,7 +299,7 @@ namespace GameProject1
                 foreach (PositionalSoundEffectInstance instance in mPendingSoundEffectInstances)
                 {
                     SoundInstancePool instancePool = mSoundEffectInstancePool[(int)instance.mId];
-                    if (CalculateMinimumDistanceSquared(instance.mEmittingActor) < instancePool.mMaxDist)
+                    if (CalculateMinimumDistanceSquared(instance.mEmittingActor) < instancePool.mMaxDistSquared)
                     {                    
                         instance.Apply3D();
 
