@@ -87,7 +87,7 @@ namespace GameProject1
     /*
      * The list of sound effect ids defined in sound manager are used to only need to load the cue 
      *      in sound manager
-     * PlaySoundEffect assumes that these sound effect ids are in the correct order so that "GetCue(soundEffectID)" works
+     * PlaySoundEffect indexes SoundManager's sound instance pools by (int)soundEffectID, and ids from Shoot on are the gameplay sounds
      */
     public enum SoundEffectID
     {
