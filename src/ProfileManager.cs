@@ -762,8 +762,8 @@ namespace GameProject1
             if (isSaving || isLoading)
             {
                 Vector2 origin = new Vector2(mSaveTexture.Width / 2, mSaveTexture.Height / 2);
-                float totalSecondMultiplier = gameTime.TotalGameTime.Milliseconds / 1000f;
-                float rotation = (float)(2 * Math.PI * (totalSecondMultiplier % 1f));
+                float secondFraction = gameTime.TotalGameTime.Milliseconds / 1000f;
+                float rotation = (float)(2 * Math.PI * (secondFraction % 1f));
                 mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, false);
                 mRenderer.DrawFixed(mSaveTexture, mRenderParams.mHalfViewportSize, null, Color.White, rotation, origin,
                     1, SpriteEffects.None, 1);
