@@ -248,7 +248,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -264,7 +264,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -280,7 +280,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -307,7 +307,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -323,7 +323,7 @@ namespace GameProject1
                 exitScreen.ClearMenuEntries();
                 exitScreen.AddMenuEntry(new MenuEntry(
                             null,
-                            0,
+                            (int)MenuEntryName.Continue,
                             "Continue"),
                                         this.ProfileManager.GetPrimaryPlayerIndex());
 
@@ -406,7 +406,7 @@ namespace GameProject1
         public void DrawLoading(GameTime gameTime)
         {
             float time = gameTime.TotalGameTime.Milliseconds / 1000.0f;
-            float rotation = 6.283185307179586f * (time % 1f);
+            float rotation = MathHelper.TwoPi * (time % 1f);
 
             mLoadingRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, false);
 
@@ -414,9 +414,9 @@ namespace GameProject1
             mLoadingRenderer.DrawFixed(mLoadingBackground, Vector2.Zero, Color.White, 1f);
 
             // Loading text
-            Vector2 loadingTextPos = new Vector2((float)(mLoadingTexture.Width / 2), (float)(mLoadingTexture.Height / 2));
+            Vector2 loadingOrigin = new Vector2(mLoadingTexture.Width / 2, mLoadingTexture.Height / 2);
             Vector2 loadingPos = mLoadingRenderParams.mHalfViewportSize + new Vector2(180f, 64f);
-            mLoadingRenderer.DrawFixed(mLoadingTexture, loadingPos, null, Color.White, rotation, loadingTextPos, 1f, SpriteEffects.None, 1f);
+            mLoadingRenderer.DrawFixed(mLoadingTexture, loadingPos, null, Color.White, rotation, loadingOrigin, 1f, SpriteEffects.None, 1f);
 
             // End rendering
             mLoadingRenderer.EndDraw(sNullGameTime, false, false);

@@ -17,7 +17,7 @@ namespace GameProject1
     /// </summary>
     public class GameplayScreen : MenuScreen, IDisposable
     {
-        private static float sMaxViewScale = 0.5f;
+        private static float sMinViewScale = 0.5f;
 
         private int mPreviousCountdownTimer = 0;
 
@@ -113,7 +113,7 @@ namespace GameProject1
             pauseMessageBox.ExitScreen();
             Game1.sInstance.ProfileManager.SaveGame();
 
-            sMaxViewScale = mGameState.GetLocalPlayers().Count > 1 ? 0.45f : 0.5f;
+            sMinViewScale = mGameState.GetLocalPlayers().Count > 1 ? 0.45f : 0.5f;
 
             mPrimaryPlayerIndex = Game1.sInstance.ProfileManager.GetPrimaryPlayerIndex();
 
@@ -170,7 +170,7 @@ namespace GameProject1
 
         private void InitLevelMessageBox(MessageBoxScreen messageBox, bool resetTitleMessage)
         {
-            int frags = mGameState.mProperties.mLimit;
+            int limit = mGameState.mProperties.mLimit;
             int time = mGameState.mProperties.mTimeLimit / 60;
             AILevel difficulty = mGameState.mProperties.mDifficulty;
 
@@ -202,7 +202,7 @@ namespace GameProject1
                         messageBox.AddMessage("Deathmatch");
                     }
                     messageBox.AddMessage("Destroy the most enemies");
-                    messageBox.AddMessage("Frag Limit :" + frags);
+                    messageBox.AddMessage("Frag Limit :" + limit);
                     break;
                 case GameModeEnum.TeamDeathMatch:
                     if (mGameState.Campaign)
@@ -222,7 +222,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("destroy the most enemies");
-                    messageBox.AddMessage("Frag Limit :" + frags);
+                    messageBox.AddMessage("Frag Limit :" + limit);
                     break;
                 case GameModeEnum.Survivor:
                     if (mGameState.Campaign)
@@ -279,7 +279,7 @@ namespace GameProject1
                         messageBox.AddMessage("Cluster Master");
                     }
                     messageBox.AddMessage("Become the biggest cluster");
-                    messageBox.AddMessage("Cluster Limit :" + frags);
+                    messageBox.AddMessage("Cluster Limit :" + limit);
                     break;
                 case GameModeEnum.TeamClusterMaster:
                     if (mGameState.Campaign)
@@ -299,7 +299,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("hold the most clusters");
-                    messageBox.AddMessage("Cluster Limit :" + frags);
+                    messageBox.AddMessage("Cluster Limit :" + limit);
                     break;
                 case GameModeEnum.ClusterMuster:
                     if (mGameState.Campaign)
@@ -319,7 +319,7 @@ namespace GameProject1
                     }
                     messageBox.AddMessage("Hold the 'Muster' cluster");
                     messageBox.AddMessage("for the longest time");
-                    messageBox.AddMessage("Score Limit :" + frags);
+                    messageBox.AddMessage("Score Limit :" + limit);
                     break;
                 case GameModeEnum.TeamClusterMuster:
                     if (mGameState.Campaign)
@@ -340,7 +340,7 @@ namespace GameProject1
                     messageBox.AddMessage("Help your team");
                     messageBox.AddMessage("hold the 'Muster' cluster");
                     messageBox.AddMessage("for the longest time");
-                    messageBox.AddMessage("Score Limit :" + frags);
+                    messageBox.AddMessage("Score Limit :" + limit);
                     break;
                 default:
                     break;
@@ -903,7 +903,7 @@ namespace GameProject1
             mGameState.mWorld.Exit();
             base.ExitScreen();
 
-            mGameState.NetworkSession.SessionProperties[0] = mGameState.Level;
+            mGameState.NetworkSession.SessionProperties[(int)SessionProperty.Level] = mGameState.Level;
             mGameState.NetworkSession.GamerJoined -= new EventHandler<GamerJoinedEventArgs>(mGameState.mLobbyScreen.networkSession_GamerJoined);
             mGameState.NetworkSession.GamerJoined += new EventHandler<GamerJoinedEventArgs>(mGameState.mLobbyScreen.networkSession_GamerJoined);
             mGameState.NetworkSession.EndGame();
@@ -971,7 +971,7 @@ namespace GameProject1
                             {
                                 shadowOffset = renderer.SmallFont.MeasureString(player.PlayerData.Name) / 2 + new Vector2(0,20);
                                 Color c = player.PlayerData.TextColor;
-                                c *= (((float)localPlayer.mNamesAlpha) / 255.0f);
+                                c *= localPlayer.mNamesAlpha / 255.0f;
                                 renderer.DrawShadowStringNormalised(renderer.SmallFont, player.PlayerData.Name,
                                                     player.Actor.mPosition,
                                                     c, 1.0f, shadowOffset);
@@ -1000,15 +1000,15 @@ namespace GameProject1
                 {
                     float viewZoom = 1.0f;
                     // Calc view scale.
-                    float a = actor.mVelocity.Length() / actor.mMaxVelocity;
-                    float c = actor.GetFacing().Length() / actor.mMaxVelocity;
-                    float bc = Math.Max(c, a);
-                    viewZoom = 1.0f - 0.75f * bc;
+                    float speedRatio = actor.mVelocity.Length() / actor.mMaxVelocity;
+                    float facingRatio = actor.GetFacing().Length() / actor.mMaxVelocity;
+                    float motionRatio = Math.Max(facingRatio, speedRatio);
+                    viewZoom = 1.0f - 0.75f * motionRatio;
 
                     float prevZoom = player.mRenderer.mParams.mViewScale;
-                    float zoomdist = prevZoom < viewZoom ? 0.33f : 1.0f;
-                    viewZoom = MathHelper.Lerp(prevZoom, viewZoom, zoomdist * (float)gameTime.ElapsedGameTime.TotalSeconds);
-                    viewZoom = Math.Max(viewZoom, sMaxViewScale);
+                    float zoomRate = prevZoom < viewZoom ? 0.33f : 1.0f;
+                    viewZoom = MathHelper.Lerp(prevZoom, viewZoom, zoomRate * (float)gameTime.ElapsedGameTime.TotalSeconds);
+                    viewZoom = Math.Max(viewZoom, sMinViewScale);
                     player.mRenderer.mParams.mViewScale = viewZoom;
                 }
                 player.mRenderer.mParams.mViewPos = actor.mPosition;
@@ -1185,7 +1185,7 @@ namespace GameProject1
             // Split up the screen into a section for each player.
             int player_index = 0;
             // Fade the viewports to black as the game over overview appears.
-            float blacken = Math.Max((float)(mGameOverAlpha * 4.0f - 3.0f), 0.0f);
+            float blacken = Math.Max(mGameOverAlpha * 4.0f - 3.0f, 0.0f);
             SoundManager.sInstance.MuteSfxVolume(blacken > 0.0f);
 
             foreach (LocalPlayer player in mGameState.GetLocalPlayers())
@@ -1233,7 +1233,7 @@ namespace GameProject1
                 }
                 if (mGameOverAlpha>0.0f)
                 {
-                    float overViewAlpha = Math.Max((float)(mGameOverAlpha * 4.0f - 3.0f), 0.0f);
+                    float overViewAlpha = Math.Max(mGameOverAlpha * 4.0f - 3.0f, 0.0f);
                     mWorldRenderer.mParams.mAlpha = alpha *  overViewAlpha;
                     Game1.sInstance.GameState.World.DrawOverview(gameTime, mWorldRenderer, true);
                     mWorldRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);

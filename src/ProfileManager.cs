@@ -229,19 +229,19 @@ namespace GameProject1
                 mShowNames = 1;
                 mSecondaryShowNames = 1;
 
-                mLevelSelectIndices[0] = 0;
-                mLevelSelectIndices[1] = 0;
-                mLevelSelectIndices[2] = 3;
-                mLevelSelectIndices[3] = 1;
-                mLevelSelectIndices[4] = 1;
-                mLevelSelectIndices[5] = 3;
-                mLevelSelectIndices[6] = 3;
-                mLevelSelectIndices[7] = 0;
-                mLevelSelectIndices[8] = 2;
-                mLevelSelectIndices[9] = 2;
-                mLevelSelectIndices[10] = 1;
-                mLevelSelectIndices[11] = 1;
-                mLevelSelectIndices[12] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.Map] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.GameMode] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.MaxPlayers] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.AIEnabled] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.FragLimit] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.MusterLimit] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.ClusterLimit] = 3;
+                mLevelSelectIndices[(int)LevelSelectIndices.SurvivorLives] = 0;
+                mLevelSelectIndices[(int)LevelSelectIndices.Difficulty] = 2;
+                mLevelSelectIndices[(int)LevelSelectIndices.TimeLimit] = 2;
+                mLevelSelectIndices[(int)LevelSelectIndices.FriendlyFire] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.CycleMap] = 1;
+                mLevelSelectIndices[(int)LevelSelectIndices.PrivateMatch] = 0;
 
                 mSfxVolume = 10;
                 mMusicVolume = 10;
@@ -761,11 +761,11 @@ namespace GameProject1
         {
             if (isSaving || isLoading)
             {
-                Vector2 drawPos = new Vector2(mSaveTexture.Width / 2, mSaveTexture.Height / 2);
-                float totalSecondMultiplier = gameTime.TotalGameTime.Milliseconds / 1000f;
-                float rotation = (float)(2 * Math.PI * (totalSecondMultiplier % 1f));
+                Vector2 origin = new Vector2(mSaveTexture.Width / 2, mSaveTexture.Height / 2);
+                float secondFraction = gameTime.TotalGameTime.Milliseconds / 1000f;
+                float rotation = (float)(2 * Math.PI * (secondFraction % 1f));
                 mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, false);
-                mRenderer.DrawFixed(mSaveTexture, mRenderParams.mHalfViewportSize, null, Color.White, rotation, drawPos,
+                mRenderer.DrawFixed(mSaveTexture, mRenderParams.mHalfViewportSize, null, Color.White, rotation, origin,
                     1, SpriteEffects.None, 1);
                 mRenderer.EndDraw(Game1.sNullGameTime, false, false);
             }
