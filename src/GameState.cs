@@ -199,14 +199,14 @@ namespace GameProject1
             }
 			else
 			{
-				mProperties.mLimit = mNetworkSession.SessionProperties[5].Value;
-				mProperties.mMaxPlayers = mNetworkSession.SessionProperties[2].Value;
-				mProperties.mAIEnabled = mNetworkSession.SessionProperties[3].Value >= 32;
-				mProperties.mDifficulty = (AILevel)mNetworkSession.SessionProperties[4].Value;
-				mProperties.mGameModeEnum = (GameModeEnum)mNetworkSession.SessionProperties[1].Value;
-				mProperties.mTimeLimit = mNetworkSession.SessionProperties[6].Value * 60; // Minutes to seconds.
-				mProperties.mFriendlyFire = mNetworkSession.SessionProperties[7].Value % 2 == 1;
-				mProperties.mCycleMap = mNetworkSession.SessionProperties[7].Value >= 2;
+				mProperties.mLimit = mNetworkSession.SessionProperties[(int)SessionProperty.Limit].Value;
+				mProperties.mMaxPlayers = mNetworkSession.SessionProperties[(int)SessionProperty.MaxPlayers].Value;
+				mProperties.mAIEnabled = mNetworkSession.SessionProperties[(int)SessionProperty.AIEnabled].Value >= 32;
+				mProperties.mDifficulty = (AILevel)mNetworkSession.SessionProperties[(int)SessionProperty.AILevel].Value;
+				mProperties.mGameModeEnum = (GameModeEnum)mNetworkSession.SessionProperties[(int)SessionProperty.GameMode].Value;
+				mProperties.mTimeLimit = mNetworkSession.SessionProperties[(int)SessionProperty.TimeLimit].Value * 60; // Minutes to seconds.
+				mProperties.mFriendlyFire = mNetworkSession.SessionProperties[(int)SessionProperty.FriendlyFire].Value % 2 == 1;
+				mProperties.mCycleMap = mNetworkSession.SessionProperties[(int)SessionProperty.FriendlyFire].Value >= 2;
 			}
 		}
 
