@@ -430,7 +430,7 @@ namespace GameProject1
                     else
                         player.AI = new HunterAI(mProperties.mDifficulty);
                 }
-				player.PlayerData.ColorIndex = mAIColors[i] * (float)CharacterDB.sInstance.GetMaxColorIndex(player.PlayerData.mTeamId);
+				player.PlayerData.ColorIndex = mAIColors[i] * CharacterDB.sInstance.GetMaxColorIndex(player.PlayerData.mTeamId);
 			}
         }
 
@@ -517,7 +517,7 @@ namespace GameProject1
                 player.mRenderer.Init(mWorld, rendererParams, player);
                 player.mRenderParams = rendererParams;
 
-                ViewportRendererParams radarParams = new ViewportRendererParams(radarViewport, 1.0f, Vector2.Zero, (float)radarViewport.Width / (World.GetExtentsSize().X - 256.0f), 1); // Default parameters.
+                ViewportRendererParams radarParams = new ViewportRendererParams(radarViewport, 1.0f, Vector2.Zero, radarViewport.Width / (World.GetExtentsSize().X - 256.0f), 1); // Default parameters.
                 player.mRadarRenderer = mRadarRenderers[index];
                 player.mRadarRenderer.Init(mWorld, radarParams, player);
                 player.mRadarRenderParams = radarParams;
