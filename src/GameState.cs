@@ -408,11 +408,11 @@ namespace GameProject1
 				
 				Player player = AddAIPlayer(playerData);
                 
-                int randomCharacter = i;
+                int characterIndex = i;
 
-                if ((randomCharacter % 3) == 0)
+                if ((characterIndex % 3) == 0)
 				    player.PlayerData.CharacterType = CharacterType.Plasma;
-                else if ((randomCharacter % 3) == 1)
+                else if ((characterIndex % 3) == 1)
                     player.PlayerData.CharacterType = CharacterType.Elec;
                 else
                     player.PlayerData.CharacterType = CharacterType.Fire;
