@@ -236,8 +236,8 @@ namespace GameProject1
 
                
             }
-            mGameState.Level = mGameState.NetworkSession.SessionProperties[0].Value;
-            GameModeEnum gameMode = (GameModeEnum) mGameState.NetworkSession.SessionProperties[1].Value;
+            mGameState.Level = mGameState.NetworkSession.SessionProperties[(int)SessionProperty.Level].Value;
+            GameModeEnum gameMode = (GameModeEnum) mGameState.NetworkSession.SessionProperties[(int)SessionProperty.GameMode].Value;
             switch (gameMode)
             {
                 case GameModeEnum.TeamDeathMatch:
@@ -655,13 +655,13 @@ namespace GameProject1
             {
                 if (mGameState.NetworkSession != null && mGameState.IsHost())
                 {
-                    if(mGameState.NetworkSession.SessionProperties[3] >= 32 &&  mGameState.NetworkSession.SessionProperties[3] != null)
+                    if(mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] >= 32 &&  mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] != null)
                     {
-                        mGameState.NetworkSession.SessionProperties[3] = numTeamPlayers[2] + 32;
+                        mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] = numTeamPlayers[2] + 32;
                     }
                     else
                     {
-                        mGameState.NetworkSession.SessionProperties[3] = numTeamPlayers[2];
+                        mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] = numTeamPlayers[2];
                     }
                 }
             }
