@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Storage;
 using System;
 using System.Collections.Generic;
 using System.Resources;
-using NetworkSessionTypeEnum = GameProject1.SessionProperty;
 
 namespace GameProject1
 {
@@ -845,51 +844,51 @@ namespace GameProject1
             try
             {                
                 NetworkSessionProperties props = new NetworkSessionProperties();
-                props[(int)NetworkSessionTypeEnum.Level] = mGameState.Level;
+                props[(int)SessionProperty.Level] = mGameState.Level;
 
                 if (mCampaign)
                 {
                     CampaignLevelData campaignLevelData = LevelDB.sInstance.CampaignLevels[mGameState.Level];
-                    props[(int)NetworkSessionTypeEnum.GameMode] = campaignLevelData.Params[0];
-                    props[(int)NetworkSessionTypeEnum.MaxPlayers] = campaignLevelData.Params[2];
-                    props[(int)NetworkSessionTypeEnum.SessionType] = 32;
-                    props[(int)NetworkSessionTypeEnum.Difficulty] = campaignLevelData.Params[3];
-                    props[(int)NetworkSessionTypeEnum.TimeLimit] = campaignLevelData.Params[4];
-                    props[(int)NetworkSessionTypeEnum.FriendlyFire] = campaignLevelData.Params[5] + 2;
-                    props[(int)NetworkSessionTypeEnum.Limit] = campaignLevelData.Params[1];
+                    props[(int)SessionProperty.GameMode] = campaignLevelData.Params[0];
+                    props[(int)SessionProperty.MaxPlayers] = campaignLevelData.Params[2];
+                    props[(int)SessionProperty.SessionType] = 32;
+                    props[(int)SessionProperty.Difficulty] = campaignLevelData.Params[3];
+                    props[(int)SessionProperty.TimeLimit] = campaignLevelData.Params[4];
+                    props[(int)SessionProperty.FriendlyFire] = campaignLevelData.Params[5] + 2;
+                    props[(int)SessionProperty.Limit] = campaignLevelData.Params[1];
                 }
                 else
                 {
-                    props[(int)NetworkSessionTypeEnum.GameMode] = (int)GAME_MODES[GetIndex(LevelSelectIndices.GameMode)];
+                    props[(int)SessionProperty.GameMode] = (int)GAME_MODES[GetIndex(LevelSelectIndices.GameMode)];
 
                     //if not sys link always snap players to two, when using ai dont snap but still use difficulty
                     if (AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] == 0 && sessionType == NetworkSessionType.Local)
-                        props[(int)NetworkSessionTypeEnum.MaxPlayers] = 2;
+                        props[(int)SessionProperty.MaxPlayers] = 2;
                     else
-                        props[(int)NetworkSessionTypeEnum.MaxPlayers] = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)];
-                    props[(int)NetworkSessionTypeEnum.SessionType] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
-                    props[(int)NetworkSessionTypeEnum.Difficulty] = GetIndex(LevelSelectIndices.Difficulty);
-                    props[(int)NetworkSessionTypeEnum.TimeLimit] = TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)];
-                    props[(int)NetworkSessionTypeEnum.FriendlyFire] = GetIndex(LevelSelectIndices.FriendlyFire);
+                        props[(int)SessionProperty.MaxPlayers] = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)];
+                    props[(int)SessionProperty.SessionType] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
+                    props[(int)SessionProperty.Difficulty] = GetIndex(LevelSelectIndices.Difficulty);
+                    props[(int)SessionProperty.TimeLimit] = TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)];
+                    props[(int)SessionProperty.FriendlyFire] = GetIndex(LevelSelectIndices.FriendlyFire);
                     if (GetIndex(LevelSelectIndices.CycleMap) > 0)
-                        props[(int)NetworkSessionTypeEnum.FriendlyFire] += 2;
+                        props[(int)SessionProperty.FriendlyFire] += 2;
                     switch (GAME_MODES[GetIndex(LevelSelectIndices.GameMode)])
                     {
                         case GameModeEnum.DeathMatch:
                         case GameModeEnum.TeamDeathMatch:
-                            props[(int)NetworkSessionTypeEnum.Limit] = FRAG_LIMIT[GetIndex(LevelSelectIndices.FragLimit)];
+                            props[(int)SessionProperty.Limit] = FRAG_LIMIT[GetIndex(LevelSelectIndices.FragLimit)];
                             break;
                         case GameModeEnum.Survivor:
                         case GameModeEnum.TeamSurvivor:
-                            props[(int)NetworkSessionTypeEnum.Limit] = SURVIVOR_LIVES[GetIndex(LevelSelectIndices.SurvivorLives)];
+                            props[(int)SessionProperty.Limit] = SURVIVOR_LIVES[GetIndex(LevelSelectIndices.SurvivorLives)];
                             break;
                         case GameModeEnum.ClusterMaster:
                         case GameModeEnum.TeamClusterMaster:
-                            props[(int)NetworkSessionTypeEnum.Limit] = CLUSTER_LIMIT[GetIndex(LevelSelectIndices.ClusterLimit)];
+                            props[(int)SessionProperty.Limit] = CLUSTER_LIMIT[GetIndex(LevelSelectIndices.ClusterLimit)];
                             break;
                         case GameModeEnum.ClusterMuster:
                         case GameModeEnum.TeamClusterMuster:
-                            props[(int)NetworkSessionTypeEnum.Limit] = MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)];
+                            props[(int)SessionProperty.Limit] = MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)];
                             break;
                     }
 
@@ -899,7 +898,7 @@ namespace GameProject1
                 List<SignedInGamer> gamers = new List<SignedInGamer>(1);
                 gamers.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
 
-                int maxGamers = (int)props[(int)NetworkSessionTypeEnum.MaxPlayers] / 2;
+                int maxGamers = (int)props[(int)SessionProperty.MaxPlayers] / 2;
                 int maxPrivate = 0;
                 if (sessionType != NetworkSessionType.Local && sessionType != NetworkSessionType.PlayerMatch)
                 {
