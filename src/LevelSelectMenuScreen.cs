@@ -851,7 +851,7 @@ namespace GameProject1
                     CampaignLevelData campaignLevelData = LevelDB.sInstance.CampaignLevels[mGameState.Level];
                     props[(int)SessionProperty.GameMode] = campaignLevelData.Params[0];
                     props[(int)SessionProperty.MaxPlayers] = campaignLevelData.Params[2];
-                    props[(int)SessionProperty.SessionType] = 32;
+                    props[(int)SessionProperty.AIEnabled] = 32;
                     props[(int)SessionProperty.Difficulty] = campaignLevelData.Params[3];
                     props[(int)SessionProperty.TimeLimit] = campaignLevelData.Params[4];
                     props[(int)SessionProperty.FriendlyFire] = campaignLevelData.Params[5] + 2;
@@ -866,7 +866,7 @@ namespace GameProject1
                         props[(int)SessionProperty.MaxPlayers] = 2;
                     else
                         props[(int)SessionProperty.MaxPlayers] = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)];
-                    props[(int)SessionProperty.SessionType] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
+                    props[(int)SessionProperty.AIEnabled] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
                     props[(int)SessionProperty.Difficulty] = GetIndex(LevelSelectIndices.Difficulty);
                     props[(int)SessionProperty.TimeLimit] = TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)];
                     props[(int)SessionProperty.FriendlyFire] = GetIndex(LevelSelectIndices.FriendlyFire);
