@@ -88,34 +88,34 @@ namespace GameProject1
 
             // Create our menu entries.
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 1, "< Map >", LevelDB.sInstance.Levels[mGameState.Level].Name, 500));
+                mRenderer.Font, (int)LevelSelectEntries.Map, "< Map >", LevelDB.sInstance.Levels[mGameState.Level].Name, 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 2, "< Game Mode >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.GameMode, "< Game Mode >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 3, "< Limit >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.Limit, "< Limit >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 7, "< Time Limit >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.TimeLimit, "< Time Limit >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 5, "< AI Enabled >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.AIEnabled, "< AI Enabled >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 6, "< AI Difficulty >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.Difficulty, "< AI Difficulty >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                    mRenderer.Font, 4, "< Maximum Players >", ".", 500));
+                    mRenderer.Font, (int)LevelSelectEntries.MaxPlayers, "< Maximum Players >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 9, "< Cycle Map >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.CycleMap, "< Cycle Map >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 8, "< Friendly Fire >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.FriendlyFire, "< Friendly Fire >", ".", 500));
             
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 10, "< Invite Only >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.PrivateMatch, "< Invite Only >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].UpdateSelectionScales();
 
@@ -137,7 +137,7 @@ namespace GameProject1
 
         public void EnterScreen(Microsoft.Xna.Framework.Net.NetworkSessionType sessionType, bool campaign)
         {
-            Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex(12, 0);
+            Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex((int)LevelSelectIndices.PrivateMatch, 0);
             mFindingSessions = false;
             mIAsyncResult = null;
             mCampaign = campaign;
@@ -158,7 +158,7 @@ namespace GameProject1
 
             World.CreateLevel(ref mGameState.mWorld, Game1.sInstance, mGameState.Level, World.WorldCreationType.Full, true);
 
-            for( int iEntry = 2; iEntry <= (int)LevelSelectEntries.PrivateMatch; ++iEntry)
+            for( int iEntry = (int)LevelSelectEntries.GameMode; iEntry <= (int)LevelSelectEntries.PrivateMatch; ++iEntry)
             {
                 if(MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId(iEntry) != null)
                     MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId(iEntry).mEnabled = !mCampaign;
