@@ -282,7 +282,7 @@ namespace GameProject1
 
         private void UpdateText()
         {
-            MenuEntryPair tempEntry;
+            MenuEntryPair limitEntry;
             MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Map).Text = LevelDB.sInstance.Levels[mGameState.Level].Name;
 
             if (mCampaign)
@@ -290,8 +290,8 @@ namespace GameProject1
                 CampaignLevelData campaignLevelData = LevelDB.sInstance.CampaignLevels[mGameState.Level];
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.GameMode).Text = GAME_MODE_STRINGS[campaignLevelData.Params[0]]; 
 
-                tempEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
-                tempEntry.MenuText = BuildLimitTitle((GameModeEnum)campaignLevelData.Params[0]);
+                limitEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
+                limitEntry.MenuText = BuildLimitTitle((GameModeEnum)campaignLevelData.Params[0]);
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit).Text = campaignLevelData.Params[1].ToString();
 
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.MaxPlayers).Text = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)].ToString();
@@ -310,8 +310,8 @@ namespace GameProject1
             {
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.GameMode).Text = GAME_MODE_STRINGS[GetIndex(LevelSelectIndices.GameMode)];
 
-                tempEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
-                tempEntry.MenuText = BuildLimitTitle(GAME_MODES[GetIndex(LevelSelectIndices.GameMode)]);
+                limitEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
+                limitEntry.MenuText = BuildLimitTitle(GAME_MODES[GetIndex(LevelSelectIndices.GameMode)]);
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit).Text = BuildLimitString();
 
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.MaxPlayers).Text = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)].ToString();
