@@ -188,7 +188,7 @@ namespace GameProject1
                 NetworkSessionProperties networkSessionProperties = new NetworkSessionProperties();
                 if (gameMode != -1)
                 {
-                    networkSessionProperties[NetworkSessionProp.GameMode] = gameMode;
+                    networkSessionProperties[(int)SessionProperty.GameMode] = gameMode;
                 }
                 List<SignedInGamer> g = new List<SignedInGamer>(1);
                 g.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
@@ -465,21 +465,21 @@ namespace GameProject1
                         }
                         List<string> names = new List<string>();
                         names.Add(availableSession.HostGamertag);
-                        names.Add(LevelDB.sInstance.Levels[(int)props[NetworkSessionProp.Level]].Name);
-                        names.Add(GAME_MODE_STRINGS[(int)props[NetworkSessionProp.GameMode]]);
-                        names.Add(props[NetworkSessionProp.ScoreLimit].ToString());
-                        names.Add(props[NetworkSessionProp.TimeLimit].ToString());
-                        int maxGamers = (int)props[NetworkSessionProp.MaxPlayers] % 32;
+                        names.Add(LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name);
+                        names.Add(GAME_MODE_STRINGS[(int)props[(int)SessionProperty.GameMode]]);
+                        names.Add(props[(int)SessionProperty.Limit].ToString());
+                        names.Add(props[(int)SessionProperty.TimeLimit].ToString());
+                        int maxGamers = (int)props[(int)SessionProperty.AIEnabled] % 32;
                         Util.CreateFree(textStr, maxGamers);
                         textStr.Append('/');
                         Util.AppendFree(textStr, (availableSession.CurrentGamerCount + availableSession.OpenPublicGamerSlots)*2);
                         names.Add(textStr.ToString());
-                        if(props[NetworkSessionProp.MaxPlayers] >= 32)
-                            names.Add(AI_DIFFICULTY_STRINGS[(int)props[NetworkSessionProp.AIDifficulty]]);
+                        if(props[(int)SessionProperty.AIEnabled] >= 32)
+                            names.Add(AI_DIFFICULTY_STRINGS[(int)props[(int)SessionProperty.AILevel]]);
                         else
                             names.Add("Off");
-                        names.Add(props[NetworkSessionProp.AllowsCampaignMode] >= 2 ? "On" : "Off");
-                        names.Add(((int?)props[NetworkSessionProp.AllowsCampaignMode] % 2) == 1 ? "On" : "Off");
+                        names.Add(props[(int)SessionProperty.FriendlyFire] >= 2 ? "On" : "Off");
+                        names.Add(((int?)props[(int)SessionProperty.FriendlyFire] % 2) == 1 ? "On" : "Off");
                         MenuEntryColumns sessionEntry = new MenuEntryColumns(mRenderer.SmallFont, i);
                         sessionEntry.ColumnWidths = widths;
                         sessionEntry.Text = names;
@@ -502,8 +502,8 @@ namespace GameProject1
                 NetworkSessionProperties props = session.SessionProperties;
                 mec.mEnabled = true;
                 mec.mSelectable = true;
-                if (IsIndexInRange(props[NetworkSessionProp.Level], LevelDB.sInstance.Levels.Count()))
-                    mec.Text[1] = LevelDB.sInstance.Levels[(int)props[NetworkSessionProp.Level]].Name;
+                if (IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count()))
+                    mec.Text[1] = LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name;
                 Util.CreateFree(textStr, session.CurrentGamerCount);
                 textStr.Append('/');
                 Util.AppendFree(textStr, session.CurrentGamerCount + session.OpenPublicGamerSlots);
@@ -519,11 +519,11 @@ namespace GameProject1
 
         private bool HasDisplayableProperties(NetworkSessionProperties props)
         {
-            int? maxPlayers = props[NetworkSessionProp.MaxPlayers];
-            return IsIndexInRange(props[NetworkSessionProp.Level], LevelDB.sInstance.Levels.Count())
-                && IsIndexInRange(props[NetworkSessionProp.GameMode], GAME_MODE_STRINGS.Length)
+            int? maxPlayers = props[(int)SessionProperty.AIEnabled];
+            return IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count())
+                && IsIndexInRange(props[(int)SessionProperty.GameMode], GAME_MODE_STRINGS.Length)
                 && maxPlayers.HasValue
-                && (maxPlayers.Value < 32 || IsIndexInRange(props[NetworkSessionProp.AIDifficulty], AI_DIFFICULTY_STRINGS.Length));
+                && (maxPlayers.Value < 32 || IsIndexInRange(props[(int)SessionProperty.AILevel], AI_DIFFICULTY_STRINGS.Length));
         }
         #endregion
 
