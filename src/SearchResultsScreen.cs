@@ -385,7 +385,7 @@ namespace GameProject1
             else
             {
                 Vector2 searchingPosition = new Vector2(mRenderParams.mViewport.Width * 0.5f, mRenderParams.mViewport.Height * 0.1f);
-                Vector2 searchingOrigin = new Vector2(0, (float)(mRenderer.Font.LineSpacing / 2));
+                Vector2 searchingOrigin = new Vector2(0, mRenderer.Font.LineSpacing / 2);
                 Vector2 tempVector = mRenderer.Font.MeasureString(searchingText);
                 searchingPosition.X -= tempVector.X / 2;
 
@@ -479,7 +479,7 @@ namespace GameProject1
                         else
                             names.Add("Off");
                         names.Add(props[(int)SessionProperty.FriendlyFire] >= 2 ? "On" : "Off");
-                        names.Add(((int?)props[(int)SessionProperty.FriendlyFire] % 2) == 1 ? "On" : "Off");
+                        names.Add((props[(int)SessionProperty.FriendlyFire] % 2) == 1 ? "On" : "Off");
                         MenuEntryColumns sessionEntry = new MenuEntryColumns(mRenderer.SmallFont, i);
                         sessionEntry.ColumnWidths = widths;
                         sessionEntry.Text = names;
