@@ -244,9 +244,9 @@ namespace GameProject1
             {
                 AvailableNetworkSessionCollection availableSessions;
                 availableSessions = NetworkSession.EndFind(e.AsyncResult);
-                int mTemp = mFilter;
+                int savedFilter = mFilter;
                 this.EnterScreen(sessionType, availableSessions);
-                mFilter = mTemp;
+                mFilter = savedFilter;
                 SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuForward);
             }
             catch (NetworkException exception)
