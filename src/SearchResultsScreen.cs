@@ -497,17 +497,17 @@ namespace GameProject1
         {
             for (int i = 3; i < MenuEntryList[mPrimaryPlayerIndex].Count; ++i)
             {
-                MenuEntryColumns mec = (MenuEntryColumns)MenuEntryList[mPrimaryPlayerIndex][i];
-                AvailableNetworkSession session = availableSessions[mec.mId];
+                MenuEntryColumns sessionEntry = (MenuEntryColumns)MenuEntryList[mPrimaryPlayerIndex][i];
+                AvailableNetworkSession session = availableSessions[sessionEntry.mId];
                 NetworkSessionProperties props = session.SessionProperties;
-                mec.mEnabled = true;
-                mec.mSelectable = true;
+                sessionEntry.mEnabled = true;
+                sessionEntry.mSelectable = true;
                 if (IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count()))
-                    mec.Text[1] = LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name;
+                    sessionEntry.Text[1] = LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name;
                 Util.CreateFree(textStr, session.CurrentGamerCount);
                 textStr.Append('/');
                 Util.AppendFree(textStr, session.CurrentGamerCount + session.OpenPublicGamerSlots);
-                mec.Text[5] = textStr.ToString();
+                sessionEntry.Text[5] = textStr.ToString();
                 MenuEntryList[mPrimaryPlayerIndex].UpdateSelection();
             }
         }
