@@ -386,8 +386,8 @@ namespace GameProject1
             {
                 Vector2 searchingPosition = new Vector2(mRenderParams.mViewport.Width * 0.5f, mRenderParams.mViewport.Height * 0.1f);
                 Vector2 searchingOrigin = new Vector2(0, mRenderer.Font.LineSpacing / 2);
-                Vector2 tempVector = mRenderer.Font.MeasureString(searchingText);
-                searchingPosition.X -= tempVector.X / 2;
+                Vector2 searchingTextSize = mRenderer.Font.MeasureString(searchingText);
+                searchingPosition.X -= searchingTextSize.X / 2;
 
                 TransitionPoint(ref searchingPosition);
                 mRenderer.mParams.mAlpha = TransitionAlpha / 255f;
