@@ -469,8 +469,8 @@ namespace GameProject1
                         names.Add(GAME_MODE_STRINGS[(int)props[(int)SessionProperty.GameMode]]);
                         names.Add(props[(int)SessionProperty.Limit].ToString());
                         names.Add(props[(int)SessionProperty.TimeLimit].ToString());
-                        int maxGamers = (int)props[(int)SessionProperty.AIEnabled] % 32;
-                        Util.CreateFree(textStr, maxGamers);
+                        int gamerCount = (int)props[(int)SessionProperty.AIEnabled] % 32;
+                        Util.CreateFree(textStr, gamerCount);
                         textStr.Append('/');
                         Util.AppendFree(textStr, (availableSession.CurrentGamerCount + availableSession.OpenPublicGamerSlots)*2);
                         names.Add(textStr.ToString());
@@ -519,11 +519,11 @@ namespace GameProject1
 
         private bool HasDisplayableProperties(NetworkSessionProperties props)
         {
-            int? maxPlayers = props[(int)SessionProperty.AIEnabled];
+            int? aiEnabledProperty = props[(int)SessionProperty.AIEnabled];
             return IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count())
                 && IsIndexInRange(props[(int)SessionProperty.GameMode], GAME_MODE_STRINGS.Length)
-                && maxPlayers.HasValue
-                && (maxPlayers.Value < 32 || IsIndexInRange(props[(int)SessionProperty.AILevel], AI_DIFFICULTY_STRINGS.Length));
+                && aiEnabledProperty.HasValue
+                && (aiEnabledProperty.Value < 32 || IsIndexInRange(props[(int)SessionProperty.AILevel], AI_DIFFICULTY_STRINGS.Length));
         }
         #endregion
 
