@@ -190,11 +190,11 @@ namespace GameProject1
                 {
                     networkSessionProperties[(int)SessionProperty.GameMode] = gameMode;
                 }
-                List<SignedInGamer> g = new List<SignedInGamer>(1);
-                g.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
+                List<SignedInGamer> gamers = new List<SignedInGamer>(1);
+                gamers.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
                 IAsyncResult result =
                     NetworkSession.BeginFind(sessionType, 
-                                            g,
+                                            gamers,
                                             networkSessionProperties,
                                             null, null);
                 this.mIAsyncResult = result;
