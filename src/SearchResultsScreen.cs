@@ -360,25 +360,25 @@ namespace GameProject1
                 mRenderer.mParams.mAlpha = TransitionAlpha / 255f;
                 mRenderer.BeginDraw(BlendState.Additive, SpriteSortMode.Texture, false);
                 bool selectionUpdated = false;
-                foreach (MenuEntries nb in MenuEntryList)
+                foreach (MenuEntries entries in MenuEntryList)
                 {
-                    nb.UpdatePosFromCenter(position);
+                    entries.UpdatePosFromCenter(position);
                     if (!selectionUpdated)
                     {
-                        if (nb.UpdateSelectionEffect(gameTime, ref mEffectRenderStart, ref mEffectRenderEnd))
+                        if (entries.UpdateSelectionEffect(gameTime, ref mEffectRenderStart, ref mEffectRenderEnd))
                         {
                             selectionUpdated = true;
                             UpdateParticleManager(gameTime);
-                            if(nb.SelectedEntry != null)
-                                nb.SelectedEntry.DrawSelection(mRenderer, mEffectRenderStart, mEffectRenderEnd);
+                            if(entries.SelectedEntry != null)
+                                entries.SelectedEntry.DrawSelection(mRenderer, mEffectRenderStart, mEffectRenderEnd);
                         }
                     }
                 }
                 mRenderer.EndDraw(gameTime, true, false);
                 mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
-                foreach (MenuEntries nb in MenuEntryList)
+                foreach (MenuEntries entries in MenuEntryList)
                 {
-                    nb.Draw(gameTime, IsActive);
+                    entries.Draw(gameTime, IsActive);
                 }
                 mRenderer.EndDraw(gameTime, false, false);
             }
