@@ -457,15 +457,15 @@ namespace GameProject1
                         enableItems = false;
                     }
                 }
-                MenuEntry menu = MenuEntryList[i].GetEntryFromId(0);
-                if (menu != null)
+                MenuEntry typeMenu = MenuEntryList[i].GetEntryFromId(0);
+                if (typeMenu != null)
                 {
-                    menu.mEnabled = enableItems;
+                    typeMenu.mEnabled = enableItems;
                 }
-                MenuEntry menu2 = MenuEntryList[i].GetEntryFromId(1);
-                if (menu2 != null)
+                MenuEntry colorMenu = MenuEntryList[i].GetEntryFromId(1);
+                if (colorMenu != null)
                 {
-                    menu2.mEnabled = enableItems;
+                    colorMenu.mEnabled = enableItems;
                 }
                 MenuEntry menuTeam = MenuEntryList[i].GetEntryFromId(4);
                 if (menuTeam != null)
