@@ -413,10 +413,10 @@ namespace GameProject1
                                     MenuEntryList[i].AddEntry(colorMenu);
                                 }
 
-                                string hello = player.PlayerState == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
-                                MenuEntry helloMenu = new MenuEntry(mRenderer.SmallFont, 3, hello);
+                                string readyText = player.PlayerState == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
+                                MenuEntry readyMenu = new MenuEntry(mRenderer.SmallFont, 3, readyText);
 
-                                MenuEntryList[i].AddEntry(helloMenu);
+                                MenuEntryList[i].AddEntry(readyMenu);
                             }
 
                             //Make default option always be the 'ready/swap' option
