@@ -389,8 +389,7 @@ namespace GameProject1
                                     MenuEntry colorMenu = new MenuEntry(mRenderer.SmallFont, 1, "< Change Color >");
                                     MenuEntryList[i].AddEntry(colorMenu);
                                 }
-                                string start = "Start Game";
-                                MenuEntry startMenu = new MenuEntry(mRenderer.SmallFont, 2, start);
+                                MenuEntry startMenu = new MenuEntry(mRenderer.SmallFont, 2, "Start Game");
                                 MenuEntryList[i].AddEntry(startMenu);
                             }
                             else
@@ -718,8 +717,7 @@ namespace GameProject1
                 MenuEntry menu = MenuEntryList[index].GetEntryFromId(3);
                 if (menu != null)
                 {
-                    string hello = state == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
-                    menu.Text = hello;
+                    menu.Text = state == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
                 }
             }
             player.PlayerState = state;
