@@ -257,7 +257,7 @@ namespace GameProject1
             mProxyPlayers[0].PlayerData.Player = mProxyPlayers[0];
             mProxyPlayers[1].PlayerData.Player = mProxyPlayers[1];
 
-            float[] ids = new float[2] { mMaxColorIndex * 0.0f, mMaxColorIndex * 0.5f};
+            float[] teamColorIndices = new float[2] { mMaxColorIndex * 0.0f, mMaxColorIndex * 0.5f};
 
             if (mIsTeamGame)
             {
@@ -265,15 +265,15 @@ namespace GameProject1
                 {
                     mProxyPlayers[0].PlayerData.mTeamId = mTeams[0];
                     mProxyPlayers[1].PlayerData.mTeamId = mTeams[1];
-                    mProxyPlayers[0].PlayerData.ColorIndex = ids[(int)mTeams[0]];
-                    mProxyPlayers[1].PlayerData.ColorIndex = ids[(int)mTeams[1]];
+                    mProxyPlayers[0].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
+                    mProxyPlayers[1].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[1]];
                 }
                 else
                 {
                     mProxyPlayers[0].PlayerData.mTeamId = mTeams[0];
                     mProxyPlayers[1].PlayerData.mTeamId = mTeams[0];
-                    mProxyPlayers[0].PlayerData.ColorIndex = ids[(int)mTeams[0]];
-                    mProxyPlayers[1].PlayerData.ColorIndex = ids[(int)mTeams[0]];
+                    mProxyPlayers[0].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
+                    mProxyPlayers[1].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
                 }
             }
             else
