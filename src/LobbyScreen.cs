@@ -1379,23 +1379,23 @@ namespace GameProject1
                     if (mAIEnabled)
                     {
                         rankTabPos.X = mRows[1];
-                        int difSkill = 2000;
+                        int aiRank = 2000;
                         switch(mGameState.mProperties.mDifficulty)
                         {
                             case AILevel.Novice:
-                                difSkill = 1800;
+                                aiRank = 1800;
                             break;
                             case AILevel.Easy:
-                                difSkill = 1900;
+                                aiRank = 1900;
                             break;
                             case AILevel.Normal:
-                                difSkill = 2000;
+                                aiRank = 2000;
                             break;
                             case AILevel.Hard:
-                                difSkill = 2100;
+                                aiRank = 2100;
                             break;
                             case AILevel.Ultra:
-                                difSkill = 2200;
+                                aiRank = 2200;
                             break;
                         }
 
@@ -1420,7 +1420,7 @@ namespace GameProject1
                             color.R = (byte)(color.R * m);
                             color.G = (byte)(color.G * m);
                             color.B = (byte)(color.B * m);
-                            this.DrawPlayerData((float)gameTime.TotalGameTime.TotalSeconds, mRenderer, name, difSkill, color, rankTabPos, mRows);
+                            this.DrawPlayerData((float)gameTime.TotalGameTime.TotalSeconds, mRenderer, name, aiRank, color, rankTabPos, mRows);
                             rankTabPos.Y += mRenderer.SmallFont.LineSpacing * 1.2f;
                         }
                     }
