@@ -1566,10 +1566,10 @@ namespace GameProject1
                 if (tex != null)
                 {
                     Color color = Color.Lerp(Color.White, tColor, 0.5f);
-                    float c = 0.9f * nameSize.Y / tex.Height;
+                    float iconScale = 0.9f * nameSize.Y / tex.Height;
                     Vector2 chatPos = new Vector2(rows[0], namePos.Y);
                     renderer.DrawFixed(tex, chatPos, null, color, 0.0f,
-                        new Vector2(tex.Width / 2f, tex.Height / 2f), c, SpriteEffects.None, 0.0f);
+                        new Vector2(tex.Width / 2f, tex.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
             }
 
@@ -1578,18 +1578,18 @@ namespace GameProject1
             {
                 if (readyTexture != null)
                 {
-                    float c = 0.9f * nameSize.Y / readyTexture.Height;
+                    float iconScale = 0.9f * nameSize.Y / readyTexture.Height;
                     Vector2 readyPos = new Vector2(rows[3],position.Y);
 
                     if (gamer.IsReady)
                     {
                         renderer.DrawFixed(readyTexture, readyPos, null, Color.White, 0.0f,
-                      new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                      new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                     }
                     else
                     {
                         renderer.DrawFixed(notReadyTexture, readyPos, null, Color.White, 0.0f,
-                           new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                           new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                     }
                 }
             }
@@ -1636,18 +1636,18 @@ namespace GameProject1
             //ready
             if (readyTexture != null)
             {
-                float c = 0.9f * nameSize.Y / readyTexture.Height;
+                float iconScale = 0.9f * nameSize.Y / readyTexture.Height;
                 Vector2 readyPos = new Vector2(rows[3], position.Y);
 
                 if (playerData.Player.PlayerState == PlayerState.Ready)
                 {
                     renderer.DrawFixed(readyTexture, readyPos, null, Color.White, 0.0f,
-                  new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                  new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
                 else
                 {
                     renderer.DrawFixed(notReadyTexture, readyPos, null, Color.White, 0.0f,
-                       new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                       new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
             }
         }
