@@ -1130,10 +1130,10 @@ namespace GameProject1
 
                                 TeamEnum newTeam = mProxyPlayers[proxyIndex].PlayerData.mTeamId == TeamEnum.TeamA ? TeamEnum.TeamB : TeamEnum.TeamA;
                                 float newTeamPlayers = 2;
-                                float tempPlayers = !mIsLocalGame || mGameState.Campaign ? newTeamPlayers : 1;
+                                float movingPlayers = !mIsLocalGame || mGameState.Campaign ? newTeamPlayers : 1;
                                 float aiCount = numTeamAIPlayers[2];
 
-                                if ((float)(numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - tempPlayers + aiCount) / (float)(numTeamPlayers[(int)newTeam] + tempPlayers) > 0.25f)
+                                if ((float)(numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - movingPlayers + aiCount) / (float)(numTeamPlayers[(int)newTeam] + movingPlayers) > 0.25f)
                                 {
                                     if (!mIsLocalGame || mGameState.Campaign)
                                     {
