@@ -295,7 +295,7 @@ namespace GameProject1
             {
                 World proxyWorld = mProxyWorlds[i];
                 proxyWorld.InitLevel(mGameState.Level);
-                LocalPlayer characterPlayer = mProxyPlayers[i] as LocalPlayer;
+                LocalPlayer characterPlayer = mProxyPlayers[i];
                 if(characterPlayer != null)
                 {
                     UpdatePlayerActor(characterPlayer, true);
@@ -377,7 +377,7 @@ namespace GameProject1
                         {
                             MenuEntry typeMenu = new MenuEntry(mRenderer.SmallFont, 0, "< Change Type >");
                             MenuEntryList[i].AddEntry(typeMenu);
-                            if ((int)MenuEntryList[i].mPlayerIndex == (int)mPrimaryPlayerIndex && mGameState.NetworkSession.IsHost)
+                            if ((int)MenuEntryList[i].mPlayerIndex == mPrimaryPlayerIndex && mGameState.NetworkSession.IsHost)
                             {
                                 if (mIsTeamGame)
                                 {
@@ -398,7 +398,7 @@ namespace GameProject1
                                 if (mIsTeamGame)
                                 {
                                     if ((mIsLocalGame && mGameState.Campaign == false) ||
-                                        (!mIsLocalGame && (int)MenuEntryList[i].mPlayerIndex == (int)mPrimaryPlayerIndex))
+                                        (!mIsLocalGame && (int)MenuEntryList[i].mPlayerIndex == mPrimaryPlayerIndex))
                                     {
                                         MenuEntry teamMenu = new MenuEntry(mRenderer.SmallFont, 4, "< Change Team >");
                                         teamMenu.mEnabled = player.PlayerState != PlayerState.Ready;
@@ -753,7 +753,7 @@ namespace GameProject1
                     if (playerIndex != mPrimaryPlayerIndex)
                     {
                         player = mProxyPlayers[1];
-                        proxyIndex = (int)playerIndex == (int)player.PlayerData.PlayerIndex ? 1 : 2;
+                        proxyIndex = playerIndex == (int)player.PlayerData.PlayerIndex ? 1 : 2;
                         deviceIndex = 1;
                     }
 
@@ -1133,7 +1133,7 @@ namespace GameProject1
                                 float movingPlayers = !mIsLocalGame || mGameState.Campaign ? newTeamPlayers : 1;
                                 float aiCount = numTeamAIPlayers[2];
 
-                                if ((float)(numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - movingPlayers + aiCount) / (float)(numTeamPlayers[(int)newTeam] + movingPlayers) > 0.25f)
+                                if ((numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - movingPlayers + aiCount) / (numTeamPlayers[(int)newTeam] + movingPlayers) > 0.25f)
                                 {
                                     if (!mIsLocalGame || mGameState.Campaign)
                                     {
@@ -1244,7 +1244,7 @@ namespace GameProject1
                 player.mRenderer.EndDraw(gameTime, false, false);
             }
 
-            mRenderer.mParams.mAlpha = (float)TransitionAlpha / 255.0f; // Hack to work around Composite renderer not(yet) supporting TransitionAlpha
+            mRenderer.mParams.mAlpha = TransitionAlpha / 255.0f; // Hack to work around Composite renderer not(yet) supporting TransitionAlpha
             TransitionViewportRenderer(mRenderer, mRenderParams);
             mRenderer.BeginDraw(BlendState.Additive, SpriteSortMode.Texture, false);
 
@@ -1283,7 +1283,7 @@ namespace GameProject1
                 TransitionPoint(ref position);
                 Color playerDetailsColor = Color.Lerp(mProxyPlayers[i].PlayerData.TextColor, Color.White, 0.5f);
                 playerDetailsColor *= mProxyPlayers[i].PlayerState == PlayerState.NotExist ? 0.5f : 1.0f;
-                mRenderer.DrawBorder(new Rectangle((int)position.X, (int)position.Y, (int)playerRect.Width, (int)playerRect.Height), 0, playerDetailsColor);
+                mRenderer.DrawBorder(new Rectangle((int)position.X, (int)position.Y, playerRect.Width, playerRect.Height), 0, playerDetailsColor);
             }
 
             if (mShowPlayerList)
@@ -1460,7 +1460,7 @@ namespace GameProject1
 
                         string countdownText = "Round Starts in : 0";
                         Vector2 textSize = mRenderer.LargeFont.MeasureString(countdownText);
-                        int roundedCount = (int)(Math.Max((int)Math.Ceiling(mCountdownTimer), 0));
+                        int roundedCount = Math.Max((int)Math.Ceiling(mCountdownTimer), 0);
                         if (roundedCount != mPreviousCountdownTimer && roundedCount > 0)
                         {
                             SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCountdown);
