@@ -258,7 +258,7 @@ namespace GameProject1
             case 0: // Press Start
                if (!Game1.sInstance.ProfileManager.PlayerIndex.HasValue)
                {
-                  SignedInGamer signedInGamer = Gamer.SignedInGamers[(PlayerIndex)index];
+                  SignedInGamer signedInGamer = Gamer.SignedInGamers[index];
                   if (signedInGamer != null && signedInGamer.IsGuest)
                   {
                      MessageBoxScreen messageBox = mGameState.CreateMessageBoxScreen(
