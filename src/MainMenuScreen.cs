@@ -23,7 +23,7 @@ namespace GameProject1
       private ViewportRenderer mWorldRenderer;
       private NetworkSessionType mSessionSearchType = NetworkSessionType.Local;
       private bool mFindingSessions = false;
-      private PlayerIndex mTempIndex = 0;
+      private PlayerIndex mGuestPlayerIndex = 0;
 
       IAsyncResult mIAsyncResult = null;
       public bool mProfileLoaded = false;
@@ -266,7 +266,7 @@ namespace GameProject1
 
                      SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
 
-                     mTempIndex = index;
+                     mGuestPlayerIndex = index;
                      messageBox.ReEnterScreen((int)index);
 
                      messageBox.ClearMenuEntries();
@@ -550,9 +550,9 @@ namespace GameProject1
          SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
          if (!Game1.sInstance.ProfileManager.PlayerIndex.HasValue)
          {
-            Game1.sInstance.ProfileManager.PendingPlayerIndex = mTempIndex;
+            Game1.sInstance.ProfileManager.PendingPlayerIndex = mGuestPlayerIndex;
          }
-         mTempIndex = 0;
+         mGuestPlayerIndex = 0;
       }
 
       public override void Draw(GameTime gameTime)
