@@ -432,7 +432,7 @@ namespace GameProject1
             emptyEntry.mEnabled = false;
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(emptyEntry);
 
-            bool firstEntry = false;
+            bool headerAdded = false;
             if (availableSessions != null)
             {
                 for (int i = 0; i < availableSessions.Count; i++)
@@ -443,7 +443,7 @@ namespace GameProject1
                         && HasDisplayableProperties(availableSession.SessionProperties))
                     {
                         NetworkSessionProperties props = availableSession.SessionProperties;
-                        if (!firstEntry)
+                        if (!headerAdded)
                         {
                             List<string> columnTitles = new List<string>();
                             columnTitles.Add("Host");
@@ -461,7 +461,7 @@ namespace GameProject1
                             entry.mSelectable = false;
                             entry.mEnabled = false;
                             MenuEntryList[mPrimaryPlayerIndex].AddEntry(entry);
-                            firstEntry = true;
+                            headerAdded = true;
                         }
                         List<string> names = new List<string>();
                         names.Add(availableSession.HostGamertag);
