@@ -417,7 +417,7 @@ namespace GameProject1
         }
 
         /// <summary>
-        /// Handle user input for the options screen.
+        /// Handle user input for the level select screen.
         /// </summary>
         public override void HandleInput(List<InputState> input)
         {
