@@ -199,14 +199,14 @@ namespace GameProject1
             }
 			else
 			{
-				mProperties.mLimit = mNetworkSession.SessionProperties[5].Value;
-				mProperties.mMaxPlayers = mNetworkSession.SessionProperties[2].Value;
-				mProperties.mAIEnabled = mNetworkSession.SessionProperties[3].Value >= 32;
-				mProperties.mDifficulty = (AILevel)mNetworkSession.SessionProperties[4].Value;
-				mProperties.mGameModeEnum = (GameModeEnum)mNetworkSession.SessionProperties[1].Value;
-				mProperties.mTimeLimit = mNetworkSession.SessionProperties[6].Value * 60; // Minutes to seconds.
-				mProperties.mFriendlyFire = mNetworkSession.SessionProperties[7].Value % 2 == 1;
-				mProperties.mCycleMap = mNetworkSession.SessionProperties[7].Value >= 2;
+				mProperties.mLimit = mNetworkSession.SessionProperties[(int)SessionProperty.Limit].Value;
+				mProperties.mMaxPlayers = mNetworkSession.SessionProperties[(int)SessionProperty.MaxPlayers].Value;
+				mProperties.mAIEnabled = mNetworkSession.SessionProperties[(int)SessionProperty.AIEnabled].Value >= 32;
+				mProperties.mDifficulty = (AILevel)mNetworkSession.SessionProperties[(int)SessionProperty.AILevel].Value;
+				mProperties.mGameModeEnum = (GameModeEnum)mNetworkSession.SessionProperties[(int)SessionProperty.GameMode].Value;
+				mProperties.mTimeLimit = mNetworkSession.SessionProperties[(int)SessionProperty.TimeLimit].Value * 60; // Minutes to seconds.
+				mProperties.mFriendlyFire = mNetworkSession.SessionProperties[(int)SessionProperty.FriendlyFire].Value % 2 == 1;
+				mProperties.mCycleMap = mNetworkSession.SessionProperties[(int)SessionProperty.FriendlyFire].Value >= 2;
 			}
 		}
 
@@ -408,11 +408,11 @@ namespace GameProject1
 				
 				Player player = AddAIPlayer(playerData);
                 
-                int randomCharacter = i;
+                int characterIndex = i;
 
-                if ((randomCharacter % 3) == 0)
+                if ((characterIndex % 3) == 0)
 				    player.PlayerData.CharacterType = CharacterType.Plasma;
-                else if ((randomCharacter % 3) == 1)
+                else if ((characterIndex % 3) == 1)
                     player.PlayerData.CharacterType = CharacterType.Elec;
                 else
                     player.PlayerData.CharacterType = CharacterType.Fire;
@@ -430,7 +430,7 @@ namespace GameProject1
                     else
                         player.AI = new HunterAI(mProperties.mDifficulty);
                 }
-				player.PlayerData.ColorIndex = mAIColors[i] * (float)CharacterDB.sInstance.GetMaxColorIndex(player.PlayerData.mTeamId);
+				player.PlayerData.ColorIndex = mAIColors[i] * CharacterDB.sInstance.GetMaxColorIndex(player.PlayerData.mTeamId);
 			}
         }
 
@@ -517,7 +517,7 @@ namespace GameProject1
                 player.mRenderer.Init(mWorld, rendererParams, player);
                 player.mRenderParams = rendererParams;
 
-                ViewportRendererParams radarParams = new ViewportRendererParams(radarViewport, 1.0f, Vector2.Zero, (float)radarViewport.Width / (World.GetExtentsSize().X - 256.0f), 1); // Default parameters.
+                ViewportRendererParams radarParams = new ViewportRendererParams(radarViewport, 1.0f, Vector2.Zero, radarViewport.Width / (World.GetExtentsSize().X - 256.0f), 1); // Default parameters.
                 player.mRadarRenderer = mRadarRenderers[index];
                 player.mRadarRenderer.Init(mWorld, radarParams, player);
                 player.mRadarRenderParams = radarParams;

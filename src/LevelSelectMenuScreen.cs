@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Storage;
 using System;
 using System.Collections.Generic;
 using System.Resources;
-using NetworkSessionTypeEnum = GameProject1.SessionProperty;
 
 namespace GameProject1
 {
@@ -89,34 +88,34 @@ namespace GameProject1
 
             // Create our menu entries.
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 1, "< Map >", LevelDB.sInstance.Levels[mGameState.Level].Name, 500));
+                mRenderer.Font, (int)LevelSelectEntries.Map, "< Map >", LevelDB.sInstance.Levels[mGameState.Level].Name, 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 2, "< Game Mode >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.GameMode, "< Game Mode >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 3, "< Limit >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.Limit, "< Limit >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 7, "< Time Limit >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.TimeLimit, "< Time Limit >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 5, "< AI Enabled >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.AIEnabled, "< AI Enabled >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 6, "< AI Difficulty >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.Difficulty, "< AI Difficulty >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                    mRenderer.Font, 4, "< Maximum Players >", ".", 500));
+                    mRenderer.Font, (int)LevelSelectEntries.MaxPlayers, "< Maximum Players >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 9, "< Cycle Map >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.CycleMap, "< Cycle Map >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 8, "< Friendly Fire >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.FriendlyFire, "< Friendly Fire >", ".", 500));
             
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(new MenuEntryPair(
-                mRenderer.Font, 10, "< Invite Only >", ".", 500));
+                mRenderer.Font, (int)LevelSelectEntries.PrivateMatch, "< Invite Only >", ".", 500));
 
             MenuEntryList[mPrimaryPlayerIndex].UpdateSelectionScales();
 
@@ -138,7 +137,7 @@ namespace GameProject1
 
         public void EnterScreen(Microsoft.Xna.Framework.Net.NetworkSessionType sessionType, bool campaign)
         {
-            Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex(12, 0);
+            Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex((int)LevelSelectIndices.PrivateMatch, 0);
             mFindingSessions = false;
             mIAsyncResult = null;
             mCampaign = campaign;
@@ -159,7 +158,7 @@ namespace GameProject1
 
             World.CreateLevel(ref mGameState.mWorld, Game1.sInstance, mGameState.Level, World.WorldCreationType.Full, true);
 
-            for( int iEntry = 2; iEntry <= (int)LevelSelectEntries.PrivateMatch; ++iEntry)
+            for( int iEntry = (int)LevelSelectEntries.GameMode; iEntry <= (int)LevelSelectEntries.PrivateMatch; ++iEntry)
             {
                 if(MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId(iEntry) != null)
                     MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId(iEntry).mEnabled = !mCampaign;
@@ -283,7 +282,7 @@ namespace GameProject1
 
         private void UpdateText()
         {
-            MenuEntryPair tempEntry;
+            MenuEntryPair limitEntry;
             MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Map).Text = LevelDB.sInstance.Levels[mGameState.Level].Name;
 
             if (mCampaign)
@@ -291,8 +290,8 @@ namespace GameProject1
                 CampaignLevelData campaignLevelData = LevelDB.sInstance.CampaignLevels[mGameState.Level];
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.GameMode).Text = GAME_MODE_STRINGS[campaignLevelData.Params[0]]; 
 
-                tempEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
-                tempEntry.MenuText = BuildLimitTitle((GameModeEnum)campaignLevelData.Params[0]);
+                limitEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
+                limitEntry.MenuText = BuildLimitTitle((GameModeEnum)campaignLevelData.Params[0]);
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit).Text = campaignLevelData.Params[1].ToString();
 
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.MaxPlayers).Text = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)].ToString();
@@ -311,8 +310,8 @@ namespace GameProject1
             {
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.GameMode).Text = GAME_MODE_STRINGS[GetIndex(LevelSelectIndices.GameMode)];
 
-                tempEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
-                tempEntry.MenuText = BuildLimitTitle(GAME_MODES[GetIndex(LevelSelectIndices.GameMode)]);
+                limitEntry = (MenuEntryPair)MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit);
+                limitEntry.MenuText = BuildLimitTitle(GAME_MODES[GetIndex(LevelSelectIndices.GameMode)]);
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.Limit).Text = BuildLimitString();
 
                 MenuEntryList[mPrimaryPlayerIndex].GetEntryFromId((int)LevelSelectEntries.MaxPlayers).Text = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)].ToString();
@@ -418,7 +417,7 @@ namespace GameProject1
         }
 
         /// <summary>
-        /// Handle user input for the options screen.
+        /// Handle user input for the level select screen.
         /// </summary>
         public override void HandleInput(List<InputState> input)
         {
@@ -845,51 +844,51 @@ namespace GameProject1
             try
             {                
                 NetworkSessionProperties props = new NetworkSessionProperties();
-                props[(int)NetworkSessionTypeEnum.Level] = mGameState.Level;
+                props[(int)SessionProperty.Level] = mGameState.Level;
 
                 if (mCampaign)
                 {
                     CampaignLevelData campaignLevelData = LevelDB.sInstance.CampaignLevels[mGameState.Level];
-                    props[(int)NetworkSessionTypeEnum.GameMode] = campaignLevelData.Params[0];
-                    props[(int)NetworkSessionTypeEnum.MaxPlayers] = campaignLevelData.Params[2];
-                    props[(int)NetworkSessionTypeEnum.SessionType] = 32;
-                    props[(int)NetworkSessionTypeEnum.Difficulty] = campaignLevelData.Params[3];
-                    props[(int)NetworkSessionTypeEnum.TimeLimit] = campaignLevelData.Params[4];
-                    props[(int)NetworkSessionTypeEnum.FriendlyFire] = campaignLevelData.Params[5] + 2;
-                    props[(int)NetworkSessionTypeEnum.Limit] = campaignLevelData.Params[1];
+                    props[(int)SessionProperty.GameMode] = campaignLevelData.Params[0];
+                    props[(int)SessionProperty.MaxPlayers] = campaignLevelData.Params[2];
+                    props[(int)SessionProperty.AIEnabled] = 32;
+                    props[(int)SessionProperty.Difficulty] = campaignLevelData.Params[3];
+                    props[(int)SessionProperty.TimeLimit] = campaignLevelData.Params[4];
+                    props[(int)SessionProperty.FriendlyFire] = campaignLevelData.Params[5] + 2;
+                    props[(int)SessionProperty.Limit] = campaignLevelData.Params[1];
                 }
                 else
                 {
-                    props[(int)NetworkSessionTypeEnum.GameMode] = (int)GAME_MODES[GetIndex(LevelSelectIndices.GameMode)];
+                    props[(int)SessionProperty.GameMode] = (int)GAME_MODES[GetIndex(LevelSelectIndices.GameMode)];
 
                     //if not sys link always snap players to two, when using ai dont snap but still use difficulty
                     if (AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] == 0 && sessionType == NetworkSessionType.Local)
-                        props[(int)NetworkSessionTypeEnum.MaxPlayers] = 2;
+                        props[(int)SessionProperty.MaxPlayers] = 2;
                     else
-                        props[(int)NetworkSessionTypeEnum.MaxPlayers] = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)];
-                    props[(int)NetworkSessionTypeEnum.SessionType] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
-                    props[(int)NetworkSessionTypeEnum.Difficulty] = GetIndex(LevelSelectIndices.Difficulty);
-                    props[(int)NetworkSessionTypeEnum.TimeLimit] = TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)];
-                    props[(int)NetworkSessionTypeEnum.FriendlyFire] = GetIndex(LevelSelectIndices.FriendlyFire);
+                        props[(int)SessionProperty.MaxPlayers] = MAX_PLAYERS[GetIndex(LevelSelectIndices.MaxPlayers)];
+                    props[(int)SessionProperty.AIEnabled] = AI_ENABLED[GetIndex(LevelSelectIndices.AIEnabled)] > 0 ? 32 : 0;
+                    props[(int)SessionProperty.Difficulty] = GetIndex(LevelSelectIndices.Difficulty);
+                    props[(int)SessionProperty.TimeLimit] = TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)];
+                    props[(int)SessionProperty.FriendlyFire] = GetIndex(LevelSelectIndices.FriendlyFire);
                     if (GetIndex(LevelSelectIndices.CycleMap) > 0)
-                        props[(int)NetworkSessionTypeEnum.FriendlyFire] += 2;
+                        props[(int)SessionProperty.FriendlyFire] += 2;
                     switch (GAME_MODES[GetIndex(LevelSelectIndices.GameMode)])
                     {
                         case GameModeEnum.DeathMatch:
                         case GameModeEnum.TeamDeathMatch:
-                            props[(int)NetworkSessionTypeEnum.Limit] = FRAG_LIMIT[GetIndex(LevelSelectIndices.FragLimit)];
+                            props[(int)SessionProperty.Limit] = FRAG_LIMIT[GetIndex(LevelSelectIndices.FragLimit)];
                             break;
                         case GameModeEnum.Survivor:
                         case GameModeEnum.TeamSurvivor:
-                            props[(int)NetworkSessionTypeEnum.Limit] = SURVIVOR_LIVES[GetIndex(LevelSelectIndices.SurvivorLives)];
+                            props[(int)SessionProperty.Limit] = SURVIVOR_LIVES[GetIndex(LevelSelectIndices.SurvivorLives)];
                             break;
                         case GameModeEnum.ClusterMaster:
                         case GameModeEnum.TeamClusterMaster:
-                            props[(int)NetworkSessionTypeEnum.Limit] = CLUSTER_LIMIT[GetIndex(LevelSelectIndices.ClusterLimit)];
+                            props[(int)SessionProperty.Limit] = CLUSTER_LIMIT[GetIndex(LevelSelectIndices.ClusterLimit)];
                             break;
                         case GameModeEnum.ClusterMuster:
                         case GameModeEnum.TeamClusterMuster:
-                            props[(int)NetworkSessionTypeEnum.Limit] = MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)];
+                            props[(int)SessionProperty.Limit] = MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)];
                             break;
                     }
 
@@ -899,7 +898,7 @@ namespace GameProject1
                 List<SignedInGamer> gamers = new List<SignedInGamer>(1);
                 gamers.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
 
-                int maxGamers = (int)props[(int)NetworkSessionTypeEnum.MaxPlayers] / 2;
+                int maxGamers = (int)props[(int)SessionProperty.MaxPlayers] / 2;
                 int maxPrivate = 0;
                 if (sessionType != NetworkSessionType.Local && sessionType != NetworkSessionType.PlayerMatch)
                 {

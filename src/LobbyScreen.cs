@@ -236,8 +236,8 @@ namespace GameProject1
 
                
             }
-            mGameState.Level = mGameState.NetworkSession.SessionProperties[0].Value;
-            GameModeEnum gameMode = (GameModeEnum) mGameState.NetworkSession.SessionProperties[1].Value;
+            mGameState.Level = mGameState.NetworkSession.SessionProperties[(int)SessionProperty.Level].Value;
+            GameModeEnum gameMode = (GameModeEnum) mGameState.NetworkSession.SessionProperties[(int)SessionProperty.GameMode].Value;
             switch (gameMode)
             {
                 case GameModeEnum.TeamDeathMatch:
@@ -257,7 +257,7 @@ namespace GameProject1
             mProxyPlayers[0].PlayerData.Player = mProxyPlayers[0];
             mProxyPlayers[1].PlayerData.Player = mProxyPlayers[1];
 
-            float[] ids = new float[2] { mMaxColorIndex * 0.0f, mMaxColorIndex * 0.5f};
+            float[] teamColorIndices = new float[2] { mMaxColorIndex * 0.0f, mMaxColorIndex * 0.5f};
 
             if (mIsTeamGame)
             {
@@ -265,15 +265,15 @@ namespace GameProject1
                 {
                     mProxyPlayers[0].PlayerData.mTeamId = mTeams[0];
                     mProxyPlayers[1].PlayerData.mTeamId = mTeams[1];
-                    mProxyPlayers[0].PlayerData.ColorIndex = ids[(int)mTeams[0]];
-                    mProxyPlayers[1].PlayerData.ColorIndex = ids[(int)mTeams[1]];
+                    mProxyPlayers[0].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
+                    mProxyPlayers[1].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[1]];
                 }
                 else
                 {
                     mProxyPlayers[0].PlayerData.mTeamId = mTeams[0];
                     mProxyPlayers[1].PlayerData.mTeamId = mTeams[0];
-                    mProxyPlayers[0].PlayerData.ColorIndex = ids[(int)mTeams[0]];
-                    mProxyPlayers[1].PlayerData.ColorIndex = ids[(int)mTeams[0]];
+                    mProxyPlayers[0].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
+                    mProxyPlayers[1].PlayerData.ColorIndex = teamColorIndices[(int)mTeams[0]];
                 }
             }
             else
@@ -295,7 +295,7 @@ namespace GameProject1
             {
                 World proxyWorld = mProxyWorlds[i];
                 proxyWorld.InitLevel(mGameState.Level);
-                LocalPlayer characterPlayer = mProxyPlayers[i] as LocalPlayer;
+                LocalPlayer characterPlayer = mProxyPlayers[i];
                 if(characterPlayer != null)
                 {
                     UpdatePlayerActor(characterPlayer, true);
@@ -377,7 +377,7 @@ namespace GameProject1
                         {
                             MenuEntry typeMenu = new MenuEntry(mRenderer.SmallFont, 0, "< Change Type >");
                             MenuEntryList[i].AddEntry(typeMenu);
-                            if ((int)MenuEntryList[i].mPlayerIndex == (int)mPrimaryPlayerIndex && mGameState.NetworkSession.IsHost)
+                            if ((int)MenuEntryList[i].mPlayerIndex == mPrimaryPlayerIndex && mGameState.NetworkSession.IsHost)
                             {
                                 if (mIsTeamGame)
                                 {
@@ -389,8 +389,7 @@ namespace GameProject1
                                     MenuEntry colorMenu = new MenuEntry(mRenderer.SmallFont, 1, "< Change Color >");
                                     MenuEntryList[i].AddEntry(colorMenu);
                                 }
-                                string start = "Start Game";
-                                MenuEntry startMenu = new MenuEntry(mRenderer.SmallFont, 2, start);
+                                MenuEntry startMenu = new MenuEntry(mRenderer.SmallFont, 2, "Start Game");
                                 MenuEntryList[i].AddEntry(startMenu);
                             }
                             else
@@ -399,7 +398,7 @@ namespace GameProject1
                                 if (mIsTeamGame)
                                 {
                                     if ((mIsLocalGame && mGameState.Campaign == false) ||
-                                        (!mIsLocalGame && (int)MenuEntryList[i].mPlayerIndex == (int)mPrimaryPlayerIndex))
+                                        (!mIsLocalGame && (int)MenuEntryList[i].mPlayerIndex == mPrimaryPlayerIndex))
                                     {
                                         MenuEntry teamMenu = new MenuEntry(mRenderer.SmallFont, 4, "< Change Team >");
                                         teamMenu.mEnabled = player.PlayerState != PlayerState.Ready;
@@ -413,10 +412,10 @@ namespace GameProject1
                                     MenuEntryList[i].AddEntry(colorMenu);
                                 }
 
-                                string hello = player.PlayerState == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
-                                MenuEntry helloMenu = new MenuEntry(mRenderer.SmallFont, 3, hello);
+                                string readyText = player.PlayerState == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
+                                MenuEntry readyMenu = new MenuEntry(mRenderer.SmallFont, 3, readyText);
 
-                                MenuEntryList[i].AddEntry(helloMenu);
+                                MenuEntryList[i].AddEntry(readyMenu);
                             }
 
                             //Make default option always be the 'ready/swap' option
@@ -457,15 +456,15 @@ namespace GameProject1
                         enableItems = false;
                     }
                 }
-                MenuEntry menu = MenuEntryList[i].GetEntryFromId(0);
-                if (menu != null)
+                MenuEntry typeMenu = MenuEntryList[i].GetEntryFromId(0);
+                if (typeMenu != null)
                 {
-                    menu.mEnabled = enableItems;
+                    typeMenu.mEnabled = enableItems;
                 }
-                MenuEntry menu2 = MenuEntryList[i].GetEntryFromId(1);
-                if (menu2 != null)
+                MenuEntry colorMenu = MenuEntryList[i].GetEntryFromId(1);
+                if (colorMenu != null)
                 {
-                    menu2.mEnabled = enableItems;
+                    colorMenu.mEnabled = enableItems;
                 }
                 MenuEntry menuTeam = MenuEntryList[i].GetEntryFromId(4);
                 if (menuTeam != null)
@@ -655,13 +654,13 @@ namespace GameProject1
             {
                 if (mGameState.NetworkSession != null && mGameState.IsHost())
                 {
-                    if(mGameState.NetworkSession.SessionProperties[3] >= 32 &&  mGameState.NetworkSession.SessionProperties[3] != null)
+                    if(mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] >= 32 &&  mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] != null)
                     {
-                        mGameState.NetworkSession.SessionProperties[3] = numTeamPlayers[2] + 32;
+                        mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] = numTeamPlayers[2] + 32;
                     }
                     else
                     {
-                        mGameState.NetworkSession.SessionProperties[3] = numTeamPlayers[2];
+                        mGameState.NetworkSession.SessionProperties[(int)SessionProperty.AIEnabled] = numTeamPlayers[2];
                     }
                 }
             }
@@ -718,8 +717,7 @@ namespace GameProject1
                 MenuEntry menu = MenuEntryList[index].GetEntryFromId(3);
                 if (menu != null)
                 {
-                    string hello = state == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
-                    menu.Text = hello;
+                    menu.Text = state == PlayerState.NotReady ? "Mark Ready" : "Unmark Ready";
                 }
             }
             player.PlayerState = state;
@@ -755,7 +753,7 @@ namespace GameProject1
                     if (playerIndex != mPrimaryPlayerIndex)
                     {
                         player = mProxyPlayers[1];
-                        proxyIndex = (int)playerIndex == (int)player.PlayerData.PlayerIndex ? 1 : 2;
+                        proxyIndex = playerIndex == (int)player.PlayerData.PlayerIndex ? 1 : 2;
                         deviceIndex = 1;
                     }
 
@@ -1132,10 +1130,10 @@ namespace GameProject1
 
                                 TeamEnum newTeam = mProxyPlayers[proxyIndex].PlayerData.mTeamId == TeamEnum.TeamA ? TeamEnum.TeamB : TeamEnum.TeamA;
                                 float newTeamPlayers = 2;
-                                float tempPlayers = !mIsLocalGame || mGameState.Campaign ? newTeamPlayers : 1;
+                                float movingPlayers = !mIsLocalGame || mGameState.Campaign ? newTeamPlayers : 1;
                                 float aiCount = numTeamAIPlayers[2];
 
-                                if ((float)(numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - tempPlayers + aiCount) / (float)(numTeamPlayers[(int)newTeam] + tempPlayers) > 0.25f)
+                                if ((numTeamPlayers[(int)mProxyPlayers[proxyIndex].PlayerData.mTeamId] - movingPlayers + aiCount) / (numTeamPlayers[(int)newTeam] + movingPlayers) > 0.25f)
                                 {
                                     if (!mIsLocalGame || mGameState.Campaign)
                                     {
@@ -1246,7 +1244,7 @@ namespace GameProject1
                 player.mRenderer.EndDraw(gameTime, false, false);
             }
 
-            mRenderer.mParams.mAlpha = (float)TransitionAlpha / 255.0f; // Hack to work around Composite renderer not(yet) supporting TransitionAlpha
+            mRenderer.mParams.mAlpha = TransitionAlpha / 255.0f; // Hack to work around Composite renderer not(yet) supporting TransitionAlpha
             TransitionViewportRenderer(mRenderer, mRenderParams);
             mRenderer.BeginDraw(BlendState.Additive, SpriteSortMode.Texture, false);
 
@@ -1285,7 +1283,7 @@ namespace GameProject1
                 TransitionPoint(ref position);
                 Color playerDetailsColor = Color.Lerp(mProxyPlayers[i].PlayerData.TextColor, Color.White, 0.5f);
                 playerDetailsColor *= mProxyPlayers[i].PlayerState == PlayerState.NotExist ? 0.5f : 1.0f;
-                mRenderer.DrawBorder(new Rectangle((int)position.X, (int)position.Y, (int)playerRect.Width, (int)playerRect.Height), 0, playerDetailsColor);
+                mRenderer.DrawBorder(new Rectangle((int)position.X, (int)position.Y, playerRect.Width, playerRect.Height), 0, playerDetailsColor);
             }
 
             if (mShowPlayerList)
@@ -1381,23 +1379,23 @@ namespace GameProject1
                     if (mAIEnabled)
                     {
                         rankTabPos.X = mRows[1];
-                        int difSkill = 2000;
+                        int aiRank = 2000;
                         switch(mGameState.mProperties.mDifficulty)
                         {
                             case AILevel.Novice:
-                                difSkill = 1800;
+                                aiRank = 1800;
                             break;
                             case AILevel.Easy:
-                                difSkill = 1900;
+                                aiRank = 1900;
                             break;
                             case AILevel.Normal:
-                                difSkill = 2000;
+                                aiRank = 2000;
                             break;
                             case AILevel.Hard:
-                                difSkill = 2100;
+                                aiRank = 2100;
                             break;
                             case AILevel.Ultra:
-                                difSkill = 2200;
+                                aiRank = 2200;
                             break;
                         }
 
@@ -1422,7 +1420,7 @@ namespace GameProject1
                             color.R = (byte)(color.R * m);
                             color.G = (byte)(color.G * m);
                             color.B = (byte)(color.B * m);
-                            this.DrawPlayerData((float)gameTime.TotalGameTime.TotalSeconds, mRenderer, name, difSkill, color, rankTabPos, mRows);
+                            this.DrawPlayerData((float)gameTime.TotalGameTime.TotalSeconds, mRenderer, name, aiRank, color, rankTabPos, mRows);
                             rankTabPos.Y += mRenderer.SmallFont.LineSpacing * 1.2f;
                         }
                     }
@@ -1462,7 +1460,7 @@ namespace GameProject1
 
                         string countdownText = "Round Starts in : 0";
                         Vector2 textSize = mRenderer.LargeFont.MeasureString(countdownText);
-                        int roundedCount = (int)(Math.Max((int)Math.Ceiling(mCountdownTimer), 0));
+                        int roundedCount = Math.Max((int)Math.Ceiling(mCountdownTimer), 0);
                         if (roundedCount != mPreviousCountdownTimer && roundedCount > 0)
                         {
                             SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCountdown);
@@ -1568,10 +1566,10 @@ namespace GameProject1
                 if (tex != null)
                 {
                     Color color = Color.Lerp(Color.White, tColor, 0.5f);
-                    float c = 0.9f * nameSize.Y / tex.Height;
+                    float iconScale = 0.9f * nameSize.Y / tex.Height;
                     Vector2 chatPos = new Vector2(rows[0], namePos.Y);
                     renderer.DrawFixed(tex, chatPos, null, color, 0.0f,
-                        new Vector2(tex.Width / 2f, tex.Height / 2f), c, SpriteEffects.None, 0.0f);
+                        new Vector2(tex.Width / 2f, tex.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
             }
 
@@ -1580,18 +1578,18 @@ namespace GameProject1
             {
                 if (readyTexture != null)
                 {
-                    float c = 0.9f * nameSize.Y / readyTexture.Height;
+                    float iconScale = 0.9f * nameSize.Y / readyTexture.Height;
                     Vector2 readyPos = new Vector2(rows[3],position.Y);
 
                     if (gamer.IsReady)
                     {
                         renderer.DrawFixed(readyTexture, readyPos, null, Color.White, 0.0f,
-                      new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                      new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                     }
                     else
                     {
                         renderer.DrawFixed(notReadyTexture, readyPos, null, Color.White, 0.0f,
-                           new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                           new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                     }
                 }
             }
@@ -1638,18 +1636,18 @@ namespace GameProject1
             //ready
             if (readyTexture != null)
             {
-                float c = 0.9f * nameSize.Y / readyTexture.Height;
+                float iconScale = 0.9f * nameSize.Y / readyTexture.Height;
                 Vector2 readyPos = new Vector2(rows[3], position.Y);
 
                 if (playerData.Player.PlayerState == PlayerState.Ready)
                 {
                     renderer.DrawFixed(readyTexture, readyPos, null, Color.White, 0.0f,
-                  new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                  new Vector2(readyTexture.Width / 2f, readyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
                 else
                 {
                     renderer.DrawFixed(notReadyTexture, readyPos, null, Color.White, 0.0f,
-                       new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), c, SpriteEffects.None, 0.0f);
+                       new Vector2(notReadyTexture.Width / 2f, notReadyTexture.Height / 2f), iconScale, SpriteEffects.None, 0.0f);
                 }
             }
         }

@@ -23,7 +23,7 @@ namespace GameProject1
       private ViewportRenderer mWorldRenderer;
       private NetworkSessionType mSessionSearchType = NetworkSessionType.Local;
       private bool mFindingSessions = false;
-      private PlayerIndex mTempIndex = 0;
+      private PlayerIndex mGuestPlayerIndex = 0;
 
       IAsyncResult mIAsyncResult = null;
       public bool mProfileLoaded = false;
@@ -96,55 +96,55 @@ namespace GameProject1
          float alphaColorG = 4;
          float alphaColorYRange = 1;
 
-         Letter p = new Letter(mWorld, new Vector2(center.X - offsets.X * 2, TopY),'A');
-         p.mCharacterType = CharacterType.Elec;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 0.0f * alphaColorXRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X - offsets.X, TopY), 'S');
-         p.mCharacterType = CharacterType.Elec;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 1.0f * alphaColorXRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X, TopY), 'T');
-         p.mCharacterType = CharacterType.Elec;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 2.0f * alphaColorXRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X + offsets.X, TopY), 'R');
-         p.mCharacterType = CharacterType.Elec;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 3.0f * alphaColorXRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X + offsets.X * 2, TopY), 'O');
-         p.mCharacterType = CharacterType.Elec;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 4.0f * alphaColorXRange));
-         mWorld.AddActor(p);
+         Letter letter = new Letter(mWorld, new Vector2(center.X - offsets.X * 2, TopY),'A');
+         letter.mCharacterType = CharacterType.Elec;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 0.0f * alphaColorXRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X - offsets.X, TopY), 'S');
+         letter.mCharacterType = CharacterType.Elec;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 1.0f * alphaColorXRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X, TopY), 'T');
+         letter.mCharacterType = CharacterType.Elec;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 2.0f * alphaColorXRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X + offsets.X, TopY), 'R');
+         letter.mCharacterType = CharacterType.Elec;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 3.0f * alphaColorXRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X + offsets.X * 2, TopY), 'O');
+         letter.mCharacterType = CharacterType.Elec;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorR + 4.0f * alphaColorXRange));
+         mWorld.AddActor(letter);
 
-         p = new Letter(mWorld, new Vector2(center.X - offsets.X * 3, center.Y + offsets.Y / 2), 'C');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 0.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X - offsets.X * 2, center.Y + offsets.Y / 2), 'L');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 1.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X - offsets.X, center.Y + offsets.Y / 2), 'U');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 2.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X, center.Y + offsets.Y / 2), 'S');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 3.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X + offsets.X, center.Y + offsets.Y / 2), 'T');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 4.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X + offsets.X * 2, center.Y + offsets.Y / 2), 'E');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 5.0f * alphaColorYRange));
-         mWorld.AddActor(p);
-         p = new Letter(mWorld, new Vector2(center.X + offsets.X * 3, center.Y + offsets.Y / 2), 'R');
-         p.mCharacterType = CharacterType.Fire;
-         p.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 6.0f * alphaColorYRange));
-         mWorld.AddActor(p);
+         letter = new Letter(mWorld, new Vector2(center.X - offsets.X * 3, center.Y + offsets.Y / 2), 'C');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 0.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X - offsets.X * 2, center.Y + offsets.Y / 2), 'L');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 1.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X - offsets.X, center.Y + offsets.Y / 2), 'U');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 2.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X, center.Y + offsets.Y / 2), 'S');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 3.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X + offsets.X, center.Y + offsets.Y / 2), 'T');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 4.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X + offsets.X * 2, center.Y + offsets.Y / 2), 'E');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 5.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
+         letter = new Letter(mWorld, new Vector2(center.X + offsets.X * 3, center.Y + offsets.Y / 2), 'R');
+         letter.mCharacterType = CharacterType.Fire;
+         letter.SetColor(CharacterDB.sInstance.GetColor(TeamEnum.TeamNone, alphaColorG + 6.0f * alphaColorYRange));
+         mWorld.AddActor(letter);
 
          Viewport viewport = new Viewport();
          viewport.Height = 720;
@@ -258,7 +258,7 @@ namespace GameProject1
             case 0: // Press Start
                if (!Game1.sInstance.ProfileManager.PlayerIndex.HasValue)
                {
-                  SignedInGamer signedInGamer = Gamer.SignedInGamers[(PlayerIndex)index];
+                  SignedInGamer signedInGamer = Gamer.SignedInGamers[index];
                   if (signedInGamer != null && signedInGamer.IsGuest)
                   {
                      MessageBoxScreen messageBox = mGameState.CreateMessageBoxScreen(
@@ -266,7 +266,7 @@ namespace GameProject1
 
                      SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuError);
 
-                     mTempIndex = index;
+                     mGuestPlayerIndex = index;
                      messageBox.ReEnterScreen((int)index);
 
                      messageBox.ClearMenuEntries();
@@ -550,9 +550,9 @@ namespace GameProject1
          SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuCancel);
          if (!Game1.sInstance.ProfileManager.PlayerIndex.HasValue)
          {
-            Game1.sInstance.ProfileManager.PendingPlayerIndex = mTempIndex;
+            Game1.sInstance.ProfileManager.PendingPlayerIndex = mGuestPlayerIndex;
          }
-         mTempIndex = 0;
+         mGuestPlayerIndex = 0;
       }
 
       public override void Draw(GameTime gameTime)

@@ -188,13 +188,13 @@ namespace GameProject1
                 NetworkSessionProperties networkSessionProperties = new NetworkSessionProperties();
                 if (gameMode != -1)
                 {
-                    networkSessionProperties[NetworkSessionProp.GameMode] = gameMode;
+                    networkSessionProperties[(int)SessionProperty.GameMode] = gameMode;
                 }
-                List<SignedInGamer> g = new List<SignedInGamer>(1);
-                g.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
+                List<SignedInGamer> gamers = new List<SignedInGamer>(1);
+                gamers.Add(Gamer.SignedInGamers[(PlayerIndex)mPrimaryPlayerIndex]);
                 IAsyncResult result =
                     NetworkSession.BeginFind(sessionType, 
-                                            g,
+                                            gamers,
                                             networkSessionProperties,
                                             null, null);
                 this.mIAsyncResult = result;
@@ -244,9 +244,9 @@ namespace GameProject1
             {
                 AvailableNetworkSessionCollection availableSessions;
                 availableSessions = NetworkSession.EndFind(e.AsyncResult);
-                int mTemp = mFilter;
+                int savedFilter = mFilter;
                 this.EnterScreen(sessionType, availableSessions);
-                mFilter = mTemp;
+                mFilter = savedFilter;
                 SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuForward);
             }
             catch (NetworkException exception)
@@ -360,34 +360,34 @@ namespace GameProject1
                 mRenderer.mParams.mAlpha = TransitionAlpha / 255f;
                 mRenderer.BeginDraw(BlendState.Additive, SpriteSortMode.Texture, false);
                 bool selectionUpdated = false;
-                foreach (MenuEntries nb in MenuEntryList)
+                foreach (MenuEntries entries in MenuEntryList)
                 {
-                    nb.UpdatePosFromCenter(position);
+                    entries.UpdatePosFromCenter(position);
                     if (!selectionUpdated)
                     {
-                        if (nb.UpdateSelectionEffect(gameTime, ref mEffectRenderStart, ref mEffectRenderEnd))
+                        if (entries.UpdateSelectionEffect(gameTime, ref mEffectRenderStart, ref mEffectRenderEnd))
                         {
                             selectionUpdated = true;
                             UpdateParticleManager(gameTime);
-                            if(nb.SelectedEntry != null)
-                                nb.SelectedEntry.DrawSelection(mRenderer, mEffectRenderStart, mEffectRenderEnd);
+                            if(entries.SelectedEntry != null)
+                                entries.SelectedEntry.DrawSelection(mRenderer, mEffectRenderStart, mEffectRenderEnd);
                         }
                     }
                 }
                 mRenderer.EndDraw(gameTime, true, false);
                 mRenderer.BeginDraw(BlendState.AlphaBlend, SpriteSortMode.Deferred, true);
-                foreach (MenuEntries nb in MenuEntryList)
+                foreach (MenuEntries entries in MenuEntryList)
                 {
-                    nb.Draw(gameTime, IsActive);
+                    entries.Draw(gameTime, IsActive);
                 }
                 mRenderer.EndDraw(gameTime, false, false);
             }
             else
             {
                 Vector2 searchingPosition = new Vector2(mRenderParams.mViewport.Width * 0.5f, mRenderParams.mViewport.Height * 0.1f);
-                Vector2 searchingOrigin = new Vector2(0, (float)(mRenderer.Font.LineSpacing / 2));
-                Vector2 tempVector = mRenderer.Font.MeasureString(searchingText);
-                searchingPosition.X -= tempVector.X / 2;
+                Vector2 searchingOrigin = new Vector2(0, mRenderer.Font.LineSpacing / 2);
+                Vector2 searchingTextSize = mRenderer.Font.MeasureString(searchingText);
+                searchingPosition.X -= searchingTextSize.X / 2;
 
                 TransitionPoint(ref searchingPosition);
                 mRenderer.mParams.mAlpha = TransitionAlpha / 255f;
@@ -432,7 +432,7 @@ namespace GameProject1
             emptyEntry.mEnabled = false;
             MenuEntryList[mPrimaryPlayerIndex].AddEntry(emptyEntry);
 
-            bool firstEntry = false;
+            bool headerAdded = false;
             if (availableSessions != null)
             {
                 for (int i = 0; i < availableSessions.Count; i++)
@@ -443,7 +443,7 @@ namespace GameProject1
                         && HasDisplayableProperties(availableSession.SessionProperties))
                     {
                         NetworkSessionProperties props = availableSession.SessionProperties;
-                        if (!firstEntry)
+                        if (!headerAdded)
                         {
                             List<string> columnTitles = new List<string>();
                             columnTitles.Add("Host");
@@ -461,25 +461,25 @@ namespace GameProject1
                             entry.mSelectable = false;
                             entry.mEnabled = false;
                             MenuEntryList[mPrimaryPlayerIndex].AddEntry(entry);
-                            firstEntry = true;
+                            headerAdded = true;
                         }
                         List<string> names = new List<string>();
                         names.Add(availableSession.HostGamertag);
-                        names.Add(LevelDB.sInstance.Levels[(int)props[NetworkSessionProp.Level]].Name);
-                        names.Add(GAME_MODE_STRINGS[(int)props[NetworkSessionProp.GameMode]]);
-                        names.Add(props[NetworkSessionProp.ScoreLimit].ToString());
-                        names.Add(props[NetworkSessionProp.TimeLimit].ToString());
-                        int maxGamers = (int)props[NetworkSessionProp.MaxPlayers] % 32;
-                        Util.CreateFree(textStr, maxGamers);
+                        names.Add(LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name);
+                        names.Add(GAME_MODE_STRINGS[(int)props[(int)SessionProperty.GameMode]]);
+                        names.Add(props[(int)SessionProperty.Limit].ToString());
+                        names.Add(props[(int)SessionProperty.TimeLimit].ToString());
+                        int gamerCount = (int)props[(int)SessionProperty.AIEnabled] % 32;
+                        Util.CreateFree(textStr, gamerCount);
                         textStr.Append('/');
                         Util.AppendFree(textStr, (availableSession.CurrentGamerCount + availableSession.OpenPublicGamerSlots)*2);
                         names.Add(textStr.ToString());
-                        if(props[NetworkSessionProp.MaxPlayers] >= 32)
-                            names.Add(AI_DIFFICULTY_STRINGS[(int)props[NetworkSessionProp.AIDifficulty]]);
+                        if(props[(int)SessionProperty.AIEnabled] >= 32)
+                            names.Add(AI_DIFFICULTY_STRINGS[(int)props[(int)SessionProperty.AILevel]]);
                         else
                             names.Add("Off");
-                        names.Add(props[NetworkSessionProp.FriendlyFire] >= 2 ? "On" : "Off");
-                        names.Add(((int?)props[NetworkSessionProp.FriendlyFire] % 2) == 1 ? "On" : "Off");
+                        names.Add(props[(int)SessionProperty.FriendlyFire] >= 2 ? "On" : "Off");
+                        names.Add((props[(int)SessionProperty.FriendlyFire] % 2) == 1 ? "On" : "Off");
                         MenuEntryColumns sessionEntry = new MenuEntryColumns(mRenderer.SmallFont, i);
                         sessionEntry.ColumnWidths = widths;
                         sessionEntry.Text = names;
@@ -497,17 +497,17 @@ namespace GameProject1
         {
             for (int i = 3; i < MenuEntryList[mPrimaryPlayerIndex].Count; ++i)
             {
-                MenuEntryColumns mec = (MenuEntryColumns)MenuEntryList[mPrimaryPlayerIndex][i];
-                AvailableNetworkSession session = availableSessions[mec.mId];
+                MenuEntryColumns sessionEntry = (MenuEntryColumns)MenuEntryList[mPrimaryPlayerIndex][i];
+                AvailableNetworkSession session = availableSessions[sessionEntry.mId];
                 NetworkSessionProperties props = session.SessionProperties;
-                mec.mEnabled = true;
-                mec.mSelectable = true;
-                if (IsIndexInRange(props[NetworkSessionProp.Level], LevelDB.sInstance.Levels.Count()))
-                    mec.Text[1] = LevelDB.sInstance.Levels[(int)props[NetworkSessionProp.Level]].Name;
+                sessionEntry.mEnabled = true;
+                sessionEntry.mSelectable = true;
+                if (IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count()))
+                    sessionEntry.Text[1] = LevelDB.sInstance.Levels[(int)props[(int)SessionProperty.Level]].Name;
                 Util.CreateFree(textStr, session.CurrentGamerCount);
                 textStr.Append('/');
                 Util.AppendFree(textStr, session.CurrentGamerCount + session.OpenPublicGamerSlots);
-                mec.Text[5] = textStr.ToString();
+                sessionEntry.Text[5] = textStr.ToString();
                 MenuEntryList[mPrimaryPlayerIndex].UpdateSelection();
             }
         }
@@ -519,11 +519,11 @@ namespace GameProject1
 
         private bool HasDisplayableProperties(NetworkSessionProperties props)
         {
-            int? maxPlayers = props[NetworkSessionProp.MaxPlayers];
-            return IsIndexInRange(props[NetworkSessionProp.Level], LevelDB.sInstance.Levels.Count())
-                && IsIndexInRange(props[NetworkSessionProp.GameMode], GAME_MODE_STRINGS.Length)
-                && maxPlayers.HasValue
-                && (maxPlayers.Value < 32 || IsIndexInRange(props[NetworkSessionProp.AIDifficulty], AI_DIFFICULTY_STRINGS.Length));
+            int? aiEnabledProperty = props[(int)SessionProperty.AIEnabled];
+            return IsIndexInRange(props[(int)SessionProperty.Level], LevelDB.sInstance.Levels.Count())
+                && IsIndexInRange(props[(int)SessionProperty.GameMode], GAME_MODE_STRINGS.Length)
+                && aiEnabledProperty.HasValue
+                && (aiEnabledProperty.Value < 32 || IsIndexInRange(props[(int)SessionProperty.AILevel], AI_DIFFICULTY_STRINGS.Length));
         }
         #endregion
 
