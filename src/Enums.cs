@@ -7,7 +7,6 @@ namespace GameProject1
         MaxPlayers,
         AIEnabled,
         AILevel,
-        SessionType = AIEnabled,
         Difficulty = AILevel,
 
         // Mode Specific
@@ -120,20 +119,6 @@ namespace GameProject1
         Speed,
         Damage,
         NumPowerUpTypes
-    }
-
-    /// <summary>
-    /// SearchResultsScreen's names for the SessionProperty slots, used as property indices
-    /// </summary>
-    internal static class NetworkSessionProp
-    {
-        public const int Level = (int)SessionProperty.Level;
-        public const int GameMode = (int)SessionProperty.GameMode;
-        public const int MaxPlayers = (int)SessionProperty.AIEnabled; // human count, + 32 when AI is on
-        public const int AIDifficulty = (int)SessionProperty.AILevel;
-        public const int ScoreLimit = (int)SessionProperty.Limit;
-        public const int TimeLimit = (int)SessionProperty.TimeLimit;
-        public const int FriendlyFire = (int)SessionProperty.FriendlyFire; // friendly fire in bit 0, + 2 for Cycle Map
     }
 
     public enum AILevel
