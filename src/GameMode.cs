@@ -830,7 +830,7 @@ namespace GameProject1
                     }
 
                     next = Math.Min(next, LevelDB.sInstance.CampaignLevels.Count - 1);
-                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex(0, (byte)next);
+                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex((int)LevelSelectIndices.Map, (byte)next);
 
                     save = true;
 
@@ -923,7 +923,7 @@ namespace GameProject1
                     }
 
                     next = Math.Min(next, LevelDB.sInstance.CampaignLevels.Count - 1);
-                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex(0, (byte)next);
+                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex((int)LevelSelectIndices.Map, (byte)next);
 
                     save = true;
 

@@ -222,7 +222,7 @@ namespace GameProject1
                         mUnlockBonus = true;
                     }
                     newLevel = Math.Min(newLevel, LevelDB.sInstance.CampaignLevels.Count - 1);
-                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex(0, (byte)newLevel);
+                    Game1.sInstance.ProfileManager.Data.SetLevelSelectIndex((int)LevelSelectIndices.Map, (byte)newLevel);
 
                     save = true;
 
