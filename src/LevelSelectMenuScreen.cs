@@ -463,9 +463,9 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.Map)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         if (mGameState.Level > 0)
                             mGameState.Level -= 1;
@@ -480,9 +480,9 @@ namespace GameProject1
 
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         if (mGameState.Level < LevelDB.sInstance.Levels.Count - 1)
                             mGameState.Level += 1;
@@ -506,15 +506,15 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.GameMode)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         DecrementIndex(LevelSelectIndices.GameMode, (byte)(GAME_MODES.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         IncrementIndex(LevelSelectIndices.GameMode, (byte)(GAME_MODES.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
@@ -533,9 +533,9 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.Limit)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         switch (GAME_MODES[GetIndex(LevelSelectIndices.GameMode)])
                         {
@@ -561,9 +561,9 @@ namespace GameProject1
 
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         switch (GAME_MODES[GetIndex(LevelSelectIndices.GameMode)])
                         {
                             case GameModeEnum.DeathMatch:
@@ -596,9 +596,9 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.MaxPlayers)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         DecrementIndex(LevelSelectIndices.MaxPlayers, (byte)(MAX_PLAYERS.Length - 1));
 
                         //if system link, ensure we don't go below 4
@@ -609,9 +609,9 @@ namespace GameProject1
                         }
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         IncrementIndex(LevelSelectIndices.MaxPlayers, (byte)(MAX_PLAYERS.Length - 1));
                         //if system link, ensure we don't go below 4
                         if (sessionType != NetworkSessionType.Local)
@@ -629,15 +629,15 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.AIEnabled)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         DecrementIndex(LevelSelectIndices.AIEnabled, (byte)(AI_ENABLED.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         IncrementIndex(LevelSelectIndices.AIEnabled, (byte)(AI_ENABLED.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
@@ -675,15 +675,15 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.Difficulty)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         DecrementIndex(LevelSelectIndices.Difficulty, (byte)(AI_DIFFICULTY_STRINGS.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         IncrementIndex(LevelSelectIndices.Difficulty, (byte)(AI_DIFFICULTY_STRINGS.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
@@ -695,17 +695,17 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.TimeLimit)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         DecrementIndex(LevelSelectIndices.TimeLimit, (byte)(TIME_LIMIT.Length - 1));
                         while( MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)] > TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)] * 60)
                             DecrementIndex(LevelSelectIndices.MusterLimit, (byte)(MUSTER_LIMIT.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
                         IncrementIndex(LevelSelectIndices.TimeLimit, (byte)(TIME_LIMIT.Length - 1));
                         while (MUSTER_LIMIT[GetIndex(LevelSelectIndices.MusterLimit)] > TIME_LIMIT[GetIndex(LevelSelectIndices.TimeLimit)] * 60)
                             DecrementIndex(LevelSelectIndices.MusterLimit, (byte)(MUSTER_LIMIT.Length - 1));
@@ -720,17 +720,17 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.FriendlyFire)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         DecrementIndex(LevelSelectIndices.FriendlyFire, (byte)(FRIENDLY_FIRE.Length - 1));
 
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         IncrementIndex(LevelSelectIndices.FriendlyFire, (byte)(FRIENDLY_FIRE.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
@@ -743,17 +743,17 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.CycleMap)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         DecrementIndex(LevelSelectIndices.CycleMap, (byte)(CYCLE_MAP.Length - 1));
 
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         IncrementIndex(LevelSelectIndices.CycleMap, (byte)(CYCLE_MAP.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
@@ -766,17 +766,17 @@ namespace GameProject1
                 //--------------------------------------------------------------
                 if (MenuEntryList[mPrimaryPlayerIndex].SelectedEntry.mId == (int)LevelSelectEntries.PrivateMatch)
                 {
-                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuLeftFull || input[mPrimaryPlayerIndex].LeftHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].LeftHoldFullTime = input[mPrimaryPlayerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         DecrementIndex(LevelSelectIndices.PrivateMatch, (byte)(PRIVATE_MATCH.Length - 1));
 
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                     }
-                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > 0.5f)
+                    if (input[mPrimaryPlayerIndex].MenuRightFull || input[mPrimaryPlayerIndex].RightHoldFullTime > InputState.HoldTime)
                     {
-                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : 0.25f;
+                        input[mPrimaryPlayerIndex].RightHoldFullTime = input[mPrimaryPlayerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                         IncrementIndex(LevelSelectIndices.PrivateMatch, (byte)(PRIVATE_MATCH.Length - 1));
                         SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);

@@ -1004,9 +1004,9 @@ namespace GameProject1
 
                         if (MenuEntryList[proxyIndex].SelectedEntry.mId == 0)
                         {
-                            if (input[i].MenuLeftFull || input[i].LeftHoldFullTime > 0.5f)
+                            if (input[i].MenuLeftFull || input[i].LeftHoldFullTime > InputState.HoldTime)
                             {
-                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : 0.25f;
+                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                                 if (currentCharacter > 0)
                                 {
@@ -1034,10 +1034,10 @@ namespace GameProject1
 
                                 SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
                             }
-                            if (input[i].MenuRightFull || input[i].RightHoldFullTime > 0.5f || input[i].MenuSelect || input[i].SelectHoldTime > 0.5f)
+                            if (input[i].MenuRightFull || input[i].RightHoldFullTime > InputState.HoldTime || input[i].MenuSelect || input[i].SelectHoldTime > InputState.HoldTime)
                             {
-                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : 0.25f;
-                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull ? 0 : 0.25f;
+                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
+                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                                 if (currentCharacter < 2)
                                 {
@@ -1065,9 +1065,9 @@ namespace GameProject1
                         }
                         else if (MenuEntryList[proxyIndex].SelectedEntry.mId == 1)
                         {
-                            if (input[i].MenuLeftFull || input[i].LeftHoldFullTime > 0.5f)
+                            if (input[i].MenuLeftFull || input[i].LeftHoldFullTime > InputState.HoldTime)
                             {
-                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : 0.25f;
+                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                                 mPlayerColorIndex[proxyIndex] -= mPlayerColorIndexStep;
 
@@ -1091,10 +1091,10 @@ namespace GameProject1
                                 SoundManager.sInstance.PlaySoundEffect(SoundEffectID.MenuMove);
 
                             }
-                            if (input[i].MenuRightFull || input[i].RightHoldFullTime > 0.5f || input[i].MenuSelect || input[i].SelectHoldTime > 0.5f)
+                            if (input[i].MenuRightFull || input[i].RightHoldFullTime > InputState.HoldTime || input[i].MenuSelect || input[i].SelectHoldTime > InputState.HoldTime)
                             {
-                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : 0.25f;
-                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull ? 0 : 0.25f;
+                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
+                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
 
                                 mPlayerColorIndex[proxyIndex] += mPlayerColorIndexStep;
@@ -1122,11 +1122,11 @@ namespace GameProject1
                         }
                         else if (MenuEntryList[proxyIndex].SelectedEntry.mId == 4)
                         {
-                            if (input[i].MenuLeftFull || input[i].MenuRightFull || input[i].LeftHoldFullTime > 0.5f || input[i].RightHoldFullTime > 0.5f || input[i].MenuSelect || input[i].SelectHoldTime > 0.5f)
+                            if (input[i].MenuLeftFull || input[i].MenuRightFull || input[i].LeftHoldFullTime > InputState.HoldTime || input[i].RightHoldFullTime > InputState.HoldTime || input[i].MenuSelect || input[i].SelectHoldTime > InputState.HoldTime)
                             {
-                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : 0.25f;
-                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : 0.25f;
-                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull || input[playerIndex].MenuLeftFull ? 0 : 0.25f;
+                                input[i].LeftHoldFullTime = input[playerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
+                                input[i].RightHoldFullTime = input[playerIndex].MenuRightFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
+                                input[i].SelectHoldTime = input[playerIndex].MenuRightFull || input[playerIndex].MenuLeftFull ? 0 : InputState.HoldTime - InputState.HoldDelta;
 
                                 TeamEnum newTeam = mProxyPlayers[proxyIndex].PlayerData.mTeamId == TeamEnum.TeamA ? TeamEnum.TeamB : TeamEnum.TeamA;
                                 float newTeamPlayers = 2;
