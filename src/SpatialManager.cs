@@ -53,29 +53,29 @@ namespace GameProject1
         {
             RegisterObject(obj, obj.mRadius);
         }
-        private int CalculateRow(float posX)
-        {
-            return (int) Math.Floor(posX/mCellSize);
-        }
-        private int CalculateCol(float posY)
+        private int CalculateRow(float posY)
         {
             return (int) Math.Floor(posY/mCellSize);
         }
-        private int CalculateRow(int posX)
+        private int CalculateCol(float posX)
         {
-            return posX/mCellSize;
+            return (int) Math.Floor(posX/mCellSize);
         }
-        private int CalculateCol(int posY)
+        private int CalculateRow(int posY)
         {
             return posY/mCellSize;
+        }
+        private int CalculateCol(int posX)
+        {
+            return posX/mCellSize;
         }
         internal void RegisterObject(GameObject obj, float radius)
         {
             Vector2 topLeft = new Vector2(obj.mPosition.X + mCenter.X - radius, obj.mPosition.Y + mCenter.Y - radius);
             Vector2 bottomRight = new Vector2(obj.mPosition.X + mCenter.X + radius, obj.mPosition.Y + mCenter.Y + radius);
 
-            int left = CalculateRow(topLeft.X);
-            int right = CalculateRow(bottomRight.X);
+            int left = CalculateCol(topLeft.X);
+            int right = CalculateCol(bottomRight.X);
             int top = CalculateRow(topLeft.Y);
             int bottom = CalculateRow(bottomRight.Y);
 
@@ -123,8 +123,8 @@ namespace GameProject1
             Vector2 topLeft = new Vector2(pos.X + mCenter.X - radius, pos.Y + mCenter.Y - radius);
             Vector2 bottomRight = new Vector2(pos.X + mCenter.X + radius, pos.Y + mCenter.Y + radius);
 
-            int left = CalculateRow(topLeft.X);
-            int right = CalculateRow(bottomRight.X);
+            int left = CalculateCol(topLeft.X);
+            int right = CalculateCol(bottomRight.X);
             int top = CalculateRow(topLeft.Y);
             int bottom = CalculateRow(bottomRight.Y);
             
