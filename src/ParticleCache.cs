@@ -17,9 +17,6 @@ namespace GameProject1
                 return;
 
             Particles = new List<Particle>(count);
-            for (int i = 0; i < count; i++)
-            {
-            }
 
             freeParticles = new Queue<Particle>(count);
             for (int i = 0; i < count; i++)
