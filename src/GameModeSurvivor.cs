@@ -18,6 +18,12 @@ namespace GameProject1
             mPlayerComparer = new PlayerSurvivorComparer();
         }
 
+        // A survivor's score for the rank change: its score, plus one while its ship is alive.
+        protected static int SurvivorScore(Player player)
+        {
+            return player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
+        }
+
         public override void Initialize(int limit, float timeLimit)
         {
             base.Initialize( 0, timeLimit);
@@ -232,8 +238,8 @@ namespace GameProject1
                                 continue;
                             }
 
-                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
-                            int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
+                            int playerScore = SurvivorScore(localPlayer);
+                            int enemyScore = SurvivorScore(player);
                             rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
                         count = Math.Max(mPlayers.Count - 1, 1);
@@ -252,8 +258,8 @@ namespace GameProject1
                                 continue;
                             }
 
-                            int playerScore = localPlayer.PlayerData.Score + (localPlayer.Actor != null && localPlayer.Actor.Alive ? 1 : 0);
-                            int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
+                            int playerScore = SurvivorScore(localPlayer);
+                            int enemyScore = SurvivorScore(player);
                             rankDifference += calculateNewRankDifference(localPlayer.PlayerData.Rank, player.PlayerData.Rank, playerScore, enemyScore);
                         }
 
@@ -345,8 +351,8 @@ namespace GameProject1
 
                         Player player = mPlayers[j];
 
-                        int playerScore = rankedPlayer.PlayerData.Score + (rankedPlayer.Actor != null && rankedPlayer.Actor.Alive ? 1 : 0);
-                        int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
+                        int playerScore = SurvivorScore(rankedPlayer);
+                        int enemyScore = SurvivorScore(player);
 
                         if (!mGameState.IsLocal() || rankedPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {

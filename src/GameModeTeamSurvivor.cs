@@ -247,8 +247,8 @@ namespace GameProject1
                             continue;
                         }
 
-                        int playerScore = rankedPlayer.PlayerData.Score + (rankedPlayer.Actor != null && rankedPlayer.Actor.Alive ? 1 : 0);
-                        int enemyScore = player.PlayerData.Score + (player.Actor != null && player.Actor.Alive ? 1 : 0);
+                        int playerScore = SurvivorScore(rankedPlayer);
+                        int enemyScore = SurvivorScore(player);
 
                         if (!mGameState.IsLocal() || rankedPlayer is LocalPlayer == false || player is LocalPlayer == false)
                         {
