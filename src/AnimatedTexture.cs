@@ -101,6 +101,12 @@ namespace GameProject1
             resultState.mTime = mFrames[mFrames.Count - 1].mTime - animTime;
         }
 
+        // How far animTime lies from state1 to state2; a pair at the same time gives 1.
+        protected static float KeyFrameLerp(float animTime, TextureFrame state1, TextureFrame state2)
+        {
+            return state2.mTime > state1.mTime ? (animTime - state1.mTime) / (state2.mTime - state1.mTime) : 1.0f;
+        }
+
         public virtual void GetKeyFramedState(float animTime, ref TextureFrame resultState)
         {
             TextureFrame state1 = mFrames[0];
@@ -116,7 +122,7 @@ namespace GameProject1
                 }
             }
             {
-                float lerpVal = state2.mTime > state1.mTime ? (animTime - state1.mTime) / (state2.mTime - state1.mTime) : 1.0f;
+                float lerpVal = KeyFrameLerp(animTime, state1, state2);
                 lerpVal = Math.Min(lerpVal, 1.0f);
                 resultState.Lerp(state1, state2, lerpVal);
                 resultState.mCollisionSphere = mFrames[0].mCollisionSphere;

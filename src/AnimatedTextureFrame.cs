@@ -38,7 +38,7 @@ namespace GameProject1
                 }
             }
             {
-                float lerpVal = state2.mTime > state1.mTime ? (animTime - state1.mTime) / (state2.mTime - state1.mTime) : 1.0f;
+                float lerpVal = KeyFrameLerp(animTime, state1, state2);
                 lerpVal = Math.Min(lerpVal, 1.0f);
                 resultState.CloneFrom(mFrames[0]);
                 resultState.mTexture = state1.mTexture;
