@@ -152,11 +152,7 @@ namespace GameProject1
                     {
                         mCurrentAnimState = mPendingAnimState;
                         mPendingAnimState.mId = AnimationID.NumAnimationID;
-                        mAnimatedTextures = AnimationDB.GetAnimatedTextures(mCurrentAnimState.mId);
-                        for (int i = mAnimatedTextureStates.Count; i < mAnimatedTextures.Count; ++i)
-                        {
-                            mAnimatedTextureStates.Add(new TextureFrame());
-                        }
+                        SetAnimatedTextures(mCurrentAnimState.mId);
                         mLoop = mCurrentAnimState.mLoop;
                         mAnimTime = 0.0f;
                     }
@@ -197,6 +193,16 @@ namespace GameProject1
             }
         }
 
+        // Takes the animation's textures, with a state for each.
+        void SetAnimatedTextures(AnimationID id)
+        {
+            mAnimatedTextures = AnimationDB.GetAnimatedTextures(id);
+            for (int i = mAnimatedTextureStates.Count; i < mAnimatedTextures.Count; ++i)
+            {
+                mAnimatedTextureStates.Add(new TextureFrame());
+            }
+        }
+
         public void Play(AnimationID id, bool loop, bool interupt, bool randStart)
         {
             if (interupt)
@@ -207,12 +213,7 @@ namespace GameProject1
 
                 mPendingAnimState.mId = AnimationID.NumAnimationID;
 
-                mAnimatedTextures = AnimationDB.GetAnimatedTextures(id);
-
-                for (int i = mAnimatedTextureStates.Count; i < mAnimatedTextures.Count; ++i)
-                {
-                    mAnimatedTextureStates.Add(new TextureFrame());
-                }
+                SetAnimatedTextures(id);
 
                 UpdateAnimatedTextures();
 
